@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Threading.Tasks;
+using Microsoft.Data.Sqlite;
+
+namespace TORLANIX.Services;
+
+public interface IDatabaseService
+{
+    string DatabasePath { get; }
+    IDbConnection CreateConnection();
+    void InitializeDatabase();
+    DataTable ExecuteQuery(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    int ExecuteNonQuery(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    object? ExecuteScalar(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    Task<DataTable> ExecuteQueryAsync(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    Task<int> ExecuteNonQueryAsync(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    Task<object?> ExecuteScalarAsync(string query, List<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    int GetOrCreateMasterId(string table, string columnName, string name, int schoolId);
+    Task<int> GetOrCreateMasterIdAsync(string table, string columnName, string name, int schoolId);
+    bool CheckAllSetCodesExist(int examId, int schoolId);
+    Task<bool> CheckAllSetCodesExistAsync(int examId, int schoolId);
+    void SetSubscriptionTemplate(int schoolId, string templateName);
+    void SetTraditionalTemplate(int schoolId, string templateName);
+    Task SetSubscriptionTemplateAsync(int schoolId, string templateName);
+    Task SetTraditionalTemplateAsync(int schoolId, string templateName);
+}
