@@ -100,7 +100,7 @@ namespace TORLANIX.ViewModels.Traditional
                             rawAnswers.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)),
                             graded.Status.ToString(),
                             graded.Remarks,
-                            IdentityType == (int)StudentIdentityType.RollNumber,
+                            IdentityType == (int)IdIdentificationMode.RollNo,
                             graded.HasWarning,
                             graded.WarningDetails,
                             imagePath,
@@ -153,7 +153,7 @@ namespace TORLANIX.ViewModels.Traditional
                             currentTotalFill,
                             "VALID", // validity
                             remarks, // remarks
-                            IdentityType == (int)StudentIdentityType.RollNumber,
+                            IdentityType == (int)IdIdentificationMode.RollNo,
                             0, // has warning
                             warningDetails, // warning details
                             imagePath,
@@ -209,8 +209,8 @@ namespace TORLANIX.ViewModels.Traditional
             }
             else if (SelectedExam != null)
             {
-                var field = IdentityType == (int)StudentIdentityType.RollNumber ? "RollNo" : "StudentId";
-                var keyToUse = IdentityType == (int)StudentIdentityType.RollNumber ? rollNo : studentId;
+                var field = IdentityType == (int)IdIdentificationMode.RollNo ? "RollNo" : "StudentId";
+                var keyToUse = IdentityType == (int)IdIdentificationMode.RollNo ? rollNo : studentId;
 
                 string query = $"DELETE FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId AND {field} = @Key";
                 await _databaseService.ExecuteNonQueryAsync(query, new List<Microsoft.Data.Sqlite.SqliteParameter>

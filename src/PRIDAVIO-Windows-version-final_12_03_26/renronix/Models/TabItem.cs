@@ -47,4 +47,43 @@ namespace TORLANIX.Models
         public int WrongAnswers { get; set; }
         public string Status => "Present";
     }
+
+    public class StudentItem
+    {
+        public int Id { get; set; }
+        public int Sl { get; set; }
+        public string StudentId { get; set; } = string.Empty;
+        public string RollNo { get; set; } = string.Empty;
+        public string StudentName { get; set; } = string.Empty;
+        public string AcademicYear { get; set; } = string.Empty;
+        public string ClassName { get; set; } = string.Empty;
+        public string SectionName { get; set; } = string.Empty;
+        public string MobileNo { get; set; } = string.Empty;
+    }
+
+    public class AbsentStudentItem
+    {
+        public int Sl { get; set; }
+        public string StudentId { get; set; } = string.Empty;
+        public string RollNo { get; set; } = string.Empty;
+        public string StudentName { get; set; } = string.Empty;
+        public string AcademicYear { get; set; } = string.Empty;
+        public string ClassName { get; set; } = string.Empty;
+        public string SectionName { get; set; } = string.Empty;
+        public string MobileNo { get; set; } = string.Empty;
+    }
+
+    public class AttendanceRosterItem
+    {
+        public int Sl { get; set; }
+        public string StudentId { get; set; } = string.Empty;
+        public string RollNo { get; set; } = string.Empty;
+        public string StudentName { get; set; } = string.Empty;
+        public string SectionName { get; set; } = string.Empty;
+        public string MobileNo { get; set; } = string.Empty;
+        public string SetCode { get; set; } = string.Empty;
+        public string ObtainedMarkText { get; set; } = string.Empty;
+        public bool IsPresent { get; set; }
+        public string Status => IsPresent ? "Present" : "Absent";
+    }
 }

@@ -432,7 +432,7 @@ namespace TORLANIX.ViewModels.Traditional
                 string multipleBehavior = await _settingsRepository.GetMultipleFillsBehaviorAsync(_schoolId, Mode);
                 ProcessedResult graded = GradeEntry(tempEntry, SelectedExam, IdentityType, multipleBehavior);
 
-                if (graded.Status != ResultStatus.OK)
+                if (graded.Status != ResultStatus.VALID)
                 {
                     Alert.Warning(graded.Remarks, "Warning");
                     return;

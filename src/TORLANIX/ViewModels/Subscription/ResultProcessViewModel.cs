@@ -543,7 +543,7 @@ namespace TORLANIX.ViewModels.Subscription
                         var result = GradeEntry(entry, SelectedExam, IdentityType, multipleBehavior);
                         result.StudentName = MatchStudentName(result.StudentId, result.RollNo, mapById, mapByRoll);
 
-                        if (result.Status == ResultStatus.OK && result.HasWarning == 0)
+                        if (result.Status == ResultStatus.VALID && result.HasWarning == 0)
                         {
                             validResults.Add(new StudentResultBatchItem
                             {
@@ -805,7 +805,7 @@ namespace TORLANIX.ViewModels.Subscription
                 row.WrongCount = result.WrongCount;
                 row.NegMarks = result.NegMarks;
 
-                if (row.Status != ResultStatus.OK)
+                if (row.Status != ResultStatus.VALID)
                 {
                     Alert.Warning(row.Remarks, "Warning");
                     return;

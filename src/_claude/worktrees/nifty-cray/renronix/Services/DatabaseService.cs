@@ -783,7 +783,7 @@ public class DatabaseService : IDatabaseService
         return Convert.ToInt32(lastIdObj);
     }
 
-    public DataTable ExecuteQuery(string query, List<SqliteParameter>? parameters = null)
+    public DataTable ExecuteQuery(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {
@@ -806,7 +806,7 @@ public class DatabaseService : IDatabaseService
         }
     }
 
-    public async Task<DataTable> ExecuteQueryAsync(string query, List<SqliteParameter>? parameters = null)
+    public async Task<DataTable> ExecuteQueryAsync(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {
@@ -829,7 +829,7 @@ public class DatabaseService : IDatabaseService
         }
     }
 
-    public int ExecuteNonQuery(string query, List<SqliteParameter>? parameters = null)
+    public int ExecuteNonQuery(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {
@@ -845,7 +845,7 @@ public class DatabaseService : IDatabaseService
         }
     }
 
-    public async Task<int> ExecuteNonQueryAsync(string query, List<SqliteParameter>? parameters = null)
+    public async Task<int> ExecuteNonQueryAsync(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {
@@ -861,7 +861,7 @@ public class DatabaseService : IDatabaseService
         }
     }
 
-    public object ExecuteScalar(string query, List<SqliteParameter>? parameters = null)
+    public object ExecuteScalar(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {
@@ -877,7 +877,7 @@ public class DatabaseService : IDatabaseService
         }
     }
 
-    public async Task<object?> ExecuteScalarAsync(string query, List<SqliteParameter>? parameters = null)
+    public async Task<object?> ExecuteScalarAsync(string query, IEnumerable<SqliteParameter>? parameters = null)
     {
         using (var connection = new SqliteConnection(_connectionString))
         {

@@ -276,3 +276,11 @@ namespace TORLANIX.Data.Repositories
         }
     }
 }
+
+namespace TORLANIX.Data.Repositories
+{
+    public static class SchemaContract
+    {
+        public const string StudentResultTable = Constants.AppConstants.TableNames.StudentResult;
+    }
+}
