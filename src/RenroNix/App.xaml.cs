@@ -66,7 +66,7 @@ namespace TORLANIX
                     services.Configure<ApiSettingsOptions>(hostContext.Configuration.GetSection("ApiSettings"));
                     services.PostConfigure<ApiSettingsOptions>(options =>
                     {
-                        options.BailyApiSecret = DataProtectionHelper.Unprotect(options.BailyApiSecret);
+                        options.PrilevexApiSecret = DataProtectionHelper.Unprotect(options.PrilevexApiSecret);
                         options.OmrServiceApiKey = DataProtectionHelper.Unprotect(options.OmrServiceApiKey);
                         if (!string.IsNullOrWhiteSpace(options.OmrServiceUrl))
                             Config.ApiEndpoints.OmrServiceBase = options.OmrServiceUrl.Trim().TrimEnd('/');
@@ -83,7 +83,7 @@ namespace TORLANIX
                     // Infrastructure/Core Repositories & Services
                     services.AddSingleton<DatabaseService>();
                     services.AddSingleton<IDatabaseService>(sp => sp.GetRequiredService<DatabaseService>());
-                    services.AddSingleton<IApiService, ApiService>();
+                    services.AddSingleton<IApiService, Services.ApiService>();
                     services.AddSingleton<IAnswerRepository, AnswerRepositoryService>();
                     services.AddSingleton<IErrorRepository, ErrorRepositoryService>();
                     services.AddSingleton<IExamRepository, ExamRepositoryService>();
@@ -147,7 +147,7 @@ namespace TORLANIX
                 var apiSection = root["ApiSettings"] as JObject;
                 if (apiSection != null)
                 {
-                    foreach (var key in new[] { "BailyApiSecret", "OmrServiceApiKey" })
+                    foreach (var key in new[] { "PrilevexApiSecret", "OmrServiceApiKey" })
                     {
                         var token = apiSection[key];
                         if (token == null) continue;
@@ -189,7 +189,7 @@ namespace TORLANIX
 
         protected override async void OnStartup(StartupEventArgs e)
         {
-            SQLitePCL.raw.SetProvider(new SQLite3Provider_e_sqlcipher());
+            SQLitePCL.raw.SetProvider(new SQLite3Provider_sqlite3mc());
             Batteries_V2.Init();
 
             try

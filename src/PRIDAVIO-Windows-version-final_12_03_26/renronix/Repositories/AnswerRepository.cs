@@ -34,7 +34,7 @@ namespace TORLANIX.Data.Repositories
 
         public async System.Threading.Tasks.Task<Dictionary<string, Dictionary<int, string>>> GetAnswerKeysAsync(int examId, int schoolId)
         {
-            using var connection = _databaseService.CreateConnection();
+            using var connection = (Microsoft.Data.Sqlite.SqliteConnection)_databaseService.CreateConnection();
             await connection.OpenAsync();
 
             const string sql = @"SELECT SetCode, QuestionNumber, CorrectAnswer 
@@ -60,7 +60,7 @@ namespace TORLANIX.Data.Repositories
 
         public async System.Threading.Tasks.Task SaveAnswerKeysAsync(int examId, int schoolId, string setCode, Dictionary<int, string> answers)
         {
-            using var connection = _databaseService.CreateConnection();
+            using var connection = (Microsoft.Data.Sqlite.SqliteConnection)_databaseService.CreateConnection();
             await connection.OpenAsync();
             using var transaction = connection.BeginTransaction();
 

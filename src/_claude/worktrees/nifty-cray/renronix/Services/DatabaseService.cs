@@ -13,6 +13,7 @@ public class DatabaseService : IDatabaseService
 {
     private readonly string _dbPassword;
     private readonly string _connectionString;
+    private readonly string _dataSource;
 
     public string DatabasePath { get; }
 
@@ -25,7 +26,8 @@ public class DatabaseService : IDatabaseService
         );
 
         _dbPassword = dbSettingsOptions.Value.Password;
-        _connectionString = new SqliteConnectionStringBuilder { DataSource = DatabasePath, Password = _dbPassword }.ToString();
+        _dataSource = "file:" + DatabasePath.Replace('\\', '/').Replace("%", "%25").Replace("?", "%3f").Replace("#", "%23") + "?cipher=sqlcipher&legacy=4";
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = _dataSource, Password = _dbPassword }.ToString();
 
         InitializeDatabase();
     }
@@ -53,34 +55,15 @@ public class DatabaseService : IDatabaseService
 
         if (isPlaintext)
         {
-            string tempPath = DatabasePath + ".tmp";
-            try
+            using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = _dataSource }.ToString()))
             {
-                if (File.Exists(tempPath)) File.Delete(tempPath);
-
-                using (var conn = new SqliteConnection("Data Source=" + DatabasePath))
-                {
-                    conn.Open();
-                    using var cmd = conn.CreateCommand();
-                    cmd.CommandText = $"ATTACH DATABASE '{tempPath.Replace("'", "''")}' AS encrypted KEY '{_dbPassword.Replace("'", "''")}'";
-                    cmd.ExecuteNonQuery();
-                    cmd.CommandText = "SELECT sqlcipher_export('encrypted')";
-                    cmd.ExecuteNonQuery();
-                    cmd.CommandText = "DETACH DATABASE encrypted";
-                    cmd.ExecuteNonQuery();
-                }
-
-                SqliteConnection.ClearAllPools();
-                File.Delete(DatabasePath);
-                File.Move(tempPath, DatabasePath);
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = $"PRAGMA rekey = '{_dbPassword.Replace("'", "''")}'";
+                cmd.ExecuteNonQuery();
             }
-            catch (Exception)
-            {
-                if (File.Exists(tempPath))
-                {
-                    try { File.Delete(tempPath); } catch { }
-                }
-            }
+
+            SqliteConnection.ClearAllPools();
         }
     }
 

@@ -1,0 +1,118 @@
+using Microsoft.Data.Sqlite;
+using TORLANIX.Data.Repositories;
+
+namespace TORLANIX.Tests;
+
+public class DatabaseServiceTests
+{
+    [Fact]
+    public void Encrypted_database_keeps_its_rows_when_opened_again()
+    {
+        using var home = new TempHome();
+        var db = home.Database();
+        db.ExecuteNonQuery("INSERT INTO AcademicYears (YearName, SchoolId) VALUES ('2026', 7)");
+
+        SqliteConnection.ClearAllPools();
+        var again = home.Database();
+
+        Assert.Equal(1L, again.ExecuteScalar("SELECT COUNT(*) FROM AcademicYears WHERE SchoolId = 7"));
+        using var plain = new SqliteConnection("Data Source=" + home.DbPath);
+        plain.Open();
+        using var cmd = plain.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master";
+        Assert.Throws<SqliteException>(() => cmd.ExecuteScalar());
+    }
+
+    [Fact]
+    public void Plaintext_database_is_encrypted_not_lost()
+    {
+        using var home = new TempHome();
+        Directory.CreateDirectory(Path.GetDirectoryName(home.DbPath)!);
+        using (var plain = new SqliteConnection("Data Source=" + home.DbPath))
+        {
+            plain.Open();
+            using var cmd = plain.CreateCommand();
+            cmd.CommandText = "CREATE TABLE AcademicYears (Id INTEGER PRIMARY KEY AUTOINCREMENT, YearName TEXT, SchoolId INTEGER); INSERT INTO AcademicYears (YearName, SchoolId) VALUES ('2025', 3)";
+            cmd.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+
+        var db = home.Database();
+
+        Assert.Equal("2025", db.ExecuteScalar("SELECT YearName FROM AcademicYears WHERE SchoolId = 3"));
+        using var probe = new SqliteConnection("Data Source=" + home.DbPath);
+        probe.Open();
+        using var check = probe.CreateCommand();
+        check.CommandText = "SELECT COUNT(*) FROM sqlite_master";
+        Assert.Throws<SqliteException>(() => check.ExecuteScalar());
+    }
+}
+
+public class ExamRepositoryServiceTests
+{
+    [Fact]
+    public async Task Exam_is_created_found_updated_and_deleted_with_its_keys_results_and_errors()
+    {
+        using var home = new TempHome();
+        var db = home.Database();
+        var exams = new ExamRepositoryService(db);
+
+        int id = await exams.CreateExamAsync("2026", "Final", "Ten", "Math", 0.25, 11, 50, 2, 1, 0, 0, "Term");
+        Assert.True(await exams.ExistsAsync(11, "2026", "Final", "Ten", "Math", null, "Term"));
+        Assert.False(await exams.ExistsAsync(11, "2026", "Final", "Ten", "Math", id, "Term"));
+
+        await exams.UpdateExamAsync(id, "2026", "Final", "Ten", "Physics", 0.5, 11, 60, 4, 2, 0, 0);
+        var row = (await exams.GetExamsByTypeAsync(11, "Term")).Rows[0];
+        Assert.Equal("Physics", row["SubjectName"]);
+        Assert.Equal(60L, Convert.ToInt64(row["TotalQuestions"]));
+
+        await db.ExecuteNonQueryAsync($"INSERT INTO AnswerSheet (ExamId, SchoolId, SetCode, QuestionNumber, CorrectAnswer) VALUES ({id}, 11, 'A', 1, 'B')");
+        await db.ExecuteNonQueryAsync($"INSERT INTO StudentResult (ExamId, SchoolId, StudentId) VALUES ({id}, 11, 'S1')");
+        var errors = new ErrorRepositoryService(db);
+        await errors.UpsertErrorsBatchAsync("StudentResultError", id, 11, new() { new StudentErrorBatchItem { FilePath = "a.png" } });
+
+        await exams.DeleteExamAsync(id, 11);
+
+        foreach (var table in new[] { "ExamInfo", "AnswerSheet", "StudentResult", "StudentResultError" })
+            Assert.Equal(0L, db.ExecuteScalar($"SELECT COUNT(*) FROM {table} WHERE SchoolId = 11"));
+    }
+}
+
+public class ErrorRepositoryServiceTests
+{
+    [Theory]
+    [InlineData("StudentResultError", "Id", "FilePath", "Remarks")]
+    [InlineData("TopicStudentResultError", "DbId", "ImagePath", "ErrorDetail")]
+    [InlineData("SubscriptionStudentResultError", "DbId", "ImagePath", "ErrorDetail")]
+    public async Task Errors_are_upserted_read_and_deleted_per_table(string table, string pk, string pathCol, string remarksCol)
+    {
+        using var home = new TempHome();
+        var db = home.Database();
+        var repo = new ErrorRepositoryService(db);
+        db.ExecuteNonQuery("INSERT INTO ExamInfo (Id, SchoolId, ExamName) VALUES (5, 9, 'One'), (6, 9, 'Two')");
+        var first = new StudentErrorBatchItem { FilePath = "one.png", StudentId = "101", RollNo = "1", SetCode = "A", Remarks = "Invalid ID", RawAnswersJson = "{\"1\":\"A\"}", TotalBubbleFillup = 9, HasWarning = 1, WarningDetails = "{}" };
+        var second = new StudentErrorBatchItem { FilePath = "two.png", Remarks = "No key" };
+        await repo.UpsertErrorsBatchAsync(table, 5, 9, new() { first, second });
+        first.Remarks = "Fixed remark";
+        await repo.UpsertErrorsBatchAsync(table, 5, 9, new() { first });
+
+        var rows = (await repo.GetErrorsByExamAsync(table, 5, 9)).Rows.Cast<System.Data.DataRow>().ToList();
+        Assert.Equal(2, rows.Count);
+        var one = rows.Single(r => (string)r[pathCol] == "one.png");
+        Assert.Equal("Fixed remark", one[remarksCol]);
+        Assert.Equal("{\"1\":\"A\"}", one["RawAnswers"]);
+        Assert.Equal(1L, one["HasWarning"]);
+        if (table == "SubscriptionStudentResultError") Assert.Equal(9L, one["TotalBubbleFillup"]);
+
+        await repo.DeleteErrorByPathAsync(table, pathCol, 5, 9, "two.png");
+        Assert.Single((await repo.GetErrorsByExamAsync(table, 5, 9)).Rows);
+        await repo.DeleteErrorByIdAsync(table, pk, Convert.ToInt32(one[pk]));
+        Assert.Empty((await repo.GetErrorsByExamAsync(table, 5, 9)).Rows);
+
+        await repo.UpsertErrorsBatchAsync(table, 5, 9, new() { second });
+        await repo.UpsertErrorsBatchAsync(table, 6, 9, new() { second });
+        await repo.ClearErrorsAsync(table, 5, 9);
+        Assert.Empty((await repo.GetErrorsByExamAsync(table, 5, 9)).Rows);
+        Assert.Single((await repo.GetErrorsByExamAsync(table, 6, 9)).Rows);
+    }
+}
