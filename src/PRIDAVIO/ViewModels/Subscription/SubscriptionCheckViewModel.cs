@@ -78,7 +78,7 @@ namespace TORLANIX.ViewModels.Subscription
             try
             {
                 var payload = new { schoolId = _schoolId, mobile = mob, password = pass };
-                var response = await _apiService.PostAsync(ApiSettings.SubscriptionCheckUrl, payload, useEncryption: false);
+                var response = await _apiService.PostAsync(ApiSettings.SubscriptionCheckUrl, payload, useCache: false);
 
                 dynamic? result = JsonConvert.DeserializeObject(response);
 

@@ -144,6 +144,7 @@ namespace TORLANIX.ViewModels.Common
                     }
                     Application.Current.Properties["MobileAppKey"] = schoolInfo?.mobileAppKey?.ToString();
                     Application.Current.Properties["BannerUrl"] = schoolInfo?.bannerUrl?.ToString();
+                    Application.Current.Properties["InstituteCode"] = instituteCode;
                     return true;
                 }
                 return false;

@@ -1,4 +1,3 @@
-using TORLANIX.Core;
 using TORLANIX.ViewModels.Traditional;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;

@@ -52,8 +52,7 @@ namespace TORLANIX.Views.Traditional.Core
 
         private void OnNavigateBack()
         {
-            var window = ActivatorUtilities.CreateInstance<CheckInstituteWindow>(
-                App.AppHost.Services, _schoolId.ToString());
+            var window = new CheckInstituteWindow(Application.Current.Properties["InstituteCode"]?.ToString());
             Application.Current.MainWindow = window;
             window.Show();
             Close();

@@ -71,8 +71,8 @@ public partial class DashboardWindow : Window
             "ResultProcess"    => new ResultProcessPage(schoolId),
             "TestOmr"          => new TestOmrPage(schoolId, "Subscription"),
             "DropdownSettings" => new DropdownSettingsPage(schoolId),
-            "StudentUpload"    => new TraditionalStudentListPage(schoolId, showBackButton: true),
-            "OmrTemplates"     => new OmrTemplatesPage(schoolId, showBackButton: true),
+            "StudentUpload"    => new TraditionalStudentListPage(schoolId, isSubscription: true),
+            "OmrTemplates"     => new OmrTemplatesPage(schoolId, isSubscription: true),
             "Settings"         => new SubscriptionSettingsPage(schoolId),
             _                  => new AddExamPage(schoolId, templateName),
         };

@@ -69,8 +69,7 @@ public partial class SubscriptionCheckWindow : Window
     
     private void OnNavigateBack()
     {
-        var checkInstituteWindow = ActivatorUtilities.CreateInstance<CheckInstituteWindow>(
-            App.AppHost.Services, _schoolId.ToString());
+        var checkInstituteWindow = new CheckInstituteWindow(_schoolId.ToString());
         Application.Current.MainWindow = checkInstituteWindow;
         checkInstituteWindow.Show();
         Close();
