@@ -45,7 +45,7 @@ namespace TORLANIX.ViewModels.Traditional
                 bool loadedFromServer = false;
                 try
                 {
-                    string responseJson = await _apiService.PostAsync(url, payload, requireAuth: false);
+                    string responseJson = await _apiService.PostAsync(url, payload, useCache: false);
                     if (!string.IsNullOrWhiteSpace(responseJson) && responseJson.TrimStart().StartsWith("{"))
                     {
                         var response = JObject.Parse(responseJson);

@@ -208,6 +208,88 @@ namespace TORLANIX.ViewModels.Traditional
         {
         }
 
+        partial void OnSelectedFilterYearChanged(string value)
+        {
+            // Skip if updating cascading programmatically (to prevent infinite loops)
+            if (_isUpdatingCascading) return;
+            UpdateCascadingClassesAndSectionsAsync();
+        }
+
+        partial void OnSelectedFilterClassChanged(string value)
+        {
+            // Skip if updating cascading programmatically (to prevent infinite loops)
+            if (_isUpdatingCascading) return;
+            UpdateCascadingSectionsAsync();
+        }
+
+        partial void OnSelectedFilterSectionChanged(string value)
+        {
+            // Skip if updating cascading programmatically (to prevent double filtering)
+            if (_isUpdatingCascading) return;
+            ApplyFilter();
+        }
+
+        partial void OnSearchTextChanged(string value)
+        {
+            ApplyFilter();
+        }
+
+        partial void OnSelectedModalYearChanged(string value)
+        {
+            RefreshModalCascading();
+        }
+
+        partial void OnSelectedModalClassChanged(string value)
+        {
+            RefreshModalSections();
+        }
+
+        /// <summary>
+        /// Handle Exam Name Update year change - filter exams by selected year
+        /// </summary>
+        partial void OnSelectedExamUpdateYearChanged(string value)
+        {
+            FilterExamsForNameUpdate();
+        }
+
+        /// <summary>
+        /// Handle Exam Name Update class change - filter exams by selected class
+        /// </summary>
+        partial void OnSelectedExamUpdateClassChanged(string value)
+        {
+            FilterExamsForNameUpdate();
+        }
+
+        // Delete Modal selections
+        partial void OnSelectedDeleteModalYearChanged(string value)
+        {
+            RefreshDeleteModalClasses();
+            UpdateDeleteModalPreview();
+        }
+
+        partial void OnSelectedDeleteModalClassChanged(string value)
+        {
+            RefreshDeleteModalSections();
+            UpdateDeleteModalPreview();
+        }
+
+        partial void OnSelectedDeleteModalSectionChanged(string value)
+        {
+            UpdateDeleteModalPreview();
+        }
+
+        partial void OnIsEditModeChanged(bool value)
+        {
+            OnPropertyChanged(nameof(IsStudentIdEditable));
+            OnPropertyChanged(nameof(AddEditModalTitle));
+            OnPropertyChanged(nameof(AddEditModalTitleIcon));
+        }
+
+        partial void OnInputClassNameChanged(string value)
+        {
+            UpdateFormSections(value);
+        }
+
         public void Initialize(int schoolId, bool isSubscription = false)
         {
             _schoolId = schoolId;

@@ -268,13 +268,13 @@ namespace TORLANIX.ViewModels.Traditional
 
                 foreach (var row in dataRows)
                 {
-                    string sId = colId > 0 ? GetCellString(row.Cell(colId)) : "";
-                    string roll = colRoll > 0 ? GetCellString(row.Cell(colRoll)) : "";
-                    string name = colName > 0 ? GetCellString(row.Cell(colName)) : "";
-                    string year = colYear > 0 ? GetCellString(row.Cell(colYear)) : "";
-                    string cls = colClass > 0 ? GetCellString(row.Cell(colClass)) : "";
-                    string sec = colSec > 0 ? GetCellString(row.Cell(colSec)) : "";
-                    string mob = colMob > 0 ? GetCellString(row.Cell(colMob)) : "";
+                    string sId = colId > 0 ? GetCellText(row.Cell(colId)) : "";
+                    string roll = colRoll > 0 ? GetCellText(row.Cell(colRoll)) : "";
+                    string name = colName > 0 ? GetCellText(row.Cell(colName)) : "";
+                    string year = colYear > 0 ? GetCellText(row.Cell(colYear)) : "";
+                    string cls = colClass > 0 ? GetCellText(row.Cell(colClass)) : "";
+                    string sec = colSec > 0 ? GetCellText(row.Cell(colSec)) : "";
+                    string mob = colMob > 0 ? GetCellText(row.Cell(colMob)) : "";
 
                     System.Diagnostics.Debug.WriteLine($"[StudentList] Row parsed: sId='{sId}' roll='{roll}' name='{name}' year='{year}' cls='{cls}' sec='{sec}' mob='{mob}'");
 
