@@ -51,7 +51,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
             };
 
             SyncStatus = "Fetching students from server...";
-            var response = await _apiService.PostAsync(url, body);
+            var response = await _apiService.PostAsync(url, body, false);
 
             if (string.IsNullOrWhiteSpace(response) || !response.TrimStart().StartsWith("{"))
             {
