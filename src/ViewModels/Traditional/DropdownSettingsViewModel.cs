@@ -1128,7 +1128,7 @@ namespace TORLANIX.ViewModels.Traditional
         {
             try
             {
-                string selectSql = $"SELECT Id, {column} as Name FROM {table} WHERE SchoolId = @SchoolId ORDER BY Id ASC";
+                string selectSql = $"SELECT Id, {column} as Name, {(table == "Sections" ? "COALESCE(ClassName, '') || '|' || COALESCE(AcademicYear, '')" : "''")} as Scope FROM {table} WHERE SchoolId = @SchoolId ORDER BY Id ASC";
                 var dbTable = _databaseService.ExecuteQuery(selectSql, new[] { new SqliteParameter("@SchoolId", _schoolId) });
                 
                 var seen = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -1153,13 +1153,13 @@ namespace TORLANIX.ViewModels.Traditional
                         continue;
                     }
                     
-                    if (seen.TryGetValue(normalizedVal, out int existingId))
+                    if (seen.TryGetValue(normalizedVal + "|" + row["Scope"], out int existingId))
                     {
                         idsToDelete.Add(id);
                     }
                     else
                     {
-                        seen[normalizedVal] = id;
+                        seen[normalizedVal + "|" + row["Scope"]] = id;
                         if (val != normalizedVal)
                         {
                             string updateSql = $"UPDATE {table} SET {column} = @Name WHERE Id = @Id";

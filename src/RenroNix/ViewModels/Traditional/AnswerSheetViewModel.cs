@@ -138,8 +138,6 @@ namespace TORLANIX.ViewModels.Traditional
                     
                     _loadedAnswers[setCode][qNum] = ans;
                 }
-
-                RefreshGrid();
             }
             catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
@@ -190,6 +188,7 @@ namespace TORLANIX.ViewModels.Traditional
                 var firstTab = AvailableSets.FirstOrDefault();
                 if (firstTab != null) firstTab.IsChecked = true;
             }
+            RefreshGrid();
         }
 
         // --- Bulk Actions ---
@@ -257,8 +256,8 @@ namespace TORLANIX.ViewModels.Traditional
                         activeTemplate,
                         threshold,
                         progressCallback: (p) => Application.Current?.Dispatcher.Invoke(() => ProgressValue = p),
-                        expectedQuestions: 0,
-                        failureAction: "ShowInCorrection");
+                        totalQuestions: 0,
+                        multipleFillsBehavior: "ShowInCorrection");
 
                     int fileIdx = 1;
                     foreach (var result in batchResult.Entries)

@@ -131,8 +131,6 @@ namespace TORLANIX.ViewModels.Subscription
 
                     _loadedAnswers[set][q] = ans;
                 }
-
-                RefreshGrid();
             }
             catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
         }
@@ -183,6 +181,7 @@ namespace TORLANIX.ViewModels.Subscription
                 var first = AvailableSets.FirstOrDefault();
                 if (first != null) first.IsChecked = true;
             }
+            RefreshGrid();
         }
 
         [RelayCommand]

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
 using TORLANIX.Data.Repositories;
-using TORLANIX.Dialogs;
 using TORLANIX.Utils;
 using TORLANIX.Config;
 using Newtonsoft.Json.Linq;

@@ -142,10 +142,10 @@ namespace TORLANIX.Views.Subscription.Settings
         {
             try
             {
-                string currentCode = OmrTemplateCatalogService.GetCurrentTemplateName(_schoolId, applySchoolFallback: true);
+                string currentCode = OmrTemplateCatalogService.GetCurrentTemplateName(_schoolId, isSubscription: true);
                 lblActiveTemplate.Dispatcher.Invoke(() => lblActiveTemplate.Text = currentCode);
 
-                var templates = await OmrTemplateCatalogService.LoadTemplatesAsync(_schoolId, applySchoolFallback: true);
+                var templates = await OmrTemplateCatalogService.LoadTemplatesAsync(_schoolId, isSubscription: true);
                 var activeItem = templates.FirstOrDefault(t => t.IsDefault);
 
                 this.Dispatcher.Invoke(() =>
@@ -191,7 +191,7 @@ namespace TORLANIX.Views.Subscription.Settings
             {
                 try
                 {
-                    await OmrTemplateCatalogService.SetDefaultTemplateAsync(_schoolId, refName, applySchoolFallback: true);
+                    await OmrTemplateCatalogService.SetDefaultTemplateAsync(_schoolId, refName, isSubscription: true);
                     await LoadOmrTemplatesAsync();
                     Alert.Success($"Default OMR template set to '{OmrTemplateCatalogService.FormatTemplateCode(refName)}'.", "Success");
                 }
