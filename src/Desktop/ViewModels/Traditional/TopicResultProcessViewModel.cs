@@ -370,7 +370,8 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             Remarks = "",
                             HasWarning = entry.HasWarning ? 1 : 0,
                             WarningDetails = entry.WarningDetails,
-                            ImagePath = entry.ImagePath
+                            ImagePath = entry.ImagePath,
+                            RawAnswers = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers)
                         });
                     }
                 }
@@ -594,7 +595,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
 
         var previewWindow = new Views.Common.OmrImagePreviewWindow(
             imagePath, studentId, rollNo, savedSetCode, remarks, warningDetails,
-            updateCallback: async (newReg, newRoll, newSet) =>
+            onSaveUpdate: async (newReg, newRoll, newSet) =>
             {
                 if (SelectedExam != null)
                 {
@@ -673,7 +674,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                 }
                 return true;
             },
-            deleteCallback: async () =>
+            onDelete: async () =>
             {
                 try
                 {

@@ -12,7 +12,6 @@ using TORLANIX.Data.Enums;
 using TORLANIX.Data.Repositories;
 using TORLANIX.Logic;
 using TORLANIX.Models;
-using TORLANIX.Services.ImageProcessing;
 using TORLANIX.Utils;
 using TORLANIX.Views;
 

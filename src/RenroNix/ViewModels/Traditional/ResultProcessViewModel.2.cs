@@ -1,8 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using TORLANIX.Data.Enums;
 using TORLANIX.Data.Repositories;
 using TORLANIX.Models;
 using TORLANIX.Utils;
+using TORLANIX.Views.Traditional.MobileScan;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -76,6 +78,17 @@ namespace TORLANIX.ViewModels.Traditional
                 return (true, "Valid & Saved.", rollToSave, processed.ObtainedMarks.ToString("F1"));
             }
             catch (Exception ex) { return (false, $"Process Error: {ex.Message}", "", ""); }
+        }
+
+        [RelayCommand]
+        private async Task OpenMobileScanAsync()
+        {
+            if (SelectedExam == null || SelectedExam.Id == -1)
+                return;
+            string templatePath = await _examRepository.GetActiveTemplateAsync(_schoolId);
+            int threshold = await _settingsRepository.GetOmrThresholdAsync(_schoolId, Mode);
+            string multipleFillsBehavior = await _settingsRepository.GetMultipleFillsBehaviorAsync(_schoolId, Mode);
+            new MobileScanWindow(_schoolId, templatePath, threshold, SelectedExam.TotalQuestions, multipleFillsBehavior, ProcessEntryAsync).ShowDialog();
         }
     }
 

@@ -305,7 +305,7 @@ namespace TORLANIX.ViewModels.Traditional
             ProgressText = "Starting recognition...";
             try
             {
-                await Task.Run(() => RecognizeFilesAsync(selectedFiles, cls, enforceStudentMatching, studentMapByNormId, studentMapByNormRoll));
+                await Task.Run(() => SaveResultsBatchAsync(selectedFiles, enforceStudentMatching, studentMapByNormId, studentMapByNormRoll, cls));
                 ProgressText = "Processing Complete.";
                 IsProgressVisible = false;
                 await LoadErrorsAsync();
@@ -595,8 +595,8 @@ namespace TORLANIX.ViewModels.Traditional
             }
 
             new OmrImagePreviewWindow(imagePath, studentId, rollNo, setCode, remarks, warningDetails,
-                (newId, newRoll, newSet) => SaveOmrPreviewChangesAsync(resultId, imagePath, newId, newRoll, newSet),
-                () => DeleteSavedResultFromPreviewAsync(resultId, imagePath)).ShowDialog();
+                (newId, newRoll, newSet) => UpdateResultFromPreviewAsync(newSet, newId, newRoll, remarks, warningDetails, resultId, imagePath),
+                () => DeleteResultFromPreviewAsync(resultId, rollNo, studentId)).ShowDialog();
         }
 
         [RelayCommand]

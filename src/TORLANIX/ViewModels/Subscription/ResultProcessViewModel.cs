@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Threading.Tasks;
 using TORLANIX.Views.Common;
-using TORLANIX.Views.Activities.Subscription;
 using Alert = TORLANIX.Utils.Alert;
 
 namespace TORLANIX.ViewModels.Subscription
@@ -561,7 +560,8 @@ namespace TORLANIX.ViewModels.Subscription
                                 Remarks = "",
                                 HasWarning = result.HasWarning,
                                 WarningDetails = result.WarningDetails,
-                                ImagePath = result.ImagePath
+                                ImagePath = result.ImagePath,
+                                RawAnswers = JsonConvert.SerializeObject(result.Answers)
                             });
                         }
                         else

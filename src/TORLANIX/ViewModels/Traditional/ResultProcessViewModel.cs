@@ -123,10 +123,10 @@ namespace TORLANIX.ViewModels.Traditional
         private ObservableCollection<AnswerEditRow> _fixAnswersList = new ObservableCollection<AnswerEditRow>();
 
         [ObservableProperty]
-        private ProcessedResult _selectedInvalidEntry;
+        private ProcessedResult? _selectedInvalidEntry;
 
         [ObservableProperty]
-        private System.Windows.Media.ImageSource _selectedImageSource;
+        private System.Windows.Media.ImageSource? _selectedImageSource;
 
         [ObservableProperty]
         private string _correctionToolTitle = "CORRECTION TOOL";
@@ -140,6 +140,9 @@ namespace TORLANIX.ViewModels.Traditional
 
         [ObservableProperty]
         private string _comparisonExamTitle = "";
+
+        [ObservableProperty]
+        private bool _isSummaryViewVisible;
 
         [ObservableProperty]
         private int _summaryTotalProcessed = 0;

@@ -14,6 +14,7 @@ using iText.Layout;
 using iText.Layout.Element;
 using iText.Layout.Properties;
 using iText.Kernel.Font;
+using TextAlignment = iText.Layout.Properties.TextAlignment;
 using TORLANIX.Models;
 using TORLANIX.Services;
 using TORLANIX.Utils;

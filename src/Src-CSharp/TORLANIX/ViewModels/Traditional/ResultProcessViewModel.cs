@@ -11,27 +11,6 @@ namespace TORLANIX.ViewModels.Traditional
 {
     public partial class ResultProcessViewModel : ObservableObject
     {
-        [ObservableProperty]
-        private string _selectedCompareSection = string.Empty;
-
-        [ObservableProperty]
-        private string _compareSearchText = string.Empty;
-
-        [ObservableProperty]
-        private int _selectedComparisonTabIndex;
-
-        [ObservableProperty]
-        private ObservableCollection<AbsentStudentItem> _displayedAbsentStudents = new();
-
-        [ObservableProperty]
-        private ObservableCollection<UnmatchedOmrItem> _displayedUnmatchedOmrs = new();
-
-        [ObservableProperty]
-        private ObservableCollection<MatchedStudentItem> _displayedMatchedStudents = new();
-
-        [ObservableProperty]
-        private ObservableCollection<AttendanceRosterItem> _displayedAttendanceRoster = new();
-
         partial void OnSelectedExamChanged(ExamChoice? value)
         {
             SearchText = string.Empty;

@@ -11,8 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using TORLANIX.Config;
-using TORLANIX.Services.Database;
-using TORLANIX.Services.Api;
 using TORLANIX.Utils;
 
 namespace TORLANIX.ViewModels.Traditional
@@ -315,7 +313,7 @@ namespace TORLANIX.ViewModels.Traditional
                                                  $"Obtain Mark:{row["ObtainedMark"]}, Negative Mark:{row["NegativeMarks"]}";
 
                                 var body = new { schoolId = _schoolId, mobileNo = mobile, message = message };
-                                await _apiService.PostAsync(ApiEndpoints.SmsSend, body, suppressAlert: false);
+                                await _apiService.PostAsync(ApiEndpoints.SmsSend, body, useCache: false);
                                 sentCount++;
                             }
                         }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using TORLANIX.Anywhere;
 using TORLANIX.Config;
 using TORLANIX.Data.Repositories;
 using TORLANIX.Models;

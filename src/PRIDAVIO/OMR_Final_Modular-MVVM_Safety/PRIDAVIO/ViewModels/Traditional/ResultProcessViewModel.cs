@@ -129,7 +129,8 @@ namespace TORLANIX.ViewModels.Traditional
                     Remarks = "",
                     HasWarning = entry.HasWarning ? 1 : 0,
                     WarningDetails = entry.WarningDetails,
-                    ImagePath = entry.ImagePath
+                    ImagePath = entry.ImagePath,
+                    RawAnswers = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers)
                 });
             }
 
