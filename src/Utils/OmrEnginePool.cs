@@ -1,3 +1,4 @@
+using System.IO;
 using Aspose.OMR.Api;
 using Aspose.OMR.Recognition.Enums;
 using System.Collections.Concurrent;
