@@ -1,6 +1,7 @@
 using Aspose.OMR.Api;
 using Aspose.OMR.Recognition.Enums;
 using System.Collections.Concurrent;
+using System.IO;
 
 namespace TORLANIX.Utils
 {

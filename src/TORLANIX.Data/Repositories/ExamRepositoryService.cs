@@ -56,7 +56,7 @@ namespace TORLANIX.Data.Repositories
             string col = schoolId >= 5000 ? "subscriptiontemp" : "traditionaltemp";
             string sql = "SELECT " + col + " FROM SubscriptionInfo WHERE SchoolId = @SchoolId";
             var result = await _databaseService.ExecuteScalarAsync(sql, new List<SqliteParameter> { new SqliteParameter("@SchoolId", schoolId) });
-            return result?.ToString() ?? "";
+            return string.IsNullOrWhiteSpace(result?.ToString()) ? "termOMRTemp1" : result.ToString()!.Trim();
         }
 
         public async Task<int> CreateExamAsync(string year, string name, string className, string subject, double negativeMark, int schoolId, int totalQuestions, int totalSetCode, double defaultCorrectMarks, double specialCorrect, double specialIncorrect, string examType, int yearId = 0, int classId = 0, int subjectId = 0)
