@@ -2,6 +2,7 @@ using System.IO;
 using Aspose.OMR.Api;
 using Aspose.OMR.Recognition.Enums;
 using System.Collections.Concurrent;
+using System.IO;
 
 namespace TORLANIX.Utils
 {
