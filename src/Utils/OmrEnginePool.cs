@@ -1,4 +1,3 @@
-using System.IO;
 using Aspose.OMR.Api;
 using Aspose.OMR.Recognition.Enums;
 using System.Collections.Concurrent;
