@@ -76,7 +76,7 @@ public class StudentListTests
         Assert.Equal(6, vm.TotalStudentsCount);
     }
 
-    [Fact(Skip = "Bug: ResetFilters keeps _isUpdatingCascading set while LoadFilterDropdownsAsync runs, so the section list is not reloaded")]
+    [Fact]
     public async Task Reset_reloads_the_sections_of_all_classes()
     {
         using var home = new TempHome();
@@ -146,7 +146,7 @@ public class StudentListTests
         Assert.Equal(new[] { "Amin/2", "Esha/03", "Chayan/9", "scan/77" }, new[] { 1, 2, 3, 4 }.Select(row));
     }
 
-    [Fact(Skip = "Bug: the roll map is also filled from every class of the school, so an unmatched roll takes another class's student")]
+    [Fact]
     public async Task Roll_match_stays_within_the_exam_class()
     {
         using var home = new TempHome();

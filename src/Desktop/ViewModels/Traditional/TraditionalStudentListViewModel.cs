@@ -454,7 +454,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                 var mapById = new Dictionary<string, (string Name, string Roll)>(StringComparer.OrdinalIgnoreCase);
                 var mapByRoll = new Dictionary<string, (string Name, string Roll)>(StringComparer.OrdinalIgnoreCase);
 
-                void BuildMaps(DataTable dt)
+                void BuildMaps(DataTable dt, bool withRolls)
                 {
                     foreach (DataRow sr in dt.Rows)
                     {
@@ -469,15 +469,15 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                         {
                             mapById[cleanId] = (sName, sRoll);
                         }
-                        if (!string.IsNullOrEmpty(cleanRoll) && cleanRoll != "0" && !mapByRoll.ContainsKey(cleanRoll))
+                        if (withRolls && !string.IsNullOrEmpty(cleanRoll) && cleanRoll != "0" && !mapByRoll.ContainsKey(cleanRoll))
                         {
                             mapByRoll[cleanRoll] = (sName, sRoll);
                         }
                     }
                 }
 
-                BuildMaps(dtStudents);
-                BuildMaps(dtGlobalStudents);
+                BuildMaps(dtStudents, true);
+                BuildMaps(dtGlobalStudents, false);
 
                 var dtResults = await _databaseService.ExecuteQueryAsync(
                     "SELECT Id, StudentId, RollNo, StudentName FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId",

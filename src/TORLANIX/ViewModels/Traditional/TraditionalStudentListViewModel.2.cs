@@ -131,17 +131,17 @@ namespace TORLANIX.ViewModels.Traditional
                 SelectedFilterClass = "All";
                 SelectedFilterSection = "All";
                 SearchText = string.Empty;
-
-                // Reload dropdowns from database
-                await LoadFilterDropdownsAsync();
-
-                // Trigger filter refresh
-                ApplyFilter();
             }
             finally
             {
                 _isUpdatingCascading = false;
             }
+
+            // Reload dropdowns from database
+            await LoadFilterDropdownsAsync();
+
+            // Trigger filter refresh
+            ApplyFilter();
         }
 
         [RelayCommand]
