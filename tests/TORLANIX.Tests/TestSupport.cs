@@ -16,6 +16,9 @@ public sealed class TempHome : IDisposable
 {
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "torlanix-tests", Guid.NewGuid().ToString("N"));
 
+    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
     public TempHome()
     {
         Directory.CreateDirectory(Path.Combine(Root, "data"));
@@ -63,6 +66,8 @@ public sealed class TempHome : IDisposable
     public void Dispose()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Environment.SetEnvironmentVariable("HOME", _home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         try { Directory.Delete(Root, true); } catch { }
     }
 }
