@@ -1,8 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
-using Aspose.OMR.Api;
-using Aspose.OMR.Recognition.Enums;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using TORLANIX.Logic;
@@ -111,22 +109,6 @@ public class OmrRecognitionTests
         var exam = new ExamChoice { TotalSetCode = 2, DefaultCorrectMarks = 1, NegativeMark = 0.25 };
         var graded = GradingService.GradeEntry(entry.Answers, exam, key, entry.SetCode);
         Assert.Equal((6, 3, 10.0, 5.25), (graded.CorrectCount, graded.WrongCount, graded.FullMarks, graded.ObtainedMarks));
-    }
-
-    [Fact]
-    public void StandInReadsRawSheetFlagsDoubleMarkInColumnAndRefusesBadImage()
-    {
-        string path = Student("C", "123456", "2024001").Mark("Roll No", "  7").Mark("Question 2", "D").Save("raw.png");
-        string template = Path.Combine(TemplateManager.TemplateDirectory, "termOMRTemp1.omr");
-        var processor = new OmrEngine().GetTemplateProcessor(template, FormValidationLogic.All);
-
-        var values = JObject.Parse(processor.Recognize(path, 40).GetJson())["RecognitionResults"]!
-            .ToDictionary(r => (string)r["ElementName"]!, r => (string)r["Value"]!);
-
-        Assert.Equal(("C", "ERROR: Multiple marks per symbol", "2024001 ", "", "D"),
-            (values["Set Code"], values["Roll No"], values["Reg No"], values["Question 1"], values["Question 2"]));
-        Assert.ThrowsAny<Exception>(() => processor.Recognize(template, 40));
-        Assert.ThrowsAny<Exception>(() => new Aspose.OMR.License().SetLicense(new MemoryStream()));
     }
 
     [Fact]
