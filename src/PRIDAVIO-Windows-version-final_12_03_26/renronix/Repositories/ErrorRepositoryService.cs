@@ -5,6 +5,7 @@ using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using TORLANIX.Services;
+using TableNames = TORLANIX.Data.Constants.AppConstants.TableNames;
 
 namespace TORLANIX.Data.Repositories
 {
@@ -17,8 +18,8 @@ namespace TORLANIX.Data.Repositories
             _databaseService = databaseService;
         }
 
-        private static string PathColumn(string table) => table == "StudentResultError" ? "FilePath" : "ImagePath";
-        private static string RemarksColumn(string table) => table == "StudentResultError" ? "Remarks" : "ErrorDetail";
+        private static string PathColumn(string table) => table == TableNames.StudentResultError ? "FilePath" : "ImagePath";
+        private static string RemarksColumn(string table) => table == TableNames.StudentResultError ? "Remarks" : "ErrorDetail";
 
         public async System.Threading.Tasks.Task ClearErrorsAsync(string table, int examId, int schoolId)
         {
@@ -53,26 +54,20 @@ namespace TORLANIX.Data.Repositories
 
         public System.Threading.Tasks.Task UpsertTraditionalErrorAsync(int examId, int schoolId, string filePath, string studentId,
             string rollNo, string setCode, string remarks, string rawAnswersJson)
-        {
-            return UpsertErrorsBatchAsync("StudentResultError", examId, schoolId, new List<StudentErrorBatchItem> { new StudentErrorBatchItem
-            {
-                FilePath = filePath, StudentId = studentId ?? "", RollNo = rollNo ?? "", SetCode = setCode ?? "", Remarks = remarks, RawAnswersJson = rawAnswersJson
-            } });
-        }
+            => UpsertOneAsync(TableNames.StudentResultError, examId, schoolId, filePath, studentId, rollNo, setCode, remarks, rawAnswersJson, 0);
 
         public System.Threading.Tasks.Task UpsertTopicErrorAsync(int examId, int schoolId, string filePath, string studentId,
             string rollNo, string setCode, string remarks, string rawAnswersJson)
-        {
-            return UpsertErrorsBatchAsync("TopicStudentResultError", examId, schoolId, new List<StudentErrorBatchItem> { new StudentErrorBatchItem
-            {
-                FilePath = filePath, StudentId = studentId ?? "", RollNo = rollNo ?? "", SetCode = setCode ?? "", Remarks = remarks, RawAnswersJson = rawAnswersJson
-            } });
-        }
+            => UpsertOneAsync(TableNames.TopicStudentResultError, examId, schoolId, filePath, studentId, rollNo, setCode, remarks, rawAnswersJson, 0);
 
         public System.Threading.Tasks.Task UpsertSubscriptionErrorAsync(int examId, int schoolId, string filePath, string studentId,
             string rollNo, string setCode, string remarks, string rawAnswersJson, int totalBubbleFillup)
+            => UpsertOneAsync(TableNames.SubscriptionStudentResultError, examId, schoolId, filePath, studentId, rollNo, setCode, remarks, rawAnswersJson, totalBubbleFillup);
+
+        private System.Threading.Tasks.Task UpsertOneAsync(string table, int examId, int schoolId, string filePath, string studentId,
+            string rollNo, string setCode, string remarks, string rawAnswersJson, int totalBubbleFillup)
         {
-            return UpsertErrorsBatchAsync("SubscriptionStudentResultError", examId, schoolId, new List<StudentErrorBatchItem> { new StudentErrorBatchItem
+            return UpsertErrorsBatchAsync(table, examId, schoolId, new List<StudentErrorBatchItem> { new StudentErrorBatchItem
             {
                 FilePath = filePath, StudentId = studentId ?? "", RollNo = rollNo ?? "", SetCode = setCode ?? "", Remarks = remarks,
                 RawAnswersJson = rawAnswersJson, TotalBubbleFillup = totalBubbleFillup
@@ -83,7 +78,7 @@ namespace TORLANIX.Data.Repositories
         {
             string pathCol = PathColumn(table);
             string remarksCol = RemarksColumn(table);
-            bool withFillup = table == "SubscriptionStudentResultError";
+            bool withFillup = table == TableNames.SubscriptionStudentResultError;
             string fillupSet = withFillup ? ", TotalBubbleFillup = @TotalBubbleFillup" : "";
 
             string updateSql = $@"UPDATE {table} SET StudentId = @StudentId, RollNo = @RollNo, SetCode = @SetCode, {remarksCol} = @Remarks,
