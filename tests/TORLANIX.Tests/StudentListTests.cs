@@ -21,7 +21,7 @@ public class StudentListTests
     {
         sp.GetRequiredService<DatabaseService>().ExecuteNonQuery(Seed);
         var vm = sp.GetRequiredService<TraditionalStudentListViewModel>();
-        // Initialize stores the school id, then EnsureSchoolId (it names Application.Current) cannot load PresentationFramework here.
+        // Initialize stores the school id first; its loads are awaited here, whether or not it gets past the WPF school-id lookup.
         try { vm.Initialize(7); } catch (FileNotFoundException) { }
         await vm.LoadFilterDropdownsAsync();
         vm.LoadLocalStudents();
@@ -39,8 +39,8 @@ public class StudentListTests
         var db = sp.GetRequiredService<DatabaseService>();
         db.ExecuteNonQuery(Results);
         vm.SelectedExamForNameUpdate = new ExamChoice { Id = 50, AcademicYear = "2026", ClassName = "Ten" };
-        // The names are written first; the closing Alert then cannot load PresentationFramework here.
-        await Assert.ThrowsAsync<FileNotFoundException>(() => vm.ExecuteUpdateExamNamesCommand.ExecuteAsync(null));
+        // The names are written before the closing Alert, which needs WPF.
+        try { await vm.ExecuteUpdateExamNamesCommand.ExecuteAsync(null); } catch (FileNotFoundException) { }
         Assert.False(vm.IsSyncing);
         return id => string.Join("/", db.ExecuteQuery($"SELECT StudentName, RollNo FROM StudentResult WHERE Id = {id}").Rows[0].ItemArray);
     }

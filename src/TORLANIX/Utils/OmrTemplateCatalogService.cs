@@ -164,7 +164,7 @@ namespace TORLANIX.Utils
                     // 1) Primary bridge endpoint
                     try
                     {
-                        var response = await ApiService.GetAsync($"{baseUrl}/api/v2/getOmrTemplateSetting?schoolId={effectiveSchoolId}");
+                        var response = await ApiService.GetAsync($"{baseUrl}/api/v2/getOmrTemplateSetting?schoolId={effectiveSchoolId}", useCache: false);
                         if (!string.IsNullOrWhiteSpace(response))
                         {
                             var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<OmrTemplatesApiResponse>(response);
@@ -191,7 +191,7 @@ namespace TORLANIX.Utils
                                     schoolId = effectiveSchoolId.ToString(),
                                     action = "GET_OMR_TEMPLATE_SETTING",
                                     appSecret = GetAppSecret()
-                                });
+                                }, useCache: false);
 
                             if (!string.IsNullOrWhiteSpace(fallbackResponse))
                             {
@@ -216,7 +216,7 @@ namespace TORLANIX.Utils
             {
                 try
                 {
-                    var response = await ApiService.GetAsync($"{ApiEndpoints.OmrTemplates}?schoolId={effectiveSchoolId}");
+                    var response = await ApiService.GetAsync($"{ApiEndpoints.OmrTemplates}?schoolId={effectiveSchoolId}", useCache: false);
                     if (!string.IsNullOrWhiteSpace(response))
                     {
                         var parsed = Newtonsoft.Json.JsonConvert.DeserializeObject<OmrTemplatesApiResponse>(response);
@@ -357,7 +357,7 @@ namespace TORLANIX.Utils
                 {
                     var response = await ApiService.PostAsync(
                         baseUrl + "/api/v2/setOmrTemplate",
-                        new { schoolId = effectiveSchoolId, refName = refName, appSecret = GetAppSecret() });
+                        new { schoolId = effectiveSchoolId, refName = refName, appSecret = GetAppSecret() }, useCache: false);
                     erpUpdated = !string.IsNullOrWhiteSpace(response);
                 }
                 catch
@@ -376,7 +376,7 @@ namespace TORLANIX.Utils
                                 action = "SET_OMR_TEMPLATE",
                                 refName = refName,
                                 appSecret = GetAppSecret()
-                            });
+                            }, useCache: false);
                     }
                     catch
                     {
@@ -396,7 +396,7 @@ namespace TORLANIX.Utils
                             refName,
                             source = "OMR_DESKTOP",
                             deviceInfo = "DESKTOP_APP"
-                        });
+                        }, useCache: false);
                 }
                 catch
                 {
@@ -454,7 +454,7 @@ namespace TORLANIX.Utils
                             refName = targetRef,
                             sheetCount,
                             appSecret = GetAppSecret()
-                        });
+                        }, useCache: false);
                     erpTracked = !string.IsNullOrWhiteSpace(response);
                 }
                 catch
@@ -474,7 +474,7 @@ namespace TORLANIX.Utils
                                 refName = targetRef,
                                 sheetCount = sheetCount.ToString(),
                                 appSecret = GetAppSecret()
-                            });
+                            }, useCache: false);
                     }
                     catch
                     {
@@ -495,7 +495,7 @@ namespace TORLANIX.Utils
                             refName = targetRef,
                             sheetCount,
                             source = "OMR_DESKTOP"
-                        });
+                        }, useCache: false);
                 }
                 catch
                 {

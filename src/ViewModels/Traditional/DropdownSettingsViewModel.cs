@@ -594,7 +594,7 @@ namespace TORLANIX.ViewModels.Traditional
                         filterClass = filterClass
                     };
 
-                    var masterResponseStr = await _apiService.PostAsync(masterUrl, masterRequest);
+                    var masterResponseStr = await _apiService.PostAsync(masterUrl, masterRequest, useCache: false);
                     if (!string.IsNullOrWhiteSpace(masterResponseStr) && masterResponseStr.TrimStart().StartsWith("{"))
                     {
                         var masterRes = JObject.Parse(masterResponseStr);
@@ -799,7 +799,7 @@ namespace TORLANIX.ViewModels.Traditional
                     className = string.IsNullOrWhiteSpace(className) || className == "All" ? "" : className.Trim()
                 };
 
-                var responseStr = await _apiService.PostAsync(url, req);
+                var responseStr = await _apiService.PostAsync(url, req, useCache: false);
                 if (!string.IsNullOrWhiteSpace(responseStr) && responseStr.TrimStart().StartsWith("{"))
                 {
                     var json = JObject.Parse(responseStr);

@@ -38,7 +38,7 @@ namespace TORLANIX.ViewModels.Traditional
                 var payload = new
                 {
                     schoolId = _schoolId.ToString(),
-                    secure = GetAppSecret(),
+                    appSecret = GetAppSecret(),
                     academicYear = "ALL"
                 };
 
