@@ -406,9 +406,10 @@ namespace TORLANIX.ViewModels.Traditional
             string newId = FixStudentId.Trim();
             string newRoll = FixRollNo.Trim();
             string newSet = FixSetCode.Trim();
-            if (string.IsNullOrEmpty(newId))
+            bool rollMode = IdentityType == 1;
+            if (rollMode ? string.IsNullOrEmpty(newRoll) : string.IsNullOrEmpty(newId) || (IdentityType == 2 && string.IsNullOrEmpty(newRoll)))
             {
-                Alert.Warning("ID is required.", "Warning");
+                Alert.Warning(rollMode ? "Roll is required." : IdentityType == 2 ? "ID and Roll are required." : "ID is required.", "Warning");
                 return;
             }
 
@@ -456,7 +457,7 @@ namespace TORLANIX.ViewModels.Traditional
                         string rowRoll = row["RollNo"]?.ToString() ?? "";
                         string rowName = row["StudentName"]?.ToString() ?? "";
                         bool idMatches = !string.IsNullOrEmpty(normId) && NormalizeId(rowId) == normId;
-                        bool rollMatches = string.IsNullOrEmpty(normId) && !string.IsNullOrEmpty(normRoll) && NormalizeId(rowRoll) == normRoll;
+                        bool rollMatches = (rollMode || string.IsNullOrEmpty(normId)) && !string.IsNullOrEmpty(normRoll) && NormalizeId(rowRoll) == normRoll;
                         if (idMatches || rollMatches)
                         {
                             studentName = rowName;

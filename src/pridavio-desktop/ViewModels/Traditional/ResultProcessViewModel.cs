@@ -130,8 +130,16 @@ namespace TORLANIX.ViewModels.Traditional
             {
                 ComparisonExamTitle = SelectedExam.DisplayText;
                 CalculateResultProcessSummary();
+
+                // Browse and Update load the roster; without them in this session, load it for the chosen exam here.
+                DataTable studentsDt = _lastComparisonStudentsDt ?? await GetRegisteredStudentsDataTableAsync(SelectedExam.AcademicYear?.Trim() ?? "", SelectedExam.ClassName?.Trim() ?? "");
+                if (_lastComparisonStudentsDt == null)
+                {
+                    ExecuteComparison(studentsDt, SavedResults);
+                    if (studentsDt.Rows.Count > 0) _lastComparisonStudentsDt = studentsDt;
+                }
+                FillCompareSections(studentsDt);
                 IsComparisonModalOpen = true;
-                await Task.CompletedTask;
             }
             catch (Exception ex)
             {
@@ -237,21 +245,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 // Save to cache for section switching
                 _lastComparisonStudentsDt = studentsDt;
-
-                // Populate Section Filter ComboBox with unique section names
-                var sectionList = new List<string> { "All" };
-                foreach (DataRow r in studentsDt.Rows)
-                {
-                    string sec = r["SectionName"]?.ToString()?.Trim() ?? "";
-                    if (!string.IsNullOrEmpty(sec) && !sectionList.Contains(sec, StringComparer.OrdinalIgnoreCase))
-                    {
-                        sectionList.Add(sec);
-                    }
-                }
-                CompareSections = new ObservableCollection<string>(sectionList);
-                SelectedCompareSection = "All";
-                CompareSearchText = string.Empty;
-                SelectedComparisonTabIndex = 0;
+                FillCompareSections(studentsDt);
 
                 ComparisonExamTitle = SelectedExam.DisplayText;
 
@@ -264,6 +258,24 @@ namespace TORLANIX.ViewModels.Traditional
             {
                 ExceptionHandler.Handle(ex);
             }
+        }
+
+        private void FillCompareSections(DataTable studentsDt)
+        {
+            // Populate Section Filter ComboBox with unique section names
+            var sectionList = new List<string> { "All" };
+            foreach (DataRow r in studentsDt.Rows)
+            {
+                string sec = r["SectionName"]?.ToString()?.Trim() ?? "";
+                if (!string.IsNullOrEmpty(sec) && !sectionList.Contains(sec, StringComparer.OrdinalIgnoreCase))
+                {
+                    sectionList.Add(sec);
+                }
+            }
+            CompareSections = new ObservableCollection<string>(sectionList);
+            SelectedCompareSection = "All";
+            CompareSearchText = string.Empty;
+            SelectedComparisonTabIndex = 0;
         }
 
         [RelayCommand]

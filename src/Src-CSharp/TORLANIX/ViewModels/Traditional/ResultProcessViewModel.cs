@@ -86,7 +86,7 @@ namespace TORLANIX.ViewModels.Traditional
                         string questionKey = kvp.Key;
                         string answer = kvp.Value;
                         bool isFaint = faintQuestions.Contains(questionKey);
-                        bool isMultiple = answer.Equals("MULTIPLE", StringComparison.OrdinalIgnoreCase);
+                        bool isMultiple = answer.Equals("MULTIPLE", StringComparison.OrdinalIgnoreCase) || answer.Contains(',');
                         if (isFaint || isMultiple)
                         {
                             FixAnswersList.Add(new AnswerEditRow

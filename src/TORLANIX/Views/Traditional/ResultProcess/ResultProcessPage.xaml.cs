@@ -61,9 +61,6 @@ namespace TORLANIX.Views.Traditional.ResultProcess
 
             if (dialog.ShowDialog() != true) return;
 
-            int selectedIdType = rbRoll.IsChecked == true ? 1 : (rbBoth.IsChecked == true ? 2 : 0);
-            _viewModel.IdentityType = selectedIdType;
-
             await _viewModel.BrowseAndProcessCommand.ExecuteAsync(dialog.FileNames);
 
             if (_viewModel.InvalidEntries.Count > 0)
@@ -74,6 +71,13 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             {
                 mainTabControl.SelectedItem = tabViewResult;
             }
+        }
+
+        private void IdentityRadio_Checked(object sender, RoutedEventArgs e)
+        {
+            // Checked fires for the default radio inside InitializeComponent, before the view model is set.
+            if (_viewModel == null) return;
+            _viewModel.IdentityType = rbRoll.IsChecked == true ? 1 : (rbBoth.IsChecked == true ? 2 : 0);
         }
 
         private void btnSyncServer_Click(object sender, RoutedEventArgs e)

@@ -160,7 +160,7 @@ namespace TORLANIX.ViewModels.Traditional
                 await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id!, _schoolId!, successFilePaths);
 
             // Track OMR processed counter for limit enforcement
-            await _settingsRepository.IncrementProcessedOmrCountAsync("Traditional", omrResult.Entries.Count);
+            await _settingsRepository.IncrementProcessedOmrCountAsync(Mode, omrResult.Entries.Count);
             // Push aggregate usage (fire-and-forget)
             OmrTemplateCatalogService.TrackOmrProcessAsync(_schoolId, null, omrResult.Entries.Count, false);
         }
