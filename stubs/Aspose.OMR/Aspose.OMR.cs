@@ -98,6 +98,10 @@ namespace Aspose.OMR.Api
                     case "field":
                         t.Elements.Add(new SheetElement(p[0] == "answer", N(1), N(2), N(3), N(4), (int)N(5), N(6), p[7], string.Join(' ', p.Skip(8))));
                         break;
+                    case "answers":
+                        for (int q = 0; q < N(2); q++)
+                            t.Elements.Add(new SheetElement(true, N(3), N(4) + q * N(7), N(5), N(6), 1, 0, p[8], $"{string.Join(' ', p.Skip(9))} {(int)N(1) + q}"));
+                        break;
                     default: throw new FormatException($"Unknown template line in {path}: {line}");
                 }
             }

@@ -40,7 +40,10 @@ internal sealed class OmrSheet
     {
         using var stream = typeof(OmrHelper).Assembly.GetManifestResourceStream($"TORLANIX.template.{templateName}.omr")!;
         var lines = new StreamReader(stream).ReadToEnd().Split('\n').Select(l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
-            .Where(p => p.Length > 0 && !p[0].StartsWith('#')).ToList();
+            .Where(p => p.Length > 0 && !p[0].StartsWith('#'))
+            .SelectMany(p => p[0] != "answers" ? new[] { p } : Enumerable.Range(0, int.Parse(p[2])).Select(q =>
+                new[] { "answer", p[3], (float.Parse(p[4]) + q * float.Parse(p[7])).ToString(), p[5], p[6], "1", "0", p[8] }.Concat(p.Skip(9)).Append((int.Parse(p[1]) + q).ToString()).ToArray()))
+            .ToList();
         float Get(string key, int i) => float.Parse(lines.First(p => p[0] == key)[i]);
         _radius = Get("radius", 1);
         _bitmap = new SKBitmap((int)Get("page", 1), (int)Get("page", 2));
