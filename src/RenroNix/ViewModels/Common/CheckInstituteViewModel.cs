@@ -122,7 +122,8 @@ namespace TORLANIX.ViewModels.Common
                     institute_code = instituteCode
                 };
 
-                var jsonStr = await _apiService.PostAsync("https://institutes.example/api/v2/checkInstituteApi", body, false);
+                var local = _apiSettingsOptions.Value.LocalServerUrl?.Trim().TrimEnd('/');
+                var jsonStr = await _apiService.PostAsync(string.IsNullOrEmpty(local) ? "https://institutes.example/api/v2/checkInstituteApi" : local + "/api/v2/checkInstituteApi", body, false);
                 dynamic resp = JsonConvert.DeserializeObject(jsonStr);
                 
                 if (resp != null && resp.success != null && (int)resp.success == 1)
