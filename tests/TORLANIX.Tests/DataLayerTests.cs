@@ -46,6 +46,43 @@ public class DatabaseServiceTests
         check.CommandText = "SELECT COUNT(*) FROM sqlite_master";
         Assert.Throws<SqliteException>(() => check.ExecuteScalar());
     }
+
+    [Fact]
+    public void Legacy_tables_are_rebuilt_with_every_row_and_column()
+    {
+        using var home = new TempHome();
+        Directory.CreateDirectory(Path.GetDirectoryName(home.DbPath)!);
+        using (var plain = new SqliteConnection("Data Source=" + home.DbPath))
+        {
+            plain.Open();
+            using var cmd = plain.CreateCommand();
+            cmd.CommandText = @"
+                CREATE TABLE ExamInfo (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamName TEXT NOT NULL, AcademicYear TEXT, Class TEXT NOT NULL, Subject TEXT NOT NULL, SchoolId INTEGER, CreatedAt DATETIME DEFAULT CURRENT_TIMESTAMP);
+                CREATE TABLE AnswerSheet (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, SetCode TEXT, QuestionNo INTEGER NOT NULL, CorrectAnswer TEXT);
+                CREATE TABLE StudentResult (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, StudentId TEXT NOT NULL, RollNo TEXT, StudentName TEXT, SetCode TEXT, TotalMark REAL, ObtainedMark REAL, CorrectAnswers INTEGER, WrongAnswers INTEGER, NegativeMarks REAL, TotalBubbleFillup INTEGER, Status TEXT, Remarks TEXT, HasWarning INTEGER, WarningDetails TEXT, ImagePath TEXT, RawAnswers TEXT, RowVersion TEXT, CreatedAt DATETIME);
+                CREATE TABLE TopicStudentResultError (DbId INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, ImagePath TEXT NOT NULL, StudentId TEXT, RollNo TEXT, SetCode TEXT, Status TEXT, ErrorDetail TEXT, CreatedAt DATETIME);
+                CREATE TABLE SubscriptionStudentResultError (DbId INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, StudentId TEXT, RollNo TEXT, SetCode TEXT, Status TEXT, ErrorDetail TEXT NOT NULL, ImagePath TEXT, CreatedAt DATETIME);
+                INSERT INTO ExamInfo (Id, ExamName, AcademicYear, Class, Subject, SchoolId) VALUES (4, 'Final', '2025', 'Ten', 'Math', 3);
+                INSERT INTO AnswerSheet (ExamId, SchoolId, SetCode, QuestionNo, CorrectAnswer) VALUES (4, 3, 'A', 7, 'C');
+                INSERT INTO StudentResult (ExamId, SchoolId, StudentId, RollNo, ObtainedMark, Status, HasWarning, WarningDetails, ImagePath, RawAnswers, RowVersion, CreatedAt)
+                    VALUES (4, 3, 'S1', '1', 40, 'VALID', 1, '{}', 'c:/scans/one.png', '{""1"":""A""}', 'v7', '2025-03-01 10:00:00');
+                INSERT INTO TopicStudentResultError (ExamId, SchoolId, ImagePath, Status, ErrorDetail) VALUES (4, 3, 'two.png', 'ERROR', 'Invalid ID');
+                INSERT INTO SubscriptionStudentResultError (ExamId, SchoolId, Status, ErrorDetail, ImagePath) VALUES (4, 3, 'ERROR', 'No key', 'three.png');";
+            cmd.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+
+        var db = home.Database();
+
+        Assert.Equal("Ten", db.ExecuteScalar("SELECT ClassName FROM ExamInfo WHERE Id = 4"));
+        Assert.Equal(7L, db.ExecuteScalar("SELECT QuestionNumber FROM AnswerSheet WHERE ExamId = 4"));
+        var result = db.ExecuteQuery("SELECT * FROM StudentResult").Rows.Cast<System.Data.DataRow>().Single();
+        Assert.Equal(new object[] { "c:/scans/one.png", "{\"1\":\"A\"}", 1L, "v7", "2025-03-01 10:00:00" },
+            new[] { result["ImagePath"], result["RawAnswers"], result["HasWarning"], result["RowVersion"], result["CreatedAt"].ToString()! });
+        Assert.Equal("Invalid ID", db.ExecuteScalar("SELECT ErrorDetail FROM TopicStudentResultError WHERE ImagePath = 'two.png'"));
+        Assert.Equal("No key", db.ExecuteScalar("SELECT ErrorDetail FROM SubscriptionStudentResultError WHERE ImagePath = 'three.png'"));
+        Assert.Equal(0L, db.ExecuteScalar("SELECT COUNT(*) FROM sqlite_master WHERE name LIKE '%_Old'"));
+    }
 }
 
 public class ExamRepositoryServiceTests

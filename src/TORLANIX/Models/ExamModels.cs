@@ -48,7 +48,7 @@ namespace TORLANIX.Models
         public int WrongAnswers { get => WrongCount; set => WrongCount = value; }
         public double NegativeMarks { get => NegMarks; set => NegMarks = value; }
         public double ObtainedMark { get => ObtainedMarks; set => ObtainedMarks = value; }
-        public double TotalMark { get => ObtainedMarks; set => ObtainedMarks = value; }
+        public double TotalMark { get => FullMarks; set => FullMarks = value; }
         public double FullMark { get => FullMarks; set => FullMarks = value; }
     }
 

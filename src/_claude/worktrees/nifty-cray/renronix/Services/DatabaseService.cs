@@ -630,8 +630,8 @@ public class DatabaseService : IDatabaseService
                 try
                 {
                     cmd.CommandText = @"
-                                INSERT INTO StudentResult (Id, ExamId, SchoolId, StudentId, RollNo, StudentName, SetCode, TotalMark, ObtainedMark, CorrectAnswers, WrongAnswers, NegativeMarks, TotalBubbleFillup, Status, Remarks)
-                                SELECT Id, ExamId, SchoolId, StudentId, RollNo, StudentName, SetCode, TotalMark, ObtainedMark, CorrectAnswers, WrongAnswers, NegativeMarks, TotalBubbleFillup, Status, Remarks
+                                INSERT INTO StudentResult (Id, ExamId, SchoolId, StudentId, RollNo, StudentName, SetCode, TotalMark, ObtainedMark, CorrectAnswers, WrongAnswers, NegativeMarks, TotalBubbleFillup, Status, Remarks, HasWarning, WarningDetails, ImagePath, RawAnswers, RowVersion, CreatedAt)
+                                SELECT Id, ExamId, SchoolId, StudentId, RollNo, StudentName, SetCode, TotalMark, ObtainedMark, CorrectAnswers, WrongAnswers, NegativeMarks, TotalBubbleFillup, Status, Remarks, HasWarning, WarningDetails, ImagePath, RawAnswers, RowVersion, CreatedAt
                                 FROM StudentResult_Old";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = "DROP TABLE StudentResult_Old";
@@ -643,8 +643,8 @@ public class DatabaseService : IDatabaseService
                 try
                 {
                     cmd.CommandText = @"
-                                INSERT INTO StudentResultError (Id, ExamId, SchoolId, FilePath, StudentId, RollNo, SetCode, Remarks, RawAnswers)
-                                SELECT Id, ExamId, SchoolId, FilePath, StudentId, RollNo, SetCode, Remarks, RawAnswers
+                                INSERT INTO StudentResultError (Id, ExamId, SchoolId, FilePath, StudentId, RollNo, SetCode, Remarks, RawAnswers, Status, HasWarning, WarningDetails, CreatedAt)
+                                SELECT Id, ExamId, SchoolId, FilePath, StudentId, RollNo, SetCode, Remarks, RawAnswers, Status, HasWarning, WarningDetails, CreatedAt
                                 FROM StudentResultError_Old";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = "DROP TABLE StudentResultError_Old";
@@ -656,8 +656,8 @@ public class DatabaseService : IDatabaseService
                 try
                 {
                     cmd.CommandText = @"
-                                INSERT INTO TopicStudentResultError (DbId, ExamId, SchoolId, ImagePath, StudentId, RollNo, SetCode, Status, ErrorDetail)
-                                SELECT DbId, ExamId, SchoolId, COALESCE(ImagePath, FilePath, ''), StudentId, RollNo, SetCode, Status, COALESCE(ErrorDetail, Remarks, '')
+                                INSERT INTO TopicStudentResultError (DbId, ExamId, SchoolId, ImagePath, StudentId, RollNo, SetCode, Status, ErrorDetail, HasWarning, WarningDetails, CreatedAt)
+                                SELECT DbId, ExamId, SchoolId, COALESCE(ImagePath, FilePath, ''), StudentId, RollNo, SetCode, Status, COALESCE(ErrorDetail, ''), HasWarning, WarningDetails, CreatedAt
                                 FROM TopicStudentResultError_Old";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = "DROP TABLE TopicStudentResultError_Old";
@@ -669,8 +669,8 @@ public class DatabaseService : IDatabaseService
                 try
                 {
                     cmd.CommandText = @"
-                                INSERT INTO SubscriptionStudentResultError (DbId, ExamId, SchoolId, StudentId, RollNo, SetCode, Status, ErrorDetail, ImagePath, RawAnswers, TotalBubbleFillup)
-                                SELECT DbId, ExamId, SchoolId, StudentId, RollNo, SetCode, Status, COALESCE(ErrorDetail, Remarks, ''), COALESCE(ImagePath, FilePath, ''), RawAnswers, TotalBubbleFillup
+                                INSERT INTO SubscriptionStudentResultError (DbId, ExamId, SchoolId, StudentId, RollNo, SetCode, Status, ErrorDetail, ImagePath, RawAnswers, TotalBubbleFillup, HasWarning, WarningDetails, CreatedAt)
+                                SELECT DbId, ExamId, SchoolId, StudentId, RollNo, SetCode, Status, COALESCE(ErrorDetail, ''), COALESCE(ImagePath, FilePath, ''), RawAnswers, TotalBubbleFillup, HasWarning, WarningDetails, CreatedAt
                                 FROM SubscriptionStudentResultError_Old";
                     cmd.ExecuteNonQuery();
                     cmd.CommandText = "DROP TABLE SubscriptionStudentResultError_Old";
@@ -729,9 +729,7 @@ public class DatabaseService : IDatabaseService
         if (res != null) return Convert.ToInt32(res);
         string insQuery = $"INSERT INTO {table} ({columnName}, SchoolId) VALUES (@Name, @SchoolId)";
         var p2 = new List<SqliteParameter> { new("@Name", name), new("@SchoolId", schoolId) };
-        ExecuteNonQuery(insQuery, p2);
-
-        return Convert.ToInt32(ExecuteScalar("SELECT last_insert_rowid()", new List<SqliteParameter>()));
+        return Convert.ToInt32(ExecuteScalar(insQuery + "; SELECT last_insert_rowid()", p2));
     }
 
     public async Task<int> GetOrCreateMasterIdAsync(string table, string columnName, string name, int schoolId)
@@ -760,9 +758,7 @@ public class DatabaseService : IDatabaseService
 
         string insQuery = $"INSERT INTO {table} ({columnName}, SchoolId) VALUES (@Name, @SchoolId)";
         var p2 = new List<SqliteParameter> { new("@Name", name), new("@SchoolId", schoolId) };
-        await ExecuteNonQueryAsync(insQuery, p2);
-
-        object? lastIdObj = await ExecuteScalarAsync("SELECT last_insert_rowid()", new List<SqliteParameter>());
+        object? lastIdObj = await ExecuteScalarAsync(insQuery + "; SELECT last_insert_rowid()", p2);
         return Convert.ToInt32(lastIdObj);
     }
 
