@@ -50,11 +50,11 @@ public partial class TopicResultProcessViewModel : ObservableObject
     [ObservableProperty] private string _fixRollNo = string.Empty;
     [ObservableProperty] private string _fixSetCode = string.Empty;
     [ObservableProperty] private System.Windows.Media.ImageSource? _selectedImageSource;
-    [ObservableProperty] private bool _isBrowseEnabled = true;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotChecking))] private bool _isBrowseEnabled = true;
     [ObservableProperty] private int _identityType = 1;
     [ObservableProperty] private ObservableCollection<AnswerEditRow> _fixAnswersList = new();
     [ObservableProperty] private string _correctionToolTitle = "CORRECTION TOOL";
-    [ObservableProperty] private bool _isSyncing;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotSyncing))] private bool _isSyncing;
     [ObservableProperty] private string _syncButtonText = "Sync to Server";
     public bool IsNotChecking => !IsBrowseEnabled;
     public bool IsNotSyncing => !IsSyncing;
@@ -503,7 +503,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             }
 
             await _resultRepository.UpsertResultAsync(
-                SelectedExam.Id, _schoolId, row.StudentId, row.RollNo, "", row.SetCode, row.FullMarks, row.ObtainedMarks, row.CorrectCount, row.WrongCount, row.NegMarks, row.TotalBubbleFillup, row.Status.ToString(), "", true, 0, "", row.ImagePath ?? "", "");
+                SelectedExam.Id, _schoolId, row.StudentId, row.RollNo, "", row.SetCode, row.FullMarks, row.ObtainedMarks, row.CorrectCount, row.WrongCount, row.NegMarks, row.TotalBubbleFillup, row.Status.ToString(), "", IdentityType == 1, 0, "", row.ImagePath ?? "", "");
 
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", row.DbId);
 

@@ -37,7 +37,7 @@ namespace TORLANIX.ViewModels.Subscription
         [ObservableProperty] private ExamChoice? _selectedExam;
 
         [ObservableProperty] private DataView? _savedResults;
-        [ObservableProperty] private bool _isBrowseEnabled = true;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(IsNotChecking))] private bool _isBrowseEnabled = true;
         public bool IsNotChecking => !IsBrowseEnabled;
 
         [ObservableProperty] private string _searchText = string.Empty;
@@ -753,7 +753,7 @@ namespace TORLANIX.ViewModels.Subscription
                     studentIdStr, rollNoStr, resolvedName, entry.SetCode ?? "",
                     result.FullMarks, result.ObtainedMarks, result.CorrectCount, result.WrongCount, result.NegMarks,
                     entry.Answers?.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)) ?? 0,
-                    result.Status.ToString(), "", IdentityType == 1, entry.HasWarning ? 1 : 0, entry.WarningDetails, "", "");
+                    result.Status.ToString(), "", IdentityType == 1, entry.HasWarning ? 1 : 0, entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
 
                 await _errorRepository.DeleteErrorByPathAsync("SubscriptionStudentResultError", "ImagePath", SelectedExam.Id, _schoolId, entry.ImagePath ?? "");
                 Application.Current?.Dispatcher.Invoke(() =>

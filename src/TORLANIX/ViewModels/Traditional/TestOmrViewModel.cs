@@ -90,10 +90,10 @@ namespace TORLANIX.ViewModels.Traditional
                             Id = Convert.ToInt32(row["Id"]),
                             TotalQuestions = Convert.ToInt32(row["TotalQuestions"]),
                             TotalSetCode = Convert.ToInt32(row["TotalSetCode"]),
-                            NegativeMark = Convert.ToDouble(row["NegativeMark"] ?? 0.0),
-                            DefaultCorrectMarks = Convert.ToDouble(row["DefaultCorrectMarks"] ?? 1.0),
-                            SpecialCorrectMarks = Convert.ToDouble(row["SpecialCorrectMarks"] ?? 0.0),
-                            SpecialIncorrectMarks = Convert.ToDouble(row["SpecialIncorrectMarks"] ?? 0.0),
+                            NegativeMark = row["NegativeMark"] != DBNull.Value ? Convert.ToDouble(row["NegativeMark"]) : 0.0,
+                            DefaultCorrectMarks = row["DefaultCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["DefaultCorrectMarks"]) : 1.0,
+                            SpecialCorrectMarks = row["SpecialCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialCorrectMarks"]) : 0.0,
+                            SpecialIncorrectMarks = row["SpecialIncorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialIncorrectMarks"]) : 0.0,
                             DisplayText = $"[{row["AcademicYear"]}] {row["ExamName"]} - {row["ClassName"]} ({row["SubjectName"]})",
                             ExamType = "Subscription"
                         });
@@ -111,10 +111,10 @@ namespace TORLANIX.ViewModels.Traditional
                             Id = Convert.ToInt32(row["Id"]),
                             TotalQuestions = Convert.ToInt32(row["TotalQuestions"]),
                             TotalSetCode = Convert.ToInt32(row["TotalSetCode"]),
-                            NegativeMark = Convert.ToDouble(row["NegativeMark"] ?? 0.0),
-                            DefaultCorrectMarks = Convert.ToDouble(row["DefaultCorrectMarks"] ?? 1.0),
-                            SpecialCorrectMarks = Convert.ToDouble(row["SpecialCorrectMarks"] ?? 0.0),
-                            SpecialIncorrectMarks = Convert.ToDouble(row["SpecialIncorrectMarks"] ?? 0.0),
+                            NegativeMark = row["NegativeMark"] != DBNull.Value ? Convert.ToDouble(row["NegativeMark"]) : 0.0,
+                            DefaultCorrectMarks = row["DefaultCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["DefaultCorrectMarks"]) : 1.0,
+                            SpecialCorrectMarks = row["SpecialCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialCorrectMarks"]) : 0.0,
+                            SpecialIncorrectMarks = row["SpecialIncorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialIncorrectMarks"]) : 0.0,
                             DisplayText = $"[{row["AcademicYear"]}] {row["ExamName"]} - {row["ClassName"]} ({row["SubjectName"]})",
                             ExamType = "Term"
                         });
@@ -127,10 +127,10 @@ namespace TORLANIX.ViewModels.Traditional
                             Id = Convert.ToInt32(row["Id"]),
                             TotalQuestions = Convert.ToInt32(row["TotalQuestions"]),
                             TotalSetCode = Convert.ToInt32(row["TotalSetCode"]),
-                            NegativeMark = Convert.ToDouble(row["NegativeMark"] ?? 0.0),
-                            DefaultCorrectMarks = Convert.ToDouble(row["DefaultCorrectMarks"] ?? 1.0),
-                            SpecialCorrectMarks = Convert.ToDouble(row["SpecialCorrectMarks"] ?? 0.0),
-                            SpecialIncorrectMarks = Convert.ToDouble(row["SpecialIncorrectMarks"] ?? 0.0),
+                            NegativeMark = row["NegativeMark"] != DBNull.Value ? Convert.ToDouble(row["NegativeMark"]) : 0.0,
+                            DefaultCorrectMarks = row["DefaultCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["DefaultCorrectMarks"]) : 1.0,
+                            SpecialCorrectMarks = row["SpecialCorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialCorrectMarks"]) : 0.0,
+                            SpecialIncorrectMarks = row["SpecialIncorrectMarks"] != DBNull.Value ? Convert.ToDouble(row["SpecialIncorrectMarks"]) : 0.0,
                             DisplayText = $"[{row["AcademicYear"]}] {row["ExamName"]} - {row["ClassName"]} ({row["SubjectName"]}) (Topic)",
                             ExamType = "Topic"
                         });

@@ -123,7 +123,7 @@ namespace TORLANIX.ViewModels.Traditional
         [RelayCommand]
         public void ExportAbsentStudentsExcel(string filePath)
         {
-            var itemsToExport = DisplayedAbsentStudents.Count > 0 ? DisplayedAbsentStudents.ToList() : _allAbsentStudents;
+            var itemsToExport = DisplayedAbsentStudents.ToList();
             if (itemsToExport.Count == 0)
             {
                 Alert.Info("No absent students to export.", "Information");
@@ -181,7 +181,7 @@ namespace TORLANIX.ViewModels.Traditional
         [RelayCommand]
         public void ExportUnmatchedOmrsExcel(string filePath)
         {
-            var itemsToExport = DisplayedUnmatchedOmrs.Count > 0 ? DisplayedUnmatchedOmrs.ToList() : _allUnmatchedOmrs;
+            var itemsToExport = DisplayedUnmatchedOmrs.ToList();
             if (itemsToExport.Count == 0)
             {
                 Alert.Info("No unmatched OMR sheets to export.", "Information");
@@ -243,7 +243,7 @@ namespace TORLANIX.ViewModels.Traditional
         [RelayCommand]
         public void ExportMatchedStudentsExcel(string filePath)
         {
-            var itemsToExport = DisplayedMatchedStudents.Count > 0 ? DisplayedMatchedStudents.ToList() : _allMatchedStudents;
+            var itemsToExport = DisplayedMatchedStudents.ToList();
             if (itemsToExport.Count == 0)
             {
                 Alert.Info("No present students to export.", "Information");
@@ -305,7 +305,7 @@ namespace TORLANIX.ViewModels.Traditional
         [RelayCommand]
         public void ExportAttendanceRosterExcel(string filePath)
         {
-            var itemsToExport = DisplayedAttendanceRoster.Count > 0 ? DisplayedAttendanceRoster.ToList() : _allAttendanceRoster;
+            var itemsToExport = DisplayedAttendanceRoster.ToList();
             if (itemsToExport.Count == 0)
             {
                 Alert.Info("No attendance roster records to export.", "Information");
