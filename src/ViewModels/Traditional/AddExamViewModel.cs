@@ -385,14 +385,14 @@ namespace TORLANIX.ViewModels.Traditional
             int totalSetCode = Convert.ToInt32(SelectedExamRow["TotalSetCode"]);
             SelectedTotalSetCodeIndex = Math.Max(0, totalSetCode - 1);
 
-            DefaultCorrectMarksText = Convert.ToDouble(SelectedExamRow["DefaultCorrectMarks"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            DefaultCorrectMarksText = Convert.ToDouble(SelectedExamRow["DefaultCorrectMarks"]).ToString("G", System.Globalization.CultureInfo.CurrentCulture);
             
             double negMark = Convert.ToDouble(SelectedExamRow["NegativeMark"]);
             int negMarkIdx = Array.FindIndex(NegativeMarkValues, v => Math.Abs(v - negMark) < 0.001);
             SelectedNegativeMarkIndex = negMarkIdx >= 0 ? negMarkIdx : 0;
 
-            SpecialCorrectMarksText = Convert.ToDouble(SelectedExamRow["SpecialCorrectMarks"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
-            SpecialIncorrectMarksText = Convert.ToDouble(SelectedExamRow["SpecialIncorrectMarks"]).ToString("G", System.Globalization.CultureInfo.InvariantCulture);
+            SpecialCorrectMarksText = Convert.ToDouble(SelectedExamRow["SpecialCorrectMarks"]).ToString("G", System.Globalization.CultureInfo.CurrentCulture);
+            SpecialIncorrectMarksText = Convert.ToDouble(SelectedExamRow["SpecialIncorrectMarks"]).ToString("G", System.Globalization.CultureInfo.CurrentCulture);
 
             string examTypeVal = SelectedExamRow["ExamType"]?.ToString() ?? "Term";
             SelectedExamType = ExamTypes.Contains(examTypeVal) ? examTypeVal : "Term";

@@ -288,6 +288,13 @@ namespace TORLANIX.ViewModels.Traditional
                         new SqliteParameter("@OldName", currentName),
                         new SqliteParameter("@SchoolId", _schoolId)
                     });
+
+                    var updateSections = "UPDATE Sections SET ClassName = @NewName WHERE ClassName = @OldName AND SchoolId = @SchoolId";
+                    _databaseService.ExecuteNonQuery(updateSections, new[] {
+                        new SqliteParameter("@NewName", newName),
+                        new SqliteParameter("@OldName", currentName),
+                        new SqliteParameter("@SchoolId", _schoolId)
+                    });
                 }
 
                 LoadClasses();

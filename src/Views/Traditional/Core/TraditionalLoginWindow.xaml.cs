@@ -32,14 +32,25 @@ namespace TORLANIX.Views.Traditional.Core
 
         private void btnLogin_Click(object sender, RoutedEventArgs e)
         {
-            var pin = txtPin.Password;
+            var pin = txtPin.Visibility == Visibility.Visible ? txtPin.Password : txtPinVisible.Text;
             if (_viewModel.LoginCommand.CanExecute(pin))
                 _viewModel.LoginCommand.Execute(pin);
         }
 
         private void btnShowPass_Click(object sender, RoutedEventArgs e)
         {
-            txtPin.PasswordChar = txtPin.PasswordChar == '*' ? '\0' : '*';
+            if (txtPin.Visibility == Visibility.Visible)
+            {
+                txtPinVisible.Text = txtPin.Password;
+                txtPin.Visibility = Visibility.Collapsed;
+                txtPinVisible.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                txtPin.Password = txtPinVisible.Text;
+                txtPinVisible.Visibility = Visibility.Collapsed;
+                txtPin.Visibility = Visibility.Visible;
+            }
         }
 
         private void OnLoginSuccess(int schoolId, string omrTempName)

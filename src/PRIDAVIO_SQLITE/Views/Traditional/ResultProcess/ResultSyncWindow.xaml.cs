@@ -149,7 +149,14 @@ namespace TORLANIX.Views.Traditional.ResultProcess
                 cmbClass.ItemsSource = null;
                 cmbSubject.ItemsSource = null;
                 UpdateMarkTypesForExam(null); // Clear CT list while loading
-                await LoadExams(selected.id);
+                try
+                {
+                    await LoadExams(selected.id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Loading exams failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -184,7 +191,14 @@ namespace TORLANIX.Views.Traditional.ResultProcess
                 cmbClass.ItemsSource = null;
                 cmbSubject.ItemsSource = null;
                 UpdateMarkTypesForExam(selected); // Update CTs based on selected exam
-                await LoadClasses(selected.id);
+                try
+                {
+                    await LoadClasses(selected.id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Loading classes failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
             else
             {
@@ -223,7 +237,14 @@ namespace TORLANIX.Views.Traditional.ResultProcess
                 if (selectedExam != null)
                 {
                     cmbSubject.ItemsSource = null;
-                    await LoadSubjects(selectedExam.id, selectedClass.id);
+                    try
+                    {
+                        await LoadSubjects(selectedExam.id, selectedClass.id);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Loading subjects failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
         }

@@ -81,7 +81,14 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
                 cmbExam.ItemsSource = null;
                 cmbClass.ItemsSource = null;
                 cmbTopic.ItemsSource = null;
-                await LoadExams(selectedYear.id);
+                try
+                {
+                    await LoadExams(selectedYear.id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Loading exams failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -107,7 +114,14 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
             {
                 cmbClass.ItemsSource = null;
                 cmbTopic.ItemsSource = null;
-                await LoadClasses(selectedExam.id);
+                try
+                {
+                    await LoadClasses(selectedExam.id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Loading classes failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -133,7 +147,14 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
                 cmbExam.SelectedItem is ApiDropdownItem selectedExam)
             {
                 cmbTopic.ItemsSource = null;
-                await LoadTopics(selectedExam.id, selectedClass.id);
+                try
+                {
+                    await LoadTopics(selectedExam.id, selectedClass.id);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Loading topics failed: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
