@@ -51,10 +51,9 @@ namespace TORLANIX.Utils
                     paddedImage.Save(tempPath, System.Drawing.Imaging.ImageFormat.Png);
                     return tempPath;
                 }
-                catch
+                finally
                 {
                     paddedImage.Dispose();
-                    throw;
                 }
             }
         }

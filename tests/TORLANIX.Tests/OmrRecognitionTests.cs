@@ -167,3 +167,43 @@ public class OmrRecognitionTests
         }
     }
 }
+
+public class MobileScannerServiceTests
+{
+    [Fact]
+    public async Task Taken_network_addresses_fall_back_to_this_machine_and_a_rejected_upload_keeps_only_its_processed_file()
+    {
+        var service = new MobileScannerService();
+        var blockers = new List<System.Net.Sockets.TcpListener>();
+        foreach (var ip in service.GetLocalIPAddresses().Where(ip => ip != "127.0.0.1"))
+            foreach (int port in new[] { 8080, 8081, 8082, 8083, 8084, 8888 })
+            {
+                var blocker = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(ip), port);
+                blocker.Start();
+                blockers.Add(blocker);
+            }
+        string? processed = null;
+        service.OnImageUploaded = path => { processed = path; return Task.FromResult((false, "Flagged: Invalid ID", "", "")); };
+        try
+        {
+            service.Start();
+            Assert.True(service.IsRunning);
+
+            using var http = new HttpClient();
+            var png = SKImage.FromBitmap(new SKBitmap(40, 40)).Encode(SKEncodedImageFormat.Png, 100).ToArray();
+            var reply = JObject.Parse(await (await http.PostAsync($"http://127.0.0.1:{service.Port}/upload", new ByteArrayContent(png))).Content.ReadAsStringAsync());
+            Assert.False((bool)reply["success"]!);
+
+            string jpg = Path.ChangeExtension(processed!, ".jpg");
+            for (int i = 0; i < 50 && File.Exists(jpg); i++) await Task.Delay(20);
+            Assert.False(File.Exists(jpg));
+            Assert.True(File.Exists(processed));
+            File.Delete(processed!);
+        }
+        finally
+        {
+            service.Stop();
+            blockers.ForEach(b => b.Stop());
+        }
+    }
+}

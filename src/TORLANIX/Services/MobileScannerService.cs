@@ -33,11 +33,11 @@ namespace TORLANIX.Services
                 .ToList();
         }
 
-        public void Start()
+        public void Start(bool loopbackOnly = false)
         {
             if (IsRunning) return;
 
-            var ips = GetLocalIPAddresses();
+            var ips = loopbackOnly ? new List<string>() : GetLocalIPAddresses();
             int[] portsToTry = new int[] { 8080, 8081, 8082, 8083, 8084, 8888 };
 
             foreach (int p in portsToTry)
@@ -74,6 +74,13 @@ namespace TORLANIX.Services
                     _listener = null;
                     continue;
                 }
+            }
+
+            // Without a URL reservation the network addresses are refused at Start: serve this machine alone
+            if (!loopbackOnly && ips.Count > 0)
+            {
+                Start(true);
+                return;
             }
 
             OnStatusChanged?.Invoke("Failed to start server on any port.");
@@ -221,6 +228,8 @@ namespace TORLANIX.Services
                                 if (File.Exists(jpgPath)) File.Delete(jpgPath);
                                 if (File.Exists(tempFilePath)) File.Delete(tempFilePath);
                             }
+                            // A rejected scan keeps only the file it was processed from: its error row shows that one
+                            else if (tempFilePath != jpgPath && File.Exists(jpgPath)) File.Delete(jpgPath);
                         } 
                         catch { }
                         return;

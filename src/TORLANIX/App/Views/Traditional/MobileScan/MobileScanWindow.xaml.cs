@@ -24,6 +24,7 @@ namespace TORLANIX.Views.Traditional.MobileScan
         private MobileScannerService? _serverService;
         private OpenCvSharp.VideoCapture? _videoCapture;
         private CancellationTokenSource? _webcamCts;
+        private readonly object _captureLock = new();
         private System.Windows.Threading.DispatcherTimer? _webcamAutoScanTimer;
         private bool _isProcessingWebcamFrame = false;
 
@@ -260,9 +261,15 @@ namespace TORLANIX.Views.Traditional.MobileScan
                 Task.Run(async () =>
                 {
                     using var frame = new OpenCvSharp.Mat();
-                    while (!token.IsCancellationRequested && _videoCapture != null && _videoCapture.IsOpened())
+                    while (!token.IsCancellationRequested)
                     {
-                        if (_videoCapture.Read(frame) && !frame.Empty())
+                        bool hasFrame;
+                        lock (_captureLock)
+                        {
+                            if (token.IsCancellationRequested || _videoCapture == null || !_videoCapture.IsOpened()) break;
+                            hasFrame = _videoCapture.Read(frame) && !frame.Empty();
+                        }
+                        if (hasFrame)
                         {
                             // Convert OpenCV Mat to WPF BitmapSource on background thread (frozen, thread-safe)
                             var bitmap = ConvertMatToBitmap(frame);
@@ -286,8 +293,11 @@ namespace TORLANIX.Views.Traditional.MobileScan
         private void StopWebcam()
         {
             _webcamCts?.Cancel();
-            _videoCapture?.Release();
-            _videoCapture = null;
+            lock (_captureLock)
+            {
+                _videoCapture?.Release();
+                _videoCapture = null;
+            }
             _webcamCts = null;
             webcamLiveImage.Source = null;
         }
@@ -366,7 +376,9 @@ namespace TORLANIX.Views.Traditional.MobileScan
             try
             {
                 using var frame = new OpenCvSharp.Mat();
-                if (_videoCapture.Read(frame) && !frame.Empty())
+                bool hasFrame;
+                lock (_captureLock) hasFrame = _videoCapture != null && _videoCapture.Read(frame) && !frame.Empty();
+                if (hasFrame)
                 {
                     string tempPath = Path.Combine(Path.GetTempPath(), $"webcam_{Guid.NewGuid()}.jpg");
                     frame.SaveImage(tempPath);
