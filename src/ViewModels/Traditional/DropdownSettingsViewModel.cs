@@ -282,15 +282,9 @@ namespace TORLANIX.ViewModels.Traditional
 
                 if (!string.Equals(currentName, newName, StringComparison.OrdinalIgnoreCase))
                 {
-                    var updateExamInfo = "UPDATE ExamInfo SET ClassName = @NewName WHERE ClassName = @OldName AND SchoolId = @SchoolId";
-                    _databaseService.ExecuteNonQuery(updateExamInfo, new[] {
-                        new SqliteParameter("@NewName", newName),
-                        new SqliteParameter("@OldName", currentName),
-                        new SqliteParameter("@SchoolId", _schoolId)
-                    });
-
-                    var updateSections = "UPDATE Sections SET ClassName = @NewName WHERE ClassName = @OldName AND SchoolId = @SchoolId";
-                    _databaseService.ExecuteNonQuery(updateSections, new[] {
+                    var updateExamInfoAndSections = "UPDATE ExamInfo SET ClassName = @NewName WHERE ClassName = @OldName AND SchoolId = @SchoolId; " +
+                                                    "UPDATE Sections SET ClassName = @NewName WHERE ClassName = @OldName AND SchoolId = @SchoolId";
+                    _databaseService.ExecuteNonQuery(updateExamInfoAndSections, new[] {
                         new SqliteParameter("@NewName", newName),
                         new SqliteParameter("@OldName", currentName),
                         new SqliteParameter("@SchoolId", _schoolId)
