@@ -5,6 +5,19 @@ namespace TORLANIX.Tests;
 
 public class DatabaseServiceTests
 {
+    private static void WritePlaintextDatabase(TempHome home, string sql)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(home.DbPath)!);
+        using (var plain = new SqliteConnection("Data Source=" + home.DbPath))
+        {
+            plain.Open();
+            using var cmd = plain.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+    }
+
     [Fact]
     public void Encrypted_database_keeps_its_rows_when_opened_again()
     {
@@ -27,15 +40,7 @@ public class DatabaseServiceTests
     public void Plaintext_database_is_encrypted_not_lost()
     {
         using var home = new TempHome();
-        Directory.CreateDirectory(Path.GetDirectoryName(home.DbPath)!);
-        using (var plain = new SqliteConnection("Data Source=" + home.DbPath))
-        {
-            plain.Open();
-            using var cmd = plain.CreateCommand();
-            cmd.CommandText = "CREATE TABLE AcademicYears (Id INTEGER PRIMARY KEY AUTOINCREMENT, YearName TEXT, SchoolId INTEGER); INSERT INTO AcademicYears (YearName, SchoolId) VALUES ('2025', 3)";
-            cmd.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+        WritePlaintextDatabase(home, "CREATE TABLE AcademicYears (Id INTEGER PRIMARY KEY AUTOINCREMENT, YearName TEXT, SchoolId INTEGER); INSERT INTO AcademicYears (YearName, SchoolId) VALUES ('2025', 3)");
 
         var db = home.Database();
 
@@ -51,12 +56,7 @@ public class DatabaseServiceTests
     public void Legacy_tables_are_rebuilt_with_every_row_and_column()
     {
         using var home = new TempHome();
-        Directory.CreateDirectory(Path.GetDirectoryName(home.DbPath)!);
-        using (var plain = new SqliteConnection("Data Source=" + home.DbPath))
-        {
-            plain.Open();
-            using var cmd = plain.CreateCommand();
-            cmd.CommandText = @"
+        WritePlaintextDatabase(home, @"
                 CREATE TABLE ExamInfo (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamName TEXT NOT NULL, AcademicYear TEXT, Class TEXT NOT NULL, Subject TEXT NOT NULL, SchoolId INTEGER, CreatedAt DATETIME DEFAULT CURRENT_TIMESTAMP);
                 CREATE TABLE AnswerSheet (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, SetCode TEXT, QuestionNo INTEGER NOT NULL, CorrectAnswer TEXT);
                 CREATE TABLE StudentResult (Id INTEGER PRIMARY KEY AUTOINCREMENT, ExamId INTEGER, SchoolId INTEGER, StudentId TEXT NOT NULL, RollNo TEXT, StudentName TEXT, SetCode TEXT, TotalMark REAL, ObtainedMark REAL, CorrectAnswers INTEGER, WrongAnswers INTEGER, NegativeMarks REAL, TotalBubbleFillup INTEGER, Status TEXT, Remarks TEXT, HasWarning INTEGER, WarningDetails TEXT, ImagePath TEXT, RawAnswers TEXT, RowVersion TEXT, CreatedAt DATETIME);
@@ -67,10 +67,7 @@ public class DatabaseServiceTests
                 INSERT INTO StudentResult (ExamId, SchoolId, StudentId, RollNo, ObtainedMark, Status, HasWarning, WarningDetails, ImagePath, RawAnswers, RowVersion, CreatedAt)
                     VALUES (4, 3, 'S1', '1', 40, 'VALID', 1, '{}', 'c:/scans/one.png', '{""1"":""A""}', 'v7', '2025-03-01 10:00:00');
                 INSERT INTO TopicStudentResultError (ExamId, SchoolId, ImagePath, Status, ErrorDetail) VALUES (4, 3, 'two.png', 'ERROR', 'Invalid ID');
-                INSERT INTO SubscriptionStudentResultError (ExamId, SchoolId, Status, ErrorDetail, ImagePath) VALUES (4, 3, 'ERROR', 'No key', 'three.png');";
-            cmd.ExecuteNonQuery();
-        }
-        SqliteConnection.ClearAllPools();
+                INSERT INTO SubscriptionStudentResultError (ExamId, SchoolId, Status, ErrorDetail, ImagePath) VALUES (4, 3, 'ERROR', 'No key', 'three.png');");
 
         var db = home.Database();
 
