@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows;
 using Aspose.OMR;
 using TORLANIX.Config;
+using TORLANIX.Data.Constants;
 using TORLANIX.Data.Repositories;
 using TORLANIX.Infrastructure.Security;
 using TORLANIX.Utils;
@@ -46,7 +47,7 @@ namespace TORLANIX
                 .CreateLogger();
 
             // 2. Setup Dependency Injection
-            AppHost = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
+            AppHost = Host.CreateDefaultBuilder()
                 .UseSerilog()
                 .ConfigureAppConfiguration((context, config) =>
                 {
@@ -59,7 +60,7 @@ namespace TORLANIX
                     var omrServiceUrlFromConfig = hostContext.Configuration["ApiSettings:OmrServiceUrl"]?.Trim();
                     if (!string.IsNullOrEmpty(omrServiceUrlFromConfig))
                     {
-                        Config.ApiEndpoints.OmrServiceBase = omrServiceUrlFromConfig.TrimEnd('/');
+                        ApiEndpoints.OmrServiceBase = omrServiceUrlFromConfig.TrimEnd('/');
                     }
 
                     // Configuration Options
@@ -69,9 +70,9 @@ namespace TORLANIX
                         options.PrilevexApiSecret = DataProtectionHelper.Unprotect(options.PrilevexApiSecret);
                         options.OmrServiceApiKey = DataProtectionHelper.Unprotect(options.OmrServiceApiKey);
                         if (!string.IsNullOrWhiteSpace(options.OmrServiceUrl))
-                            Config.ApiEndpoints.OmrServiceBase = options.OmrServiceUrl.Trim().TrimEnd('/');
+                            ApiEndpoints.OmrServiceBase = options.OmrServiceUrl.Trim().TrimEnd('/');
                         else
-                            Config.ApiEndpoints.OmrServiceBase = "https://omrservice.example";
+                            ApiEndpoints.OmrServiceBase = ApiEndpoints.DefaultOmrServiceBase;
                     });
 
                     services.Configure<DatabaseSettingsOptions>(hostContext.Configuration.GetSection("DatabaseSettings"));
@@ -189,7 +190,7 @@ namespace TORLANIX
 
         protected override async void OnStartup(StartupEventArgs e)
         {
-            SQLitePCL.raw.SetProvider(new SQLite3Provider_sqlite3mc());
+            raw.SetProvider(new SQLite3Provider_sqlite3mc());
             Batteries_V2.Init();
 
             try
@@ -246,12 +247,12 @@ namespace TORLANIX
             base.OnExit(e);
         }
 
-        private async System.Threading.Tasks.Task<bool> CheckForUpdatesAsync(System.Windows.Window owner)
+        private async System.Threading.Tasks.Task<bool> CheckForUpdatesAsync(Window owner)
         {
             Logger.Log("Starting automated update check...");
             try
             {
-                const string manifestUrl = "https://omrservice.example/desktop-app/update_manifest.json";
+                const string manifestUrl = AppConstants.Update.ManifestUrl;
 
                 if (!manifestUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
@@ -264,7 +265,7 @@ namespace TORLANIX
                 var responseJson = await client.GetStringAsync(manifestUrl);
 
                 var manifest = JsonConvert.DeserializeObject<UpdateManifest>(responseJson);
-                if (manifest != null && IsNewerVersion(manifest.Version, "1.0.56"))
+                if (manifest != null && IsNewerVersion(manifest.Version, AppConstants.Update.CurrentVersion))
                 {
                     var updateUrl = manifest.Url;
 
@@ -280,7 +281,7 @@ namespace TORLANIX
                     }
 
                     Logger.Log($"New update version {manifest.Version} found. Prompting user to update.");
-                    var updateWin = new Views.Common.UpdateWindow(manifest.Version, updateUrl)
+                    var updateWin = new UpdateWindow(manifest.Version, updateUrl)
                     {
                         Owner = owner
                     };
