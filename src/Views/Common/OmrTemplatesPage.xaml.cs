@@ -128,7 +128,7 @@ namespace TORLANIX.Views.Common
             ApplyFilters();
         }
 
-        private void TxtSearch_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void TxtSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             if (!IsLoaded) return;
             ApplyFilters();

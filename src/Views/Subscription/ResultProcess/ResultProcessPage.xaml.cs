@@ -108,7 +108,7 @@ namespace TORLANIX.Views.Subscription.ResultProcess
             rotTransform.Angle = (rotTransform.Angle + 90) % 360;
         }
 
-        private System.Windows.Point lastMousePos;
+        private Point lastMousePos;
         private double lastHorizontalOffset;
         private double lastVerticalOffset;
 
