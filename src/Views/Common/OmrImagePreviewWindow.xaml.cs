@@ -179,8 +179,7 @@ namespace TORLANIX.Views.Common
 
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            double factor = e.Delta > 0 ? 1.15 : 0.85;
-            Zoom(factor);
+            Zoom(e.Delta > 0 ? 1.15 : 0.85);
             e.Handled = true;
         }
 

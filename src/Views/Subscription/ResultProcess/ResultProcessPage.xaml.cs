@@ -40,8 +40,7 @@ namespace TORLANIX.Views.Subscription.ResultProcess
             OpenFileDialog ofd = new OpenFileDialog { Multiselect = true, Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp" };
             if (ofd.ShowDialog() != true) return;
 
-            int mode = rbRoll.IsChecked == true ? 1 : (rbBoth.IsChecked == true ? 2 : 0);
-            _viewModel.IdentityType = mode;
+            _viewModel.IdentityType = rbRoll.IsChecked == true ? 1 : (rbBoth.IsChecked == true ? 2 : 0);
 
             await _viewModel.BrowseAndProcessCommand.ExecuteAsync(ofd.FileNames);
 
