@@ -15,7 +15,7 @@ public partial class CheckInstituteWindow : Window
     public CheckInstituteWindow(CheckInstituteViewModel viewModel)
     {
         InitializeComponent();
-        this.Title = $"PRIDAVIO v1.0.56 - Login";
+        this.Title = "PRIDAVIO v1.0.56 - Login";
         this.DataContext = viewModel;
         
         viewModel.NavigationRequested += OnNavigationRequested;
