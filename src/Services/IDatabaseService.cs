@@ -10,12 +10,12 @@ public interface IDatabaseService
     string DatabasePath { get; }
     IDbConnection CreateConnection();
     void InitializeDatabase();
-    DataTable ExecuteQuery(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
-    int ExecuteNonQuery(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
-    object? ExecuteScalar(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
-    Task<DataTable> ExecuteQueryAsync(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
-    Task<int> ExecuteNonQueryAsync(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
-    Task<object?> ExecuteScalarAsync(string query, IEnumerable<Microsoft.Data.Sqlite.SqliteParameter>? parameters = null);
+    DataTable ExecuteQuery(string query, IEnumerable<SqliteParameter>? parameters = null);
+    int ExecuteNonQuery(string query, IEnumerable<SqliteParameter>? parameters = null);
+    object? ExecuteScalar(string query, IEnumerable<SqliteParameter>? parameters = null);
+    Task<DataTable> ExecuteQueryAsync(string query, IEnumerable<SqliteParameter>? parameters = null);
+    Task<int> ExecuteNonQueryAsync(string query, IEnumerable<SqliteParameter>? parameters = null);
+    Task<object?> ExecuteScalarAsync(string query, IEnumerable<SqliteParameter>? parameters = null);
     int GetOrCreateMasterId(string table, string columnName, string name, int schoolId);
     Task<int> GetOrCreateMasterIdAsync(string table, string columnName, string name, int schoolId);
     bool CheckAllSetCodesExist(int examId, int schoolId);

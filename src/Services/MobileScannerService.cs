@@ -16,17 +16,17 @@ namespace TORLANIX.Services
         private CancellationTokenSource? _cts;
         private int _port = 8080;
 
-        public System.Func<string, Task<(bool success, string message, string roll, string score)>>? OnImageUploaded;
+        public Func<string, Task<(bool success, string message, string roll, string score)>>? OnImageUploaded;
 
         public int Port => _port;
 
-        public event System.Action<string>? OnStatusChanged;
+        public event Action<string>? OnStatusChanged;
 
         public bool IsRunning => _listener != null && _listener.IsListening;
 
         public List<string> GetLocalIPAddresses()
         {
-            return System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName())
+            return Dns.GetHostEntry(Dns.GetHostName())
                 .AddressList
                 .Where(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                 .Select(ip => ip.ToString())
@@ -116,7 +116,7 @@ namespace TORLANIX.Services
                 {
                     break;
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     OnStatusChanged?.Invoke("Error in listen loop: " + ex.Message);
                 }
@@ -239,7 +239,7 @@ namespace TORLANIX.Services
                 response.StatusCode = 404;
                 response.Close();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 try
                 {
