@@ -758,8 +758,7 @@ public class DatabaseService : IDatabaseService
 
         string insQuery = $"INSERT INTO {table} ({columnName}, SchoolId) VALUES (@Name, @SchoolId)";
         var p2 = new List<SqliteParameter> { new("@Name", name), new("@SchoolId", schoolId) };
-        object? lastIdObj = await ExecuteScalarAsync(insQuery + "; SELECT last_insert_rowid()", p2);
-        return Convert.ToInt32(lastIdObj);
+        return Convert.ToInt32(await ExecuteScalarAsync(insQuery + "; SELECT last_insert_rowid()", p2));
     }
 
     public DataTable ExecuteQuery(string query, IEnumerable<SqliteParameter>? parameters = null)
@@ -885,9 +884,7 @@ public class DatabaseService : IDatabaseService
                 new("@SchoolId", schoolId)
             };
 
-        object? res = ExecuteScalar(query, p);
-        int count = Convert.ToInt32(res);
-        return count > 0;
+        return Convert.ToInt32(ExecuteScalar(query, p)) > 0;
     }
 
     public async Task<bool> CheckAllSetCodesExistAsync(int examId, int schoolId)
@@ -903,9 +900,7 @@ public class DatabaseService : IDatabaseService
                 new("@SchoolId", schoolId)
             };
 
-        object? res = await ExecuteScalarAsync(query, p);
-        int count = Convert.ToInt32(res);
-        return count > 0;
+        return Convert.ToInt32(await ExecuteScalarAsync(query, p)) > 0;
     }
 
     public void SetSubscriptionTemplate(int schoolId, string templateName)
