@@ -87,7 +87,7 @@ public class DatabaseService : IDatabaseService
                     SeedData(connection);
                 }
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 26 || ex.Message.Contains("file is not a database") || ex.Message.Contains("encrypted"))
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB || ex.Message.Contains("file is not a database") || ex.Message.Contains("encrypted"))
             {
                 // Database is corrupted or cannot be opened with the configured key.
                 // Delete and recreate with correct schema.
