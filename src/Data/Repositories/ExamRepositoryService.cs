@@ -83,8 +83,7 @@ namespace TORLANIX.Data.Repositories
             await _databaseService.ExecuteNonQueryAsync(sql, parameters);
             
             // Get the last inserted ID
-            var result = await _databaseService.ExecuteScalarAsync("SELECT last_insert_rowid()", new List<SqliteParameter>());
-            return Convert.ToInt32(result);
+            return Convert.ToInt32(await _databaseService.ExecuteScalarAsync("SELECT last_insert_rowid()", new List<SqliteParameter>()));
         }
 
         public async Task UpdateExamAsync(int id, string year, string name, string className, string subject, double negativeMark, int schoolId, int totalQuestions, int totalSetCode, double defaultCorrectMarks, double specialCorrect, double specialIncorrect, int yearId = 0, int classId = 0, int subjectId = 0)
