@@ -146,8 +146,7 @@ namespace TORLANIX.Services
                 {
                     if (req.Url?.AbsolutePath == "/")
                     {
-                        string html = GetHtmlContent();
-                        byte[] buffer = Encoding.UTF8.GetBytes(html);
+                        byte[] buffer = Encoding.UTF8.GetBytes(GetHtmlContent());
                         response.ContentType = "text/html; charset=utf-8";
                         response.ContentLength64 = buffer.Length;
                         await response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
