@@ -12,7 +12,6 @@ namespace TORLANIX.Data.Repositories
             double totalMark, double obtainedMark, int correctAnswers, int wrongAnswers, double negativeMarks, int totalBubbleFillup, 
             string status, string remarks, bool identifyByRoll = false)
         {
-            // Direct bridge to the new service layer
             Service.UpsertResultAsync(examId, schoolId, studentId, rollNo, name, setCode, totalMark, obtainedMark,
                 correctAnswers, wrongAnswers, negativeMarks, totalBubbleFillup, status, remarks, identifyByRoll,
                 0, "", "", "").GetAwaiter().GetResult();
