@@ -78,7 +78,7 @@ namespace TORLANIX.Utils
             }
 
             // 2. High-quality Resampling and Padding with SkiaSharp
-            using (var codec = SkiaSharp.SKCodec.Create(new MemoryStream(bytesToSkia)))
+            using (var codec = SKCodec.Create(new MemoryStream(bytesToSkia)))
             {
                 using (var original = SKBitmap.Decode(codec))
                 {
@@ -157,14 +157,14 @@ namespace TORLANIX.Utils
             using (Mat blurred = new Mat())
             {
                 Cv2.GaussianBlur(crop, blurred, new Size(5, 5), 0, 0, BorderTypes.Reflect101);
-                var cornerCandidates = new System.Collections.Generic.List<(Point2f Center, float OutputSize, double Distance)>();
+                var cornerCandidates = new List<(Point2f Center, float OutputSize, double Distance)>();
 
                 foreach (int C in new[] { 8, 4, 12, 2, 16 })
                 {
                     using (Mat thresh = new Mat())
                     {
                         Cv2.AdaptiveThreshold(blurred, thresh, 255, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.BinaryInv, 21, C);
-                        Cv2.FindContours(thresh, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.List, ContourApproximationModes.ApproxSimple);
+                        Cv2.FindContours(thresh, out Point[][] contours, out _, RetrievalModes.List, ContourApproximationModes.ApproxSimple);
 
                         foreach (var contour in contours)
                         {
@@ -279,19 +279,19 @@ namespace TORLANIX.Utils
                 // Anchors are returned in the coordinates of the original image
 
                 (Point2f Center, float OutputSize)? tlAnchor = null;
-                using (Mat cropTL = new Mat(procGray, new OpenCvSharp.Rect(0, 0, cropW, cropH)))
+                using (Mat cropTL = new Mat(procGray, new Rect(0, 0, cropW, cropH)))
                     tlAnchor = FindCornerAnchorInRegion(cropTL, "TL", processingScale, 0, 0, minSide, maxSide);
 
                 (Point2f Center, float OutputSize)? trAnchor = null;
-                using (Mat cropTR = new Mat(procGray, new OpenCvSharp.Rect(procW - cropW, 0, cropW, cropH)))
+                using (Mat cropTR = new Mat(procGray, new Rect(procW - cropW, 0, cropW, cropH)))
                     trAnchor = FindCornerAnchorInRegion(cropTR, "TR", processingScale, procW - cropW, 0, minSide, maxSide);
 
                 (Point2f Center, float OutputSize)? blAnchor = null;
-                using (Mat cropBL = new Mat(procGray, new OpenCvSharp.Rect(0, procH - cropH, cropW, cropH)))
+                using (Mat cropBL = new Mat(procGray, new Rect(0, procH - cropH, cropW, cropH)))
                     blAnchor = FindCornerAnchorInRegion(cropBL, "BL", processingScale, 0, procH - cropH, minSide, maxSide);
 
                 (Point2f Center, float OutputSize)? brAnchor = null;
-                using (Mat cropBR = new Mat(procGray, new OpenCvSharp.Rect(procW - cropW, procH - cropH, cropW, cropH)))
+                using (Mat cropBR = new Mat(procGray, new Rect(procW - cropW, procH - cropH, cropW, cropH)))
                     brAnchor = FindCornerAnchorInRegion(cropBR, "BR", processingScale, procW - cropW, procH - cropH, minSide, maxSide);
 
                 Point2f? tl = tlAnchor?.Center;
@@ -299,7 +299,7 @@ namespace TORLANIX.Utils
                 Point2f? br = brAnchor?.Center;
                 Point2f? bl = blAnchor?.Center;
 
-                var foundSizes = new System.Collections.Generic.List<float>();
+                var foundSizes = new List<float>();
                 if (tlAnchor != null) foundSizes.Add(tlAnchor.Value.OutputSize);
                 if (trAnchor != null) foundSizes.Add(trAnchor.Value.OutputSize);
                 if (brAnchor != null) foundSizes.Add(brAnchor.Value.OutputSize);
@@ -547,9 +547,9 @@ namespace TORLANIX.Utils
             int padding = 25;
 
             // White padding box
-            Cv2.Rectangle(img, new OpenCvSharp.Rect(Math.Max(0, absX - padding), Math.Max(0, absY - padding), absW + 2 * padding, absW + 2 * padding), new Scalar(255), -1);
+            Cv2.Rectangle(img, new Rect(Math.Max(0, absX - padding), Math.Max(0, absY - padding), absW + 2 * padding, absW + 2 * padding), new Scalar(255), -1);
             // Solid Black anchor box
-            Cv2.Rectangle(img, new OpenCvSharp.Rect(absX, absY, absW, absW), new Scalar(0), -1);
+            Cv2.Rectangle(img, new Rect(absX, absY, absW, absW), new Scalar(0), -1);
         }
 
         private static Mat ApplyPerspectiveWarpAndDeskew(Mat src)
@@ -588,7 +588,7 @@ namespace TORLANIX.Utils
                         using (Mat thresh = new Mat())
                         {
                             Cv2.AdaptiveThreshold(blurred, thresh, 255, AdaptiveThresholdTypes.MeanC, ThresholdTypes.BinaryInv, 11, 2);
-                            Cv2.FindContours(thresh, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                            Cv2.FindContours(thresh, out Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
                             if (contours.Length > 0)
                             {
@@ -599,11 +599,11 @@ namespace TORLANIX.Utils
                                 if (largest != null && largest.Area > imageArea * 0.15)
                                 {
                                     double perimeter = Cv2.ArcLength(largest.Contour, true);
-                                    OpenCvSharp.Point[] approx = Cv2.ApproxPolyDP(largest.Contour, 0.02 * perimeter, true);
+                                    Point[] approx = Cv2.ApproxPolyDP(largest.Contour, 0.02 * perimeter, true);
 
                                     if (approx.Length == 4)
                                     {
-                                        OpenCvSharp.Point[] scaledPts = approx.Select(p => new OpenCvSharp.Point((int)(p.X / processingScale), (int)(p.Y / processingScale))).ToArray();
+                                        Point[] scaledPts = approx.Select(p => new Point((int)(p.X / processingScale), (int)(p.Y / processingScale))).ToArray();
                                         return WarpPerspective4Point(src, scaledPts);
                                     }
                                 }
@@ -616,7 +616,7 @@ namespace TORLANIX.Utils
             return DeskewFallback(src);
         }
 
-        private static Mat WarpPerspective4Point(Mat src, OpenCvSharp.Point[] pts)
+        private static Mat WarpPerspective4Point(Mat src, Point[] pts)
         {
             Point2f[] orderedPts = OrderPoints(pts);
             Point2f tl = orderedPts[0];
@@ -648,7 +648,7 @@ namespace TORLANIX.Utils
             }
         }
 
-        private static Point2f[] OrderPoints(OpenCvSharp.Point[] pts)
+        private static Point2f[] OrderPoints(Point[] pts)
         {
             Point2f[] rect = new Point2f[4];
             int[] sum = pts.Select(p => p.X + p.Y).ToArray();
@@ -788,7 +788,7 @@ namespace TORLANIX.Utils
                             using (Mat thresh = new Mat())
                             {
                                 Cv2.AdaptiveThreshold(blurred, thresh, 255, AdaptiveThresholdTypes.GaussianC, ThresholdTypes.BinaryInv, 21, C);
-                                Cv2.FindContours(thresh, out OpenCvSharp.Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                                Cv2.FindContours(thresh, out Point[][] contours, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
 
                                 double minSide = Math.Min(proc_w, proc_h) * 0.005;
                                 double maxSide = Math.Min(proc_w, proc_h) * 0.12;
