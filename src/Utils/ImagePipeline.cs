@@ -829,21 +829,21 @@ namespace TORLANIX.Utils
                             Point2f br = ScalePt(cornerCandidatesMobile["BR"].Center, backScale);
                             Point2f bl = ScalePt(cornerCandidatesMobile["BL"].Center, backScale);
 
-                            float widthTop = (float)Math.Max(Dist(tl, tr), Dist(bl, br));
-                            float widthBottom = (float)Math.Max(Dist(tl, bl), Dist(tr, br));
+                            float anchorWidth = (float)Math.Max(Dist(tl, tr), Dist(bl, br));
+                            float anchorHeight = (float)Math.Max(Dist(tl, bl), Dist(tr, br));
 
-                            float padding = widthTop * 0.04f;
+                            float padding = anchorWidth * 0.04f;
                             Point2f[] ordered = new[] { tl, tr, br, bl };
                             Point2f[] dest = new[]
                             {
                                 new Point2f(padding, padding),
-                                new Point2f(widthTop + padding, padding),
-                                new Point2f(widthTop + padding, widthBottom + padding),
-                                new Point2f(padding, widthBottom + padding)
+                                new Point2f(anchorWidth + padding, padding),
+                                new Point2f(anchorWidth + padding, anchorHeight + padding),
+                                new Point2f(padding, anchorHeight + padding)
                             };
 
-                            int warpW = (int)(widthTop + 2 * padding);
-                            int warpH = (int)(widthBottom + 2 * padding);
+                            int warpW = (int)(anchorWidth + 2 * padding);
+                            int warpH = (int)(anchorHeight + 2 * padding);
 
                             using (Mat matrix = Cv2.GetPerspectiveTransform(ordered, dest))
                             {
