@@ -28,7 +28,7 @@ public static class Alert
 
     public static bool Confirm(string message, string title = "Confirm")
     {
-        var result = MessageWindow.Show(message, title, MessageBoxType.Question, System.Windows.MessageBoxButton.YesNo);
-        return result == System.Windows.MessageBoxResult.Yes;
+        var result = MessageWindow.Show(message, title, MessageBoxType.Question, MessageBoxButton.YesNo);
+        return result == MessageBoxResult.Yes;
     }
 }
