@@ -11,7 +11,7 @@ namespace TORLANIX.Utils
 {
     public static class OmrHelper
     {
-        private static readonly Aspose.OMR.Api.OmrEngine _engine = new();
+        private static readonly OmrEngine _engine = new();
         internal static readonly object RecognitionLock = new();
 
         public static string LastExceptionMessage { get; set; } = "";
@@ -52,11 +52,9 @@ namespace TORLANIX.Utils
             if (templatePath == null)
                 throw new Exception("Template not found: " + templateName);
 
-            var result = ChannelOmrProcessor.RecognizeAsync(
+            return ChannelOmrProcessor.RecognizeAsync(
                 pngPaths, templatePath, threshold, progressCallback,
                 totalQuestions, multipleFillsBehavior, enableAdaptiveThreshold).GetAwaiter().GetResult();
-
-            return result;
         }
 
         private static string? ResolveTemplatePath(string templateName)
