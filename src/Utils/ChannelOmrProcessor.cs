@@ -520,10 +520,9 @@ namespace TORLANIX.Utils
                 }
                 else
                 {
-                    var fieldKey = nameLower;
                     var val = value.Trim();
                     if (val == "ERROR: Multiple marks per symbol") val = "";
-                    metaFields[fieldKey] = val;
+                    metaFields[nameLower] = val;
                 }
             }
 
