@@ -82,7 +82,7 @@ namespace TORLANIX.ViewModels.Subscription
                 }
                 SelectedExam = Exams.FirstOrDefault();
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
 
         partial void OnSelectedExamChanged(ExamChoice? value)
@@ -106,7 +106,7 @@ namespace TORLANIX.ViewModels.Subscription
                 GenerateSetTabs(choice.TotalSetCode);
                 IsBulkPanelVisible = true;
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
 
         public async Task LoadAnswersAsync(int examId)
@@ -132,7 +132,7 @@ namespace TORLANIX.ViewModels.Subscription
                     _loadedAnswers[set][q] = ans;
                 }
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
 
         public void RefreshGrid()
@@ -196,7 +196,7 @@ namespace TORLANIX.ViewModels.Subscription
         {
             if (SelectedExam == null || SelectedExam.Id == -1)
             {
-                TORLANIX.Utils.Alert.Warning("Please select an exam first.");
+                Alert.Warning("Please select an exam first.");
                 return;
             }
             IsBulkPanelVisible = !IsBulkPanelVisible;
@@ -236,7 +236,7 @@ namespace TORLANIX.ViewModels.Subscription
                 {
                     var template = await _examRepository.GetActiveTemplateAsync(_schoolId);
                     int threshold = await _settingsRepository.GetOmrThresholdAsync(_schoolId, "Subscription");
-                    var batch = Utils.OmrHelper.Recognize(fileNames, template, threshold,
+                    var batch = OmrHelper.Recognize(fileNames, template, threshold,
                         p => Application.Current?.Dispatcher.Invoke(() => ProgressValue = p));
 
                     int idx = 1;
@@ -261,8 +261,7 @@ namespace TORLANIX.ViewModels.Subscription
                         }
 
                         await _answerRepository.SaveAnswerKeysAsync(SelectedExam.Id, _schoolId, set, validData);
-                        int savedCount = validData.Count;
-                        summaryLines.Add($"File {idx} ({fileName}): Set {set} - {savedCount} answers.");
+                        summaryLines.Add($"File {idx} ({fileName}): Set {set} - {validData.Count} answers.");
                         savedAny = true;
                         idx++;
                     }
@@ -284,7 +283,7 @@ namespace TORLANIX.ViewModels.Subscription
                     MessageBox.Show("Recognition failed to find valid data.\n\nDetails:\n" + detailsStr, "No Data Found", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
             finally { IsProgressVisible = false; }
         }
 
@@ -347,7 +346,7 @@ namespace TORLANIX.ViewModels.Subscription
                     IsBulkPanelVisible = false;
                 }
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
             finally { IsExcelProgressVisible = false; }
         }
 
@@ -378,7 +377,7 @@ namespace TORLANIX.ViewModels.Subscription
                 wb.SaveAs(fileName);
                 MessageBox.Show("All saved answers have been exported to Excel.", "Export Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
 
         [RelayCommand]
@@ -401,7 +400,7 @@ namespace TORLANIX.ViewModels.Subscription
                 wb.SaveAs(fileName);
                 MessageBox.Show("Sample Excel saved.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception ex) { Utils.ExceptionHandler.Handle(ex); }
+            catch (Exception ex) { ExceptionHandler.Handle(ex); }
         }
 
         [RelayCommand]
