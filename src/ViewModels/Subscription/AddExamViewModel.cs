@@ -181,14 +181,13 @@ namespace TORLANIX.ViewModels.Subscription
                               WHERE SchoolId = @SchoolId AND ExamType = 'Subscription'
                               ORDER BY AcademicYear DESC, ExamName";
 
-                var dt = await _databaseService.ExecuteQueryAsync(
+                _examsTable = await _databaseService.ExecuteQueryAsync(
                     sql,
                     new List<SqliteParameter>
                     {
                         new SqliteParameter("@SchoolId", _schoolId)
                     });
 
-                _examsTable = dt;
                 ExamsView = _examsTable.DefaultView;
 
                 ApplySearchFilter();
@@ -342,10 +341,10 @@ namespace TORLANIX.ViewModels.Subscription
             {
                 await _databaseService.ExecuteNonQueryAsync(
                     "DELETE FROM ExamInfo WHERE Id = @Id AND SchoolId = @SchoolId",
-                    new List<Microsoft.Data.Sqlite.SqliteParameter>
+                    new List<SqliteParameter>
                     {
-                        new Microsoft.Data.Sqlite.SqliteParameter("@Id", examId),
-                        new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId)
+                        new SqliteParameter("@Id", examId),
+                        new SqliteParameter("@SchoolId", _schoolId)
                     });
 
                 if (_editingExamId == examId)
@@ -410,10 +409,10 @@ namespace TORLANIX.ViewModels.Subscription
                     ? NegativeMarkValues[SelectedNegativeMarkIndex] : 0;
 
                 double specialCorrect = 0;
-                if (double.TryParse(SpecialCorrectMarksText.Trim(), out double sc1)) specialCorrect = sc1;
+                if (double.TryParse(SpecialCorrectMarksText.Trim(), out double parsedCorrect)) specialCorrect = parsedCorrect;
                 
                 double specialIncorrect = 0;
-                if (double.TryParse(SpecialIncorrectMarksText.Trim(), out double sc2)) specialIncorrect = sc2;
+                if (double.TryParse(SpecialIncorrectMarksText.Trim(), out double parsedIncorrect)) specialIncorrect = parsedIncorrect;
 
                 // Check duplicate
                 if (await _examRepository.ExistsAsync(_schoolId, yearTxt, examName, classTxt, subjectTxt, _editingExamId, "Subscription"))
