@@ -170,9 +170,8 @@ namespace TORLANIX.ViewModels.Traditional
             try
             {
                 string filterType = (_schoolId >= 5000) ? "Subscription" : null;
-                var data = await _examRepository.GetExamsAsync(_schoolId, filterType);
+                _examsTable = await _examRepository.GetExamsAsync(_schoolId, filterType);
 
-                _examsTable = data;
                 if (_examsTable != null)
                 {
                     foreach (DataRow row in _examsTable.Rows)
