@@ -289,8 +289,7 @@ namespace TORLANIX.ViewModels.Traditional
                         }
 
                         await _answerRepository.SaveAnswerKeysAsync(SelectedExam.Id, _schoolId, setToSave, filteredAnswers);
-                        var filteredCount = filteredAnswers.Count;
-                        summaryLines.Add($"File {fileIdx} ({fileName}): Set {setToSave} - {filteredCount} answers.");
+                        summaryLines.Add($"File {fileIdx} ({fileName}): Set {setToSave} - {filteredAnswers.Count} answers.");
                         savedAny = true;
                         fileIdx++;
                     }
@@ -309,8 +308,8 @@ namespace TORLANIX.ViewModels.Traditional
                 else
                 {
                     ImportStatusText = "Last Import: FAILED";
-                    var emptySummary = string.Join("\n", summaryLines);
-                    MessageBox.Show($"Recognition failed to find valid data.\n\nDetails:\n{emptySummary}", "No Data Found", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    var failureSummary = string.Join("\n", summaryLines);
+                    MessageBox.Show($"Recognition failed to find valid data.\n\nDetails:\n{failureSummary}", "No Data Found", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex) { ExceptionHandler.Handle(ex); }
