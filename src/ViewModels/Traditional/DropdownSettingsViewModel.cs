@@ -100,7 +100,7 @@ namespace TORLANIX.ViewModels.Traditional
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "[DropdownSettings] Academic year normalization in DB skipped");
+                Log.Warning(ex, "[DropdownSettings] Academic year normalization in DB skipped");
             }
         }
 
@@ -223,7 +223,7 @@ namespace TORLANIX.ViewModels.Traditional
                 {
                     var maxOrderSql = "SELECT MAX(SortOrder) FROM Classes WHERE SchoolId = @SchoolId";
                     var maxOrderObj = _databaseService.ExecuteScalar(maxOrderSql, new[] { new SqliteParameter("@SchoolId", _schoolId) });
-                    sortOrder = (maxOrderObj != null && maxOrderObj != DBNull.Value && int.TryParse(maxOrderObj.ToString(), out int maxO)) ? maxO + 1 : 1;
+                    sortOrder = (maxOrderObj != null && maxOrderObj != DBNull.Value && int.TryParse(maxOrderObj.ToString(), out int maxOrder)) ? maxOrder + 1 : 1;
                 }
 
                 var insertSql = "INSERT INTO Classes (ClassName, SortOrder, SchoolId) VALUES (@Name, @SortOrder, @SchoolId)";
@@ -555,12 +555,12 @@ namespace TORLANIX.ViewModels.Traditional
             var optionsUrl = _apiSettingsOptions.Value.LocalServerUrl?.Trim();
             if (!string.IsNullOrEmpty(optionsUrl))
                 return optionsUrl.TrimEnd('/');
-            return System.Windows.Application.Current?.Properties["BaseUrl"]?.ToString()?.TrimEnd('/') ?? "https://omr-server.example";
+            return Application.Current?.Properties["BaseUrl"]?.ToString()?.TrimEnd('/') ?? "https://omr-server.example";
         }
 
         private string GetAppSecret()
         {
-            return System.Windows.Application.Current?.Properties["MobileAppKey"]?.ToString() ?? "";
+            return Application.Current?.Properties["MobileAppKey"]?.ToString() ?? "";
         }
 
         private async Task SyncFromApiAsync(string itemType, string? academicYear = null, string? className = null)
@@ -661,7 +661,7 @@ namespace TORLANIX.ViewModels.Traditional
                 }
                 catch (Exception ex)
                 {
-                    Serilog.Log.Warning(ex, "[DropdownSettings] Master endpoint unavailable, falling back to itemDropDownList");
+                    Log.Warning(ex, "[DropdownSettings] Master endpoint unavailable, falling back to itemDropDownList");
                 }
 
                 // 2. Fallback: If getOmrDropdownMaster is unavailable on server, use legacy itemDropDownList
@@ -820,7 +820,7 @@ namespace TORLANIX.ViewModels.Traditional
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "[DropdownSettings] Fallback fetch failed for {ItemType}", itemType);
+                Log.Warning(ex, "[DropdownSettings] Fallback fetch failed for {ItemType}", itemType);
             }
             return results;
         }
@@ -918,7 +918,7 @@ namespace TORLANIX.ViewModels.Traditional
                 }
                 catch (Exception ex)
                 {
-                    Serilog.Log.Warning(ex, "[DropdownSettings] Failed to query Classes for modal list");
+                    Log.Warning(ex, "[DropdownSettings] Failed to query Classes for modal list");
                 }
             }
 
@@ -1029,7 +1029,7 @@ namespace TORLANIX.ViewModels.Traditional
                         {
                             var maxOrderSql = "SELECT MAX(SortOrder) FROM Classes WHERE SchoolId = @SchoolId";
                             var maxOrderObj = _databaseService.ExecuteScalar(maxOrderSql, new[] { new SqliteParameter("@SchoolId", _schoolId) });
-                            int sortOrder = (maxOrderObj != null && maxOrderObj != DBNull.Value && int.TryParse(maxOrderObj.ToString(), out int maxO)) ? maxO + 1 : 1;
+                            int sortOrder = (maxOrderObj != null && maxOrderObj != DBNull.Value && int.TryParse(maxOrderObj.ToString(), out int maxOrder)) ? maxOrder + 1 : 1;
 
                             var insertClsSql = "INSERT INTO Classes (ClassName, SortOrder, SchoolId) VALUES (@Cls, @SortOrder, @SchoolId)";
                             _databaseService.ExecuteNonQuery(insertClsSql, new[] { 
@@ -1180,7 +1180,7 @@ namespace TORLANIX.ViewModels.Traditional
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "[DropdownSettings] Failed to deduplicate {Table}", table);
+                Log.Warning(ex, "[DropdownSettings] Failed to deduplicate {Table}", table);
             }
         }
 
