@@ -107,7 +107,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                     if (targetClassSort == 0)
                     {
                         var maxSortObj = _databaseService.ExecuteScalar("SELECT MAX(SortOrder) FROM Classes WHERE SchoolId = @SchoolId", new List<Microsoft.Data.Sqlite.SqliteParameter> { new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId) });
-                        targetClassSort = (maxSortObj != null && maxSortObj != DBNull.Value && int.TryParse(maxSortObj.ToString(), out int ms)) ? ms + 1 : 1;
+                        targetClassSort = (maxSortObj != null && maxSortObj != DBNull.Value && int.TryParse(maxSortObj.ToString(), out int maxSort)) ? maxSort + 1 : 1;
                     }
                     _databaseService.ExecuteNonQuery("INSERT INTO Classes (ClassName, SortOrder, SchoolId) VALUES (@C, @S, @SchoolId)", new List<Microsoft.Data.Sqlite.SqliteParameter> {
                         new Microsoft.Data.Sqlite.SqliteParameter("@C", cleanClass),
@@ -151,7 +151,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                             if (targetClassSort == 0)
                             {
                                 var maxSortObj = _databaseService.ExecuteScalar("SELECT MAX(SortOrder) FROM Classes WHERE SchoolId = @SchoolId", new List<Microsoft.Data.Sqlite.SqliteParameter> { new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId) });
-                                targetClassSort = (maxSortObj != null && maxSortObj != DBNull.Value && int.TryParse(maxSortObj.ToString(), out int ms)) ? ms + 1 : 1;
+                                targetClassSort = (maxSortObj != null && maxSortObj != DBNull.Value && int.TryParse(maxSortObj.ToString(), out int maxSort)) ? maxSort + 1 : 1;
                             }
                             _databaseService.ExecuteNonQuery("INSERT INTO Classes (ClassName, SortOrder, SchoolId) VALUES (@C, @S, @SchoolId)", new List<Microsoft.Data.Sqlite.SqliteParameter> {
                                 new Microsoft.Data.Sqlite.SqliteParameter("@C", cStr),
@@ -290,7 +290,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                               WHERE (ExamName = @Name COLLATE NOCASE 
                                      OR TRIM(RTRIM(ExamName, '. ,-_:;')) = @Name COLLATE NOCASE) 
                               AND SchoolId = @SchoolId LIMIT 1",
-                                    new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter>
+                                    new List<Microsoft.Data.Sqlite.SqliteParameter>
                                     {
                                         new Microsoft.Data.Sqlite.SqliteParameter("@Name", cleaned),
                                         new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId)
@@ -298,7 +298,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                                 if (nameExists == null || nameExists == DBNull.Value)
                                 {
                                     _databaseService.ExecuteNonQuery("INSERT INTO MasterExamNames (ExamName, SchoolId) VALUES (@Name, @SchoolId)",
-                                        new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter>
+                                        new List<Microsoft.Data.Sqlite.SqliteParameter>
                                         {
                                             new Microsoft.Data.Sqlite.SqliteParameter("@Name", cleaned),
                                             new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId)
@@ -322,7 +322,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                         if (!string.IsNullOrWhiteSpace(rawName))
                         {
                             var countCheck = _databaseService.ExecuteScalar("SELECT COUNT(*) FROM Subjects WHERE SubjectName = @Name COLLATE NOCASE AND SchoolId = @SchoolId",
-                                new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter>
+                                new List<Microsoft.Data.Sqlite.SqliteParameter>
                                 {
                                     new Microsoft.Data.Sqlite.SqliteParameter("@Name", rawName),
                                     new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId)
@@ -330,7 +330,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                             if (Convert.ToInt32(countCheck ?? 0) == 0)
                             {
                                 _databaseService.ExecuteNonQuery("INSERT INTO Subjects (SubjectName, SchoolId) VALUES (@Name, @SchoolId)",
-                                    new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter>
+                                    new List<Microsoft.Data.Sqlite.SqliteParameter>
                                     {
                                         new Microsoft.Data.Sqlite.SqliteParameter("@Name", rawName),
                                         new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId)
@@ -357,12 +357,12 @@ public partial class TraditionalStudentListViewModel : ObservableObject
         try
         {
             string sql = $"SELECT Id, {column} as Name FROM {table} WHERE SchoolId = @SchoolId ORDER BY Id ASC";
-            var dt = _databaseService.ExecuteQuery(sql, new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter> { new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId) });
+            var dt = _databaseService.ExecuteQuery(sql, new List<Microsoft.Data.Sqlite.SqliteParameter> { new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId) });
 
-            var seenNames = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var duplicateIds = new System.Collections.Generic.List<int>();
+            var seenNames = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var duplicateIds = new List<int>();
 
-            foreach (System.Data.DataRow row in dt.Rows)
+            foreach (DataRow row in dt.Rows)
             {
                 int id = Convert.ToInt32(row["Id"]);
                 string name = row["Name"]?.ToString() ?? "";
@@ -387,7 +387,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                     seenNames[cleaned] = id;
                     if (name != cleaned)
                     {
-                        _databaseService.ExecuteNonQuery($"UPDATE {table} SET {column} = @Name WHERE Id = @Id", new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter> {
+                        _databaseService.ExecuteNonQuery($"UPDATE {table} SET {column} = @Name WHERE Id = @Id", new List<Microsoft.Data.Sqlite.SqliteParameter> {
                             new Microsoft.Data.Sqlite.SqliteParameter("@Name", cleaned),
                             new Microsoft.Data.Sqlite.SqliteParameter("@Id", id)
                         });
@@ -397,7 +397,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
 
             foreach (int dupId in duplicateIds)
             {
-                _databaseService.ExecuteNonQuery("DELETE FROM " + table + " WHERE Id = @Id", new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter> {
+                _databaseService.ExecuteNonQuery("DELETE FROM " + table + " WHERE Id = @Id", new List<Microsoft.Data.Sqlite.SqliteParameter> {
                     new Microsoft.Data.Sqlite.SqliteParameter("@Id", dupId)
                 });
             }
