@@ -418,7 +418,7 @@ public partial class TraditionalStudentListViewModel : ObservableObject
             foreach (var exam in targetExams)
             {
                 string examYear = exam.AcademicYear?.Trim() ?? "";
-                string nY = examYear.StartsWith("Y", StringComparison.OrdinalIgnoreCase) ? examYear.Substring(1).Trim() : examYear;
+                string normalizedYear = examYear.StartsWith("Y", StringComparison.OrdinalIgnoreCase) ? examYear.Substring(1).Trim() : examYear;
                 string examClass = exam.ClassName?.Trim() ?? "";
 
                 string q = @"
@@ -427,11 +427,11 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                         WHERE SchoolId = @SchoolId";
                 var p = new List<SqliteParameter> { new SqliteParameter("@SchoolId", _schoolId) };
 
-                if (!string.IsNullOrEmpty(nY))
+                if (!string.IsNullOrEmpty(normalizedYear))
                 {
                     q += " AND (AcademicYear = @Y1 OR AcademicYear = @Y2)";
-                    p.Add(new SqliteParameter("@Y1", nY));
-                    p.Add(new SqliteParameter("@Y2", "Y" + nY));
+                    p.Add(new SqliteParameter("@Y1", normalizedYear));
+                    p.Add(new SqliteParameter("@Y2", "Y" + normalizedYear));
                 }
 
                 if (!string.IsNullOrEmpty(examClass))
@@ -503,9 +503,9 @@ public partial class TraditionalStudentListViewModel : ObservableObject
                         correctName = studentData.Name;
                         if (string.IsNullOrEmpty(correctRoll) && !string.IsNullOrEmpty(studentData.Roll)) correctRoll = studentData.Roll;
                     }
-                    else if (!string.IsNullOrEmpty(cleanCurRoll) && cleanCurRoll != "0" && mapByRoll.TryGetValue(cleanCurRoll, out var rollMap))
+                    else if (!string.IsNullOrEmpty(cleanCurRoll) && cleanCurRoll != "0" && mapByRoll.TryGetValue(cleanCurRoll, out var studentByRoll))
                     {
-                        correctName = rollMap.Name;
+                        correctName = studentByRoll.Name;
                     }
 
                     if (!string.IsNullOrEmpty(correctName))
