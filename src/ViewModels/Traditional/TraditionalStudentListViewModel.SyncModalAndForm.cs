@@ -56,10 +56,10 @@ namespace TORLANIX.ViewModels.Traditional
 
                             // Academic Years
                             var modalYears = new List<string> { "All" };
-                            if (response["academicYears"] is JArray aysArray)
+                            if (response["academicYears"] is JArray academicYearsArray)
                             {
                                 var distinctYears = new List<string>();
-                                foreach (var item in aysArray)
+                                foreach (var item in academicYearsArray)
                                 {
                                     string y = item?.ToString()?.Trim() ?? "";
                                     if (!string.IsNullOrWhiteSpace(y))
