@@ -20,7 +20,7 @@ namespace TORLANIX.ViewModels.Traditional
         internal static string GetCellText(global::ClosedXML.Excel.IXLCell cell)
         {
             if (cell == null || cell.IsEmpty()) return string.Empty;
-            try { global::ClosedXML.Excel.XLCellValue cellValue = cell.Value; return cellValue.ToString().Trim(); }
+            try { return cell.Value.ToString().Trim(); }
             catch
             {
                 try { return cell.GetFormattedString(null).Trim(); }
