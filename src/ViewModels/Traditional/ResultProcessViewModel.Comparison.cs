@@ -34,7 +34,7 @@ namespace TORLANIX.ViewModels.Traditional
         {
             if (SavedResults == null || SelectedExam == null) return;
 
-                        try
+            try
             {
                 using (PdfWriter writer = new PdfWriter(filePath))
                 {
@@ -44,61 +44,60 @@ namespace TORLANIX.ViewModels.Traditional
                         {
                             document.SetMargins(20, 20, 20, 20);
 
-                        
-                        PdfFont boldFont = PdfFontFactory.CreateFont(iText.IO.Font.Constants.StandardFonts.HELVETICA_BOLD);
-                        PdfFont italicFont = PdfFontFactory.CreateFont(iText.IO.Font.Constants.StandardFonts.HELVETICA_OBLIQUE);
+                            PdfFont boldFont = PdfFontFactory.CreateFont(iText.IO.Font.Constants.StandardFonts.HELVETICA_BOLD);
+                            PdfFont italicFont = PdfFontFactory.CreateFont(iText.IO.Font.Constants.StandardFonts.HELVETICA_OBLIQUE);
 
-                        document.Add(new Paragraph(new Text(TORLANIX.Utils.Session.SchoolName).SetFont(boldFont))
-                            .SetTextAlignment(TextAlignment.CENTER)
-                            .SetFontSize(14));
+                            document.Add(new Paragraph(new Text(Session.SchoolName).SetFont(boldFont))
+                                .SetTextAlignment(TextAlignment.CENTER)
+                                .SetFontSize(14));
 
-                        document.Add(new Paragraph(SelectedExam.DisplayText)
-                            .SetTextAlignment(TextAlignment.CENTER)
-                            .SetFontSize(10));
+                            document.Add(new Paragraph(SelectedExam.DisplayText)
+                                .SetTextAlignment(TextAlignment.CENTER)
+                                .SetFontSize(10));
 
-                        document.Add(new Paragraph(new Text("Result Sheet").SetFont(boldFont))
-                            .SetTextAlignment(TextAlignment.CENTER)
-                            .SetFontSize(12).SetMarginBottom(8));
+                            document.Add(new Paragraph(new Text("Result Sheet").SetFont(boldFont))
+                                .SetTextAlignment(TextAlignment.CENTER)
+                                .SetFontSize(12).SetMarginBottom(8));
 
-                        var dt = SavedResults.ToTable();
+                            var dt = SavedResults.ToTable();
 
-                        // Columns: Sl, RegNo, Roll, Name, Set, Exam, Obt, Fill, Corr, Wrong, Neg
-                        var dataTable = new iText.Layout.Element.Table(UnitValue.CreatePercentArray(new float[] {
-                            0.7f, 1.8f, 1.8f, 2.5f, 0.7f, 1.2f, 1.2f, 1.2f, 1.2f, 1.2f, 1.2f 
-                        })).UseAllAvailableWidth().SetFontSize(8.5f);
+                            // Columns: Sl, RegNo, Roll, Name, Set, Exam, Obt, Fill, Corr, Wrong, Neg
+                            var dataTable = new iText.Layout.Element.Table(UnitValue.CreatePercentArray(new float[] {
+                                0.7f, 1.8f, 1.8f, 2.5f, 0.7f, 1.2f, 1.2f, 1.2f, 1.2f, 1.2f, 1.2f 
+                            })).UseAllAvailableWidth().SetFontSize(8.5f);
 
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Sl").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Reg No").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Roll").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Name").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Set").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Exam").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Obt.").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Fill").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Corr.").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Wrong").SetFont(boldFont))));
-                        dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Neg.").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Sl").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Reg No").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Roll").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Name").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Set").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Exam").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Obt.").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Fill").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Corr.").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Wrong").SetFont(boldFont))));
+                            dataTable.AddHeaderCell(new Cell().Add(new Paragraph(new Text("Neg.").SetFont(boldFont))));
 
-                        foreach (DataRow row in dt.Rows)
-                        {
-                            dataTable.AddCell(new Paragraph(row["Sl"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["StudentId"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["RollNo"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["StudentName"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["SetCode"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["FullMark"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["ObtainedMark"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["TotalBubbleFillup"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["CorrectAnswers"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["WrongAnswers"]?.ToString()));
-                            dataTable.AddCell(new Paragraph(row["NegativeMarks"]?.ToString()));
-                        }
+                            foreach (DataRow row in dt.Rows)
+                            {
+                                dataTable.AddCell(new Paragraph(row["Sl"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["StudentId"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["RollNo"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["StudentName"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["SetCode"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["FullMark"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["ObtainedMark"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["TotalBubbleFillup"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["CorrectAnswers"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["WrongAnswers"]?.ToString()));
+                                dataTable.AddCell(new Paragraph(row["NegativeMarks"]?.ToString()));
+                            }
 
-                        document.Add(dataTable);
+                            document.Add(dataTable);
 
-                        document.Add(new Paragraph(new Text($"\nGenerated on: {DateTime.Now:dd MMM yyyy HH:mm}").SetFont(italicFont))
-                            .SetTextAlignment(TextAlignment.RIGHT)
-                            .SetFontSize(9));
+                            document.Add(new Paragraph(new Text($"\nGenerated on: {DateTime.Now:dd MMM yyyy HH:mm}").SetFont(italicFont))
+                                .SetTextAlignment(TextAlignment.RIGHT)
+                                .SetFontSize(9));
                         }
                     }
                 }
@@ -328,8 +327,8 @@ namespace TORLANIX.ViewModels.Traditional
             // 2. Parse all saved OMR results and run matching
             var matchedStudentRegNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            int sL = 1;
-            int uL = 1;
+            int matchedSl = 1;
+            int unmatchedSl = 1;
 
             if (savedResults != null)
             {
@@ -373,7 +372,7 @@ namespace TORLANIX.ViewModels.Traditional
                         matchedStudentRegNumbers.Add(NormalizeId(matched.StudentId));
                         _allMatchedStudents.Add(new MatchedStudentItem
                         {
-                            Sl = sL++,
+                            Sl = matchedSl++,
                             ResultId = resId,
                             StudentId = matched.StudentId,
                             ScannedRegNo = scannedRegNo,
@@ -391,7 +390,7 @@ namespace TORLANIX.ViewModels.Traditional
                     {
                         _allUnmatchedOmrs.Add(new UnmatchedOmrItem
                         {
-                            Sl = uL++,
+                            Sl = unmatchedSl++,
                             ResultId = resId,
                             ScannedRegNo = scannedRegNo,
                             ScannedRollNo = scannedRoll,
@@ -410,8 +409,8 @@ namespace TORLANIX.ViewModels.Traditional
             }
 
             // 3. Calculate Attendance-Based Comparison Lists based on matched set
-            int aL = 1;
-            int pL = 1;
+            int absentSl = 1;
+            int rosterSl = 1;
 
             foreach (var std in registeredStudents)
             {
@@ -422,7 +421,7 @@ namespace TORLANIX.ViewModels.Traditional
                 {
                     _allAbsentStudents.Add(new AbsentStudentItem
                     {
-                        Sl = aL++,
+                        Sl = absentSl++,
                         StudentId = std.StudentId,
                         RollNo = std.RollNo,
                         StudentName = std.StudentName,
@@ -437,7 +436,7 @@ namespace TORLANIX.ViewModels.Traditional
                 var matchInfo = _allMatchedStudents.FirstOrDefault(m => NormalizeId(m.StudentId) == normId);
                 _allAttendanceRoster.Add(new AttendanceRosterItem
                 {
-                    Sl = pL++,
+                    Sl = rosterSl++,
                     StudentId = std.StudentId,
                     RollNo = std.RollNo,
                     StudentName = std.StudentName,
