@@ -739,8 +739,8 @@ namespace TORLANIX.ViewModels.Subscription
                     });
 
                     Application.Current?.Dispatcher.Invoke(() => LoadErrorsAsync());
-                    string remarksFail = entry.RollNo?.StartsWith("ERROR") ?? false ? "N/A" : (entry.RollNo ?? "N/A");
-                    return (false, "Flagged: " + result.Remarks, remarksFail, result.ObtainedMarks.ToString("F1"));
+                    string flaggedRoll = entry.RollNo?.StartsWith("ERROR") ?? false ? "N/A" : (entry.RollNo ?? "N/A");
+                    return (false, "Flagged: " + result.Remarks, flaggedRoll, result.ObtainedMarks.ToString("F1"));
                 }
 
                 string studentIdStr = entry.RegNo?.StartsWith("ERROR") ?? false ? "" : (entry.RegNo ?? "");

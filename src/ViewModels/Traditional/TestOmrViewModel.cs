@@ -210,16 +210,16 @@ namespace TORLANIX.ViewModels.Traditional
                 await ProcessTestOmrAsync();
 
                 // 4. Extract results
-                string dType = "N/A";
+                string detectedRoll = "N/A";
                 string template = await _examRepository.GetActiveTemplateAsync(_schoolId);
                 var batchResult = await Task.Run(() => OmrHelper.Recognize(new[] { testPath }, template, ThresholdValue, null, SelectedExam.TotalQuestions, "ShowInCorrection", true));
                 var firstEntry = batchResult?.Entries?.FirstOrDefault();
                 if (firstEntry != null)
                 {
-                    dType = firstEntry.RollNo?.StartsWith("ERROR") == true ? "N/A" : (firstEntry.RollNo ?? "N/A");
+                    detectedRoll = firstEntry.RollNo?.StartsWith("ERROR") == true ? "N/A" : (firstEntry.RollNo ?? "N/A");
                 }
 
-                return (true, "Diagnostics completed.", dType, "N/A");
+                return (true, "Diagnostics completed.", detectedRoll, "N/A");
             }
             catch (Exception ex)
             {
