@@ -142,10 +142,10 @@ namespace TORLANIX.ViewModels.Traditional
             {
                 await _errorRepository.UpsertErrorsBatchAsync(GetErrorTableName(), SelectedExam.Id!, _schoolId!, errorsBatch);
 
-                var uniqueErrorPaths = errorsBatch.Select(e => e.FilePath).Where(p => !string.IsNullOrEmpty(p)).ToList();
-                if (uniqueErrorPaths.Count > 0)
+                var errorPaths = errorsBatch.Select(e => e.FilePath).Where(p => !string.IsNullOrEmpty(p)).ToList();
+                if (errorPaths.Count > 0)
                 {
-                    foreach (var errorChunk in uniqueErrorPaths.Chunk(100))
+                    foreach (var errorChunk in errorPaths.Chunk(100))
                     {
                         var pNames = string.Join(",", errorChunk.Select((_, i) => $"@ep{i}"));
                         var ps = errorChunk.Select((p, i) => new Microsoft.Data.Sqlite.SqliteParameter($"@ep{i}", p)).ToList();

@@ -16,7 +16,7 @@ namespace TORLANIX.ViewModels.Traditional
 {
     public partial class ResultProcessViewModel : ObservableObject
     {
-        public async Task<(bool IsValid, string message, string flag, string studentNo)> ProcessEntryAsync(OmrHelper.OmrEntry entry)
+        public async Task<(bool IsValid, string message, string rollNo, string obtainedMark)> ProcessEntryAsync(OmrHelper.OmrEntry entry)
         {
             if (SelectedExam == null || SelectedExam.Id == -1)
                 return (false, "No exam selected.", "", "");
