@@ -1204,9 +1204,9 @@ namespace TORLANIX.ViewModels.Subscription
 
                                 string[] titleParts = SelectedExam.DisplayText.Split('|');
                                 string examTitle = titleParts.Length > 1 ? titleParts[1].Trim() : "Exam";
-                                string subject = titleParts.Length != 0 ? titleParts[0].Trim() : "";
+                                string academicYear = titleParts.Length != 0 ? titleParts[0].Trim() : "";
 
-                                string message = $"{name}, Student of Class {className}, {examTitle}-{subject}, " +
+                                string message = $"{name}, Student of Class {className}, {examTitle}-{academicYear}, " +
                                                  $"Total Question:{SelectedExam.TotalQuestions}, Fill Up:{bubbles}, " +
                                                  $"Correct:{correct}, Wrong:{wrong}, " +
                                                  $"Obtain Mark:{obtMark}, Negative Mark:{neg}";

@@ -304,10 +304,10 @@ namespace TORLANIX.ViewModels.Traditional
                                     : !string.IsNullOrWhiteSpace(SelectedExam.ClassName) ? SelectedExam.ClassName : "N/A";
 
                                 var parts = SelectedExam.DisplayText.Split('|');
-                                string subject = parts.Length > 1 ? parts[1].Trim() : "Exam";
-                                string examDate = parts.Length > 0 ? parts[0].Trim() : "";
+                                string examTitle = parts.Length > 1 ? parts[1].Trim() : "Exam";
+                                string academicYear = parts.Length > 0 ? parts[0].Trim() : "";
 
-                                string message = $"{name}, Student of Class {className}, {subject}-{examDate}, " +
+                                string message = $"{name}, Student of Class {className}, {examTitle}-{academicYear}, " +
                                                  $"Total Question:{SelectedExam.TotalQuestions}, Fill Up:{row["TotalBubbleFillup"]}, " +
                                                  $"Correct:{row["CorrectAnswers"]}, Wrong:{row["WrongAnswers"]}, " +
                                                  $"Obtain Mark:{row["ObtainedMark"]}, Negative Mark:{row["NegativeMarks"]}";
