@@ -214,8 +214,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                 .Replace("%", "[%]")
                 .Replace("*", "[*]");
                 
-            string filterStr = $"StudentId LIKE '%{sanitized}%' OR RollNo LIKE '%{sanitized}%' OR StudentName LIKE '%{sanitized}%' OR SetCode LIKE '%{sanitized}%' OR Remarks LIKE '%{sanitized}%'";
-            SavedResults.RowFilter = filterStr;
+            SavedResults.RowFilter = $"StudentId LIKE '%{sanitized}%' OR RollNo LIKE '%{sanitized}%' OR StudentName LIKE '%{sanitized}%' OR SetCode LIKE '%{sanitized}%' OR Remarks LIKE '%{sanitized}%'";
         }
         TotalOmrCount = SavedResults.Count;
     }
@@ -508,8 +507,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", row.DbId);
 
             int oldIndex = InvalidEntries.IndexOf(SelectedInvalidEntry);
-            var currentRow = row;
-            InvalidEntries.Remove(currentRow);
+            InvalidEntries.Remove(row);
             ErrorCountText = InvalidEntries.Count.ToString();
 
             if (InvalidEntries.Count > 0)
@@ -536,8 +534,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
         {
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", SelectedInvalidEntry.DbId);
             int oldIndex = InvalidEntries.IndexOf(SelectedInvalidEntry);
-            var currentRow = SelectedInvalidEntry;
-            InvalidEntries.Remove(currentRow);
+            InvalidEntries.Remove(SelectedInvalidEntry);
             ErrorCountText = InvalidEntries.Count.ToString();
 
             if (InvalidEntries.Count > 0)
