@@ -26,7 +26,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 // Sheet 1: Summary
                 var summarySheet = workbook.Worksheets.Add("Summary");
-                summarySheet.Cell(1, 1).Value = Utils.Session.SchoolName;
+                summarySheet.Cell(1, 1).Value = Session.SchoolName;
                 summarySheet.Range(1, 1, 1, 2).Merge().Style.Alignment.Horizontal = ClosedXML.Excel.XLAlignmentHorizontalValues.Center;
                 summarySheet.Cell(1, 1).Style.Font.Bold = true;
                 
@@ -195,11 +195,11 @@ namespace TORLANIX.ViewModels.Traditional
                 }
 
                 workbook.SaveAs(filePath);
-                Utils.Alert.Success("Full comparison report exported successfully.", "Success");
+                Alert.Success("Full comparison report exported successfully.", "Success");
             }
             catch (Exception ex)
             {
-                Utils.ExceptionHandler.Handle(ex);
+                ExceptionHandler.Handle(ex);
             }
         }
 
@@ -207,7 +207,7 @@ namespace TORLANIX.ViewModels.Traditional
         {
             if (SelectedExam == null || SelectedExam.Id == -1 || SavedResults == null || SavedResults.Count == 0)
             {
-                Utils.Alert.Warning("No results to send SMS.", "Warning");
+                Alert.Warning("No results to send SMS.", "Warning");
                 return;
             }
 
@@ -239,7 +239,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 var smsById = new Dictionary<string, (string Name, string Mobile, string ClassName)>(StringComparer.OrdinalIgnoreCase);
                 var smsByRoll = new Dictionary<string, (string Name, string Mobile, string ClassName)>(StringComparer.OrdinalIgnoreCase);
-                foreach (System.Data.DataRow sr in subStudentsTable.Rows)
+                foreach (DataRow sr in subStudentsTable.Rows)
                 {
                     string name = sr["StudentName"]?.ToString()?.Trim() ?? "";
                     string mobile = sr["MobileNo"]?.ToString()?.Trim() ?? "";
@@ -259,7 +259,7 @@ namespace TORLANIX.ViewModels.Traditional
                 int total = dt.Rows.Count;
                 if (total == 0)
                 {
-                    Utils.Alert.Warning("No results found to send SMS.", "Warning");
+                    Alert.Warning("No results found to send SMS.", "Warning");
                     return;
                 }
 
@@ -274,7 +274,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 await Task.Run(async () =>
                 {
-                    foreach (System.Data.DataRow row in dt.Rows)
+                    foreach (DataRow row in dt.Rows)
                     {
                         processedCount++;
                         try
@@ -335,11 +335,11 @@ namespace TORLANIX.ViewModels.Traditional
                     }
                 });
 
-                Utils.Alert.Success($"Successfully sent SMS to {sentCount} students.", "Success");
+                Alert.Success($"Successfully sent SMS to {sentCount} students.", "Success");
             }
             catch (Exception ex)
             {
-                Utils.ExceptionHandler.Handle(ex);
+                ExceptionHandler.Handle(ex);
             }
             finally
             {

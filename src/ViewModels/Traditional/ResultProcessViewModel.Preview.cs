@@ -185,9 +185,9 @@ namespace TORLANIX.ViewModels.Traditional
             }
 
             // Refresh the dashboard on the dispatcher
-            if (System.Windows.Application.Current?.Dispatcher != null)
+            if (Application.Current?.Dispatcher != null)
             {
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     await LoadSavedResultsAsync();
                 });
@@ -220,9 +220,9 @@ namespace TORLANIX.ViewModels.Traditional
                 });
             }
 
-            if (System.Windows.Application.Current?.Dispatcher != null)
+            if (Application.Current?.Dispatcher != null)
             {
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     SelectedSavedResult = null;
                     await LoadSavedResultsAsync();

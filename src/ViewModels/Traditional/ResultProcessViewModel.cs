@@ -126,7 +126,7 @@ namespace TORLANIX.ViewModels.Traditional
         private ProcessedResult? _selectedInvalidEntry;
 
         [ObservableProperty]
-        private System.Windows.Media.ImageSource? _selectedImageSource;
+        private ImageSource? _selectedImageSource;
 
         [ObservableProperty]
         private string _correctionToolTitle = "CORRECTION TOOL";
