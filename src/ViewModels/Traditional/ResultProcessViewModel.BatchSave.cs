@@ -140,7 +140,7 @@ namespace TORLANIX.ViewModels.Traditional
 
             if (errorsBatch.Count > 0)
             {
-                await _errorRepository.UpsertErrorsBatchAsync(GetErrorTableName(), SelectedExam.Id!, _schoolId!, errorsBatch);
+                await _errorRepository.UpsertErrorsBatchAsync(GetErrorTableName(), SelectedExam.Id, _schoolId, errorsBatch);
 
                 var errorPaths = errorsBatch.Select(e => e.FilePath).Where(p => !string.IsNullOrEmpty(p)).ToList();
                 if (errorPaths.Count > 0)
@@ -149,15 +149,15 @@ namespace TORLANIX.ViewModels.Traditional
                     {
                         var pNames = string.Join(",", errorChunk.Select((_, i) => $"@ep{i}"));
                         var ps = errorChunk.Select((p, i) => new Microsoft.Data.Sqlite.SqliteParameter($"@ep{i}", p)).ToList();
-                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@ExamId", SelectedExam.Id!));
-                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId!));
+                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@ExamId", SelectedExam.Id));
+                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId));
                         await _databaseService.ExecuteNonQueryAsync($"DELETE FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId AND ImagePath IN ({pNames})", ps);
                     }
                 }
             }
 
             if (successFilePaths.Count > 0)
-                await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id!, _schoolId!, successFilePaths);
+                await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id, _schoolId, successFilePaths);
 
             // Track OMR processed counter for limit enforcement
             await _settingsRepository.IncrementProcessedOmrCountAsync(Mode, omrResult.Entries.Count);

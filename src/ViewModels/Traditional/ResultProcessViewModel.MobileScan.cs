@@ -64,10 +64,9 @@ namespace TORLANIX.ViewModels.Traditional
                 // NO warning and NO error - save to Result table
                 string regToSave = !entry.RegNo?.StartsWith("ERROR") == true ? (entry.RegNo ?? "") : "";
                 string rollToSave = !entry.RollNo?.StartsWith("ERROR") == true ? (entry.RollNo ?? "") : "";
-                string headerNameStr = ""; 
 
                 await _resultRepository.UpsertResultAsync(
-                    SelectedExam.Id, _schoolId, regToSave, rollToSave, headerNameStr, entry.SetCode ?? "",
+                    SelectedExam.Id, _schoolId, regToSave, rollToSave, "", entry.SetCode ?? "",
                     processed.FullMarks, processed.ObtainedMarks, processed.CorrectCount, processed.WrongCount,
                     processed.NegMarks, entry.Answers?.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)) ?? 0,
                     processed.Status.ToString(), "", (IdentityType == 1), (entry.HasWarning ? 1 : 0), entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
