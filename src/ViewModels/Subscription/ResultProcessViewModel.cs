@@ -970,7 +970,7 @@ namespace TORLANIX.ViewModels.Subscription
                             string rawJson = SelectedSavedResult["RawAnswers"]?.ToString() ?? "";
                             if (!string.IsNullOrWhiteSpace(rawJson))
                             {
-                                rawAnswers = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(rawJson);
+                                rawAnswers = JsonConvert.DeserializeObject<Dictionary<string, string>>(rawJson);
                             }
                         }
 

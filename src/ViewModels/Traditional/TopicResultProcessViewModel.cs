@@ -345,7 +345,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             RollNo = entry.RollNo,
                             SetCode = entry.SetCode,
                             Remarks = processed.Remarks,
-                            RawAnswersJson = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers),
+                            RawAnswersJson = JsonConvert.SerializeObject(entry.Answers),
                             HasWarning = entry.HasWarning ? 1 : 0,
                             WarningDetails = entry.WarningDetails
                         });
@@ -370,7 +370,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             HasWarning = entry.HasWarning ? 1 : 0,
                             WarningDetails = entry.WarningDetails,
                             ImagePath = entry.ImagePath,
-                            RawAnswers = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers)
+                            RawAnswers = JsonConvert.SerializeObject(entry.Answers)
                         });
                     }
                 }
