@@ -651,15 +651,15 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     }
                     else
                     {
-                        double fm = SelectedSavedResult.Row.Table.Columns.Contains("FullMark") ? Convert.ToDouble(SelectedSavedResult["FullMark"]) : 0;
-                        double om = SelectedSavedResult.Row.Table.Columns.Contains("ObtainedMark") ? Convert.ToDouble(SelectedSavedResult["ObtainedMark"]) : 0;
-                        int tbf = SelectedSavedResult.Row.Table.Columns.Contains("TotalBubbleFillup") ? Convert.ToInt32(SelectedSavedResult["TotalBubbleFillup"]) : 0;
-                        int ca = SelectedSavedResult.Row.Table.Columns.Contains("CorrectAnswers") ? Convert.ToInt32(SelectedSavedResult["CorrectAnswers"]) : 0;
-                        int wa = SelectedSavedResult.Row.Table.Columns.Contains("WrongAnswers") ? Convert.ToInt32(SelectedSavedResult["WrongAnswers"]) : 0;
-                        double nm = SelectedSavedResult.Row.Table.Columns.Contains("NegativeMarks") ? Convert.ToDouble(SelectedSavedResult["NegativeMarks"]) : 0;
+                        double savedFullMark = SelectedSavedResult.Row.Table.Columns.Contains("FullMark") ? Convert.ToDouble(SelectedSavedResult["FullMark"]) : 0;
+                        double savedObtainedMark = SelectedSavedResult.Row.Table.Columns.Contains("ObtainedMark") ? Convert.ToDouble(SelectedSavedResult["ObtainedMark"]) : 0;
+                        int savedFillCount = SelectedSavedResult.Row.Table.Columns.Contains("TotalBubbleFillup") ? Convert.ToInt32(SelectedSavedResult["TotalBubbleFillup"]) : 0;
+                        int savedCorrect = SelectedSavedResult.Row.Table.Columns.Contains("CorrectAnswers") ? Convert.ToInt32(SelectedSavedResult["CorrectAnswers"]) : 0;
+                        int savedWrong = SelectedSavedResult.Row.Table.Columns.Contains("WrongAnswers") ? Convert.ToInt32(SelectedSavedResult["WrongAnswers"]) : 0;
+                        double savedNegMarks = SelectedSavedResult.Row.Table.Columns.Contains("NegativeMarks") ? Convert.ToDouble(SelectedSavedResult["NegativeMarks"]) : 0;
 
                         await _resultRepository.UpsertResultAsync(
-                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, fm, om, ca, wa, nm, tbf, "VALID", remarks, IdentityType == 1, 0, warningDetails, imagePath ?? "", "");
+                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, savedFullMark, savedObtainedMark, savedCorrect, savedWrong, savedNegMarks, savedFillCount, "VALID", remarks, IdentityType == 1, 0, warningDetails, imagePath ?? "", "");
                     }
                 }
                 if (Application.Current?.Dispatcher != null)
