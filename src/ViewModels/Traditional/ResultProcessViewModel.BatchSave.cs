@@ -19,7 +19,7 @@ namespace TORLANIX.ViewModels.Traditional
     public partial class ResultProcessViewModel : ObservableObject
     {
         // ==================================================================================
-        // BATCH RESULT SAVE (uses _resultRepository per MVVM pattern)
+        // BATCH RESULT SAVE
         // ==================================================================================
         private async Task SaveResultsBatchAsync(string[] selectedFiles, bool enforceStudentMatching,
             Dictionary<string, StudentItem> studentMapByNormId, Dictionary<string, StudentItem> studentMapByNormRoll, string cls)
