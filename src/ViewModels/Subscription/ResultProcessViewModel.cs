@@ -739,8 +739,8 @@ namespace TORLANIX.ViewModels.Subscription
                     });
 
                     Application.Current?.Dispatcher.Invoke(() => LoadErrorsAsync());
-                    string remarksFail = entry.RollNo?.StartsWith("ERROR") ?? false ? "N/A" : (entry.RollNo ?? "N/A");
-                    return (false, "Flagged: " + result.Remarks, remarksFail, result.ObtainedMarks.ToString("F1"));
+                    string flaggedRoll = entry.RollNo?.StartsWith("ERROR") ?? false ? "N/A" : (entry.RollNo ?? "N/A");
+                    return (false, "Flagged: " + result.Remarks, flaggedRoll, result.ObtainedMarks.ToString("F1"));
                 }
 
                 string studentIdStr = entry.RegNo?.StartsWith("ERROR") ?? false ? "" : (entry.RegNo ?? "");
@@ -970,7 +970,7 @@ namespace TORLANIX.ViewModels.Subscription
                             string rawJson = SelectedSavedResult["RawAnswers"]?.ToString() ?? "";
                             if (!string.IsNullOrWhiteSpace(rawJson))
                             {
-                                rawAnswers = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(rawJson);
+                                rawAnswers = JsonConvert.DeserializeObject<Dictionary<string, string>>(rawJson);
                             }
                         }
 
@@ -1204,9 +1204,9 @@ namespace TORLANIX.ViewModels.Subscription
 
                                 string[] titleParts = SelectedExam.DisplayText.Split('|');
                                 string examTitle = titleParts.Length > 1 ? titleParts[1].Trim() : "Exam";
-                                string subject = titleParts.Length != 0 ? titleParts[0].Trim() : "";
+                                string academicYear = titleParts.Length != 0 ? titleParts[0].Trim() : "";
 
-                                string message = $"{name}, Student of Class {className}, {examTitle}-{subject}, " +
+                                string message = $"{name}, Student of Class {className}, {examTitle}-{academicYear}, " +
                                                  $"Total Question:{SelectedExam.TotalQuestions}, Fill Up:{bubbles}, " +
                                                  $"Correct:{correct}, Wrong:{wrong}, " +
                                                  $"Obtain Mark:{obtMark}, Negative Mark:{neg}";

@@ -19,7 +19,7 @@ namespace TORLANIX.ViewModels.Traditional
     public partial class ResultProcessViewModel : ObservableObject
     {
         // ==================================================================================
-        // BATCH RESULT SAVE (uses _resultRepository per MVVM pattern)
+        // BATCH RESULT SAVE
         // ==================================================================================
         private async Task SaveResultsBatchAsync(string[] selectedFiles, bool enforceStudentMatching,
             Dictionary<string, StudentItem> studentMapByNormId, Dictionary<string, StudentItem> studentMapByNormRoll, string cls)
@@ -140,24 +140,24 @@ namespace TORLANIX.ViewModels.Traditional
 
             if (errorsBatch.Count > 0)
             {
-                await _errorRepository.UpsertErrorsBatchAsync(GetErrorTableName(), SelectedExam.Id!, _schoolId!, errorsBatch);
+                await _errorRepository.UpsertErrorsBatchAsync(GetErrorTableName(), SelectedExam.Id, _schoolId, errorsBatch);
 
-                var uniqueErrorPaths = errorsBatch.Select(e => e.FilePath).Where(p => !string.IsNullOrEmpty(p)).ToList();
-                if (uniqueErrorPaths.Count > 0)
+                var errorPaths = errorsBatch.Select(e => e.FilePath).Where(p => !string.IsNullOrEmpty(p)).ToList();
+                if (errorPaths.Count > 0)
                 {
-                    foreach (var errorChunk in uniqueErrorPaths.Chunk(100))
+                    foreach (var errorChunk in errorPaths.Chunk(100))
                     {
                         var pNames = string.Join(",", errorChunk.Select((_, i) => $"@ep{i}"));
                         var ps = errorChunk.Select((p, i) => new Microsoft.Data.Sqlite.SqliteParameter($"@ep{i}", p)).ToList();
-                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@ExamId", SelectedExam.Id!));
-                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId!));
+                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@ExamId", SelectedExam.Id));
+                        ps.Add(new Microsoft.Data.Sqlite.SqliteParameter("@SchoolId", _schoolId));
                         await _databaseService.ExecuteNonQueryAsync($"DELETE FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId AND ImagePath IN ({pNames})", ps);
                     }
                 }
             }
 
             if (successFilePaths.Count > 0)
-                await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id!, _schoolId!, successFilePaths);
+                await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id, _schoolId, successFilePaths);
 
             // Track OMR processed counter for limit enforcement
             await _settingsRepository.IncrementProcessedOmrCountAsync(Mode, omrResult.Entries.Count);

@@ -214,8 +214,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                 .Replace("%", "[%]")
                 .Replace("*", "[*]");
                 
-            string filterStr = $"StudentId LIKE '%{sanitized}%' OR RollNo LIKE '%{sanitized}%' OR StudentName LIKE '%{sanitized}%' OR SetCode LIKE '%{sanitized}%' OR Remarks LIKE '%{sanitized}%'";
-            SavedResults.RowFilter = filterStr;
+            SavedResults.RowFilter = $"StudentId LIKE '%{sanitized}%' OR RollNo LIKE '%{sanitized}%' OR StudentName LIKE '%{sanitized}%' OR SetCode LIKE '%{sanitized}%' OR Remarks LIKE '%{sanitized}%'";
         }
         TotalOmrCount = SavedResults.Count;
     }
@@ -346,7 +345,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             RollNo = entry.RollNo,
                             SetCode = entry.SetCode,
                             Remarks = processed.Remarks,
-                            RawAnswersJson = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers),
+                            RawAnswersJson = JsonConvert.SerializeObject(entry.Answers),
                             HasWarning = entry.HasWarning ? 1 : 0,
                             WarningDetails = entry.WarningDetails
                         });
@@ -371,7 +370,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             HasWarning = entry.HasWarning ? 1 : 0,
                             WarningDetails = entry.WarningDetails,
                             ImagePath = entry.ImagePath,
-                            RawAnswers = Newtonsoft.Json.JsonConvert.SerializeObject(entry.Answers)
+                            RawAnswers = JsonConvert.SerializeObject(entry.Answers)
                         });
                     }
                 }
@@ -508,8 +507,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", row.DbId);
 
             int oldIndex = InvalidEntries.IndexOf(SelectedInvalidEntry);
-            var currentRow = row;
-            InvalidEntries.Remove(currentRow);
+            InvalidEntries.Remove(row);
             ErrorCountText = InvalidEntries.Count.ToString();
 
             if (InvalidEntries.Count > 0)
@@ -536,8 +534,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
         {
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", SelectedInvalidEntry.DbId);
             int oldIndex = InvalidEntries.IndexOf(SelectedInvalidEntry);
-            var currentRow = SelectedInvalidEntry;
-            InvalidEntries.Remove(currentRow);
+            InvalidEntries.Remove(SelectedInvalidEntry);
             ErrorCountText = InvalidEntries.Count.ToString();
 
             if (InvalidEntries.Count > 0)
@@ -654,15 +651,15 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     }
                     else
                     {
-                        double fm = SelectedSavedResult.Row.Table.Columns.Contains("FullMark") ? Convert.ToDouble(SelectedSavedResult["FullMark"]) : 0;
-                        double om = SelectedSavedResult.Row.Table.Columns.Contains("ObtainedMark") ? Convert.ToDouble(SelectedSavedResult["ObtainedMark"]) : 0;
-                        int tbf = SelectedSavedResult.Row.Table.Columns.Contains("TotalBubbleFillup") ? Convert.ToInt32(SelectedSavedResult["TotalBubbleFillup"]) : 0;
-                        int ca = SelectedSavedResult.Row.Table.Columns.Contains("CorrectAnswers") ? Convert.ToInt32(SelectedSavedResult["CorrectAnswers"]) : 0;
-                        int wa = SelectedSavedResult.Row.Table.Columns.Contains("WrongAnswers") ? Convert.ToInt32(SelectedSavedResult["WrongAnswers"]) : 0;
-                        double nm = SelectedSavedResult.Row.Table.Columns.Contains("NegativeMarks") ? Convert.ToDouble(SelectedSavedResult["NegativeMarks"]) : 0;
+                        double savedFullMark = SelectedSavedResult.Row.Table.Columns.Contains("FullMark") ? Convert.ToDouble(SelectedSavedResult["FullMark"]) : 0;
+                        double savedObtainedMark = SelectedSavedResult.Row.Table.Columns.Contains("ObtainedMark") ? Convert.ToDouble(SelectedSavedResult["ObtainedMark"]) : 0;
+                        int savedFillCount = SelectedSavedResult.Row.Table.Columns.Contains("TotalBubbleFillup") ? Convert.ToInt32(SelectedSavedResult["TotalBubbleFillup"]) : 0;
+                        int savedCorrect = SelectedSavedResult.Row.Table.Columns.Contains("CorrectAnswers") ? Convert.ToInt32(SelectedSavedResult["CorrectAnswers"]) : 0;
+                        int savedWrong = SelectedSavedResult.Row.Table.Columns.Contains("WrongAnswers") ? Convert.ToInt32(SelectedSavedResult["WrongAnswers"]) : 0;
+                        double savedNegMarks = SelectedSavedResult.Row.Table.Columns.Contains("NegativeMarks") ? Convert.ToDouble(SelectedSavedResult["NegativeMarks"]) : 0;
 
                         await _resultRepository.UpsertResultAsync(
-                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, fm, om, ca, wa, nm, tbf, "VALID", remarks, IdentityType == 1, 0, warningDetails, imagePath ?? "", "");
+                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, savedFullMark, savedObtainedMark, savedCorrect, savedWrong, savedNegMarks, savedFillCount, "VALID", remarks, IdentityType == 1, 0, warningDetails, imagePath ?? "", "");
                     }
                 }
                 if (Application.Current?.Dispatcher != null)
