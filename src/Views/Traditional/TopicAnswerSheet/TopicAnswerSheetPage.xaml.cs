@@ -217,8 +217,8 @@ namespace TORLANIX.Views.Traditional.TopicAnswerSheet
                         }
 
                         AnswerRepository.SaveAnswerKeys(choice.Id, schoolId, setLabel, dict);
-                        int qAdaeded = dict.Count;
-                        summaryLines.Add($"File {fileIdx} ({fileName}): Set {setLabel} - {qAdaeded} answers.");
+                        int addedCount = dict.Count;
+                        summaryLines.Add($"File {fileIdx} ({fileName}): Set {setLabel} - {addedCount} answers.");
                         anySuccess = true;
                         fileIdx++;
                     }
