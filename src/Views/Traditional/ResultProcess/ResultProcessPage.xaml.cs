@@ -15,7 +15,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
     {
         private readonly ResultProcessViewModel _viewModel;
         private readonly int _schoolId;
-        private System.Windows.Point? lastMousePos;
+        private Point? lastMousePos;
 
         public ResultProcessPage(int schoolId) : this(App.AppHost.Services.GetRequiredService<ResultProcessViewModel>(), schoolId) { }
 
@@ -108,7 +108,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SavedResults == null || _viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Results_{_viewModel.SelectedExam.DisplayText.Replace("|", "_")}.xlsx"
@@ -116,7 +116,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -126,7 +126,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportPdf_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SavedResults == null || _viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "PDF Document|*.pdf",
                 FileName = $"Results_{_viewModel.SelectedExam.Id}.pdf"
@@ -134,7 +134,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportPdfCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -144,7 +144,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportAbsentExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Absent_Students_{_viewModel.SelectedExam.DisplayText.Replace("|", "_").Trim()}.xlsx"
@@ -152,7 +152,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportAbsentStudentsExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -162,7 +162,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportComparisonExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Exam_Comparison_{_viewModel.SelectedExam.DisplayText.Replace("|", "_").Trim()}.xlsx"
@@ -170,7 +170,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportFullComparisonExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -180,7 +180,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportUnmatchedExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Unmatched_OMRs_{_viewModel.SelectedExam.DisplayText.Replace("|", "_").Trim()}.xlsx"
@@ -188,7 +188,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportUnmatchedOmrsExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -198,7 +198,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportMatchedExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Present_Students_{_viewModel.SelectedExam.DisplayText.Replace("|", "_").Trim()}.xlsx"
@@ -206,7 +206,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportMatchedStudentsExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
@@ -216,7 +216,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
         private void btnExportRosterExcel_Click(object sender, RoutedEventArgs e)
         {
             if (_viewModel.SelectedExam == null) return;
-            var sfd = new Microsoft.Win32.SaveFileDialog
+            var sfd = new SaveFileDialog
             {
                 Filter = "Excel Workbook|*.xlsx",
                 FileName = $"Attendance_Roster_{_viewModel.SelectedExam.DisplayText.Replace("|", "_").Trim()}.xlsx"
@@ -224,7 +224,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             if (sfd.ShowDialog() == true)
             {
                 _viewModel.ExportAttendanceRosterExcelCommand.Execute(sfd.FileName);
-                if (System.IO.File.Exists(sfd.FileName))
+                if (File.Exists(sfd.FileName))
                 {
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
                 }
