@@ -38,8 +38,7 @@ public partial class TopicResultProcessPage : UserControl
 
         if (openFileDialog.ShowDialog() == true)
         {
-            int idType = rbReg.IsChecked == true ? 0 : (rbRoll.IsChecked == true ? 1 : 2);
-            _viewModel.IdentityType = idType;
+            _viewModel.IdentityType = rbReg.IsChecked == true ? 0 : (rbRoll.IsChecked == true ? 1 : 2);
             
             await _viewModel.BrowseAndProcessCommand.ExecuteAsync(openFileDialog.FileNames);
             
@@ -94,9 +93,9 @@ public partial class TopicResultProcessPage : UserControl
         }
     }
 
-    private async void TabControl_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private async void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (e.OriginalSource is System.Windows.Controls.TabControl && tabViewResult != null && tabViewResult.IsSelected)
+        if (e.OriginalSource is TabControl && tabViewResult != null && tabViewResult.IsSelected)
         {
             await _viewModel.LoadSavedResultsAsync();
         }
@@ -119,7 +118,7 @@ public partial class TopicResultProcessPage : UserControl
         rotTransform.Angle = (rotTransform.Angle + 90) % 360;
     }
 
-    private System.Windows.Point lastMousePos;
+    private Point lastMousePos;
     private double lastHorizontalOffset;
     private double lastVerticalOffset;
 
@@ -145,7 +144,7 @@ public partial class TopicResultProcessPage : UserControl
     {
         if (svOmr.IsMouseCaptured)
         {
-            System.Windows.Point currentPos = e.GetPosition(svOmr);
+            Point currentPos = e.GetPosition(svOmr);
             double deltaX = currentPos.X - lastMousePos.X;
             double deltaY = currentPos.Y - lastMousePos.Y;
 
