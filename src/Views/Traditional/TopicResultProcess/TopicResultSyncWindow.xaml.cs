@@ -32,10 +32,10 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
                        as IOptions<ApiSettingsOptions>;
             var resolved = opts?.Value?.LocalServerUrl?.Trim();
             _baseUrl = string.IsNullOrEmpty(resolved)
-                ? (System.Windows.Application.Current.Properties["BaseUrl"]?.ToString() ?? "")
+                ? (Application.Current.Properties["BaseUrl"]?.ToString() ?? "")
                 : resolved.TrimEnd('/');
 
-            _appSecret = System.Windows.Application.Current.Properties["MobileAppKey"]?.ToString() ?? "";
+            _appSecret = Application.Current.Properties["MobileAppKey"]?.ToString() ?? "";
             _schoolIdFromApi = Session.SchoolId; // Strict session schoolId only
             
             Loaded += async (_, _) => await LoadInitialData();
@@ -220,14 +220,12 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
                     entries    = localEntries
                 };
 
-                // NEW TOPIC EXAM API
                 var url = _baseUrl.TrimEnd('/') + "/api/v2/postTopicOmrEntry";
                 var json = JsonConvert.SerializeObject(request);
                 
                 Log.Information("[TopicResultSync] Submitting Topic Exam sync. LocalExamId={LocalExamId}, Entries={Count}, Url={Url}, Exam={Exam} ({ExamId}), Class={Class} ({ClassId}), Topic={Topic} ({TopicId})",
                     _localExamId, localEntries.Count, url, selectedExam.name, selectedExam.id, selectedClass.name, selectedClass.id, selectedTopic.name, selectedTopic.id);
-                var loggedJson = string.IsNullOrEmpty(_appSecret) ? json : json.Replace(_appSecret, "***");
-                Log.Information("[TopicResultSync] Payload: {Json}", loggedJson);
+                Log.Information("[TopicResultSync] Payload: {Json}", string.IsNullOrEmpty(_appSecret) ? json : json.Replace(_appSecret, "***"));
                 
                 using var client = new System.Net.Http.HttpClient();
                 var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
@@ -306,7 +304,7 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
                 // Return StudentId as reg_no, falling back to RollNo.
                 var dt = DatabaseHelper.ExecuteQuery(
                     "SELECT StudentId, RollNo, ObtainedMark, TotalBubbleFillup FROM StudentResult WHERE ExamId = @ExamId",
-                    new System.Collections.Generic.List<Microsoft.Data.Sqlite.SqliteParameter> {
+                    new List<Microsoft.Data.Sqlite.SqliteParameter> {
                         new("@ExamId", localExamId),
                     });
                 foreach (System.Data.DataRow row in dt.Rows)
