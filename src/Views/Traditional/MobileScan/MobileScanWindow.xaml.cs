@@ -19,7 +19,7 @@ namespace TORLANIX.Views.Traditional.MobileScan
         private readonly int _threshold;
         private readonly int _totalQuestions;
         private readonly string _multipleFillsBehavior;
-        private readonly Func<OmrHelper.OmrEntry, Task<(bool IsValid, string Message, string StudentId, string ExamCode)>> _onProcessScan;
+        private readonly Func<OmrHelper.OmrEntry, Task<(bool IsValid, string Message, string Roll, string Score)>> _onProcessScan;
 
         private MobileScannerService? _serverService;
         private OpenCvSharp.VideoCapture? _videoCapture;
@@ -36,7 +36,7 @@ namespace TORLANIX.Views.Traditional.MobileScan
             int threshold,
             int totalQuestions,
             string multipleFillsBehavior,
-            Func<OmrHelper.OmrEntry, Task<(bool IsValid, string Message, string StudentId, string ExamCode)>> onProcessScan)
+            Func<OmrHelper.OmrEntry, Task<(bool IsValid, string Message, string Roll, string Score)>> onProcessScan)
         {
             InitializeComponent();
             _schoolId = schoolId;
@@ -115,12 +115,12 @@ namespace TORLANIX.Views.Traditional.MobileScan
             });
         }
 
-        private async Task<(bool IsValid, string Message, string StudentId, string ExamCode)> Server_OnImageUploaded(string tempFilePath)
+        private async Task<(bool IsValid, string Message, string Roll, string Score)> Server_OnImageUploaded(string tempFilePath)
         {
             try
             {
                 // Run mark recognition on background thread
-                var batch = await Task.Run(() => TORLANIX.Utils.OmrHelper.Recognize(
+                var batch = await Task.Run(() => OmrHelper.Recognize(
                     new[] { tempFilePath },
                     _templateName,
                     _threshold,
@@ -133,25 +133,25 @@ namespace TORLANIX.Views.Traditional.MobileScan
                 if (entry != null && entry.Answers != null)
                 {
                     // Process scan mapping using UI database delegate
-                    var (isValid, message, studentId, setCode) = await _onProcessScan(entry);
+                    var (isValid, message, roll, score) = await _onProcessScan(entry);
 
                     // Log scan row
                     LogScan(
                         entry.RegNo ?? "",
                         entry.RollNo ?? "",
                         entry.SetCode ?? "",
-                        setCode,
+                        score,
                         isValid ? "VALID" : "ERROR",
                         message);
 
                     PlayLocalBeep(isValid);
-                    return (isValid, message, studentId, setCode);
+                    return (isValid, message, roll, score);
                 }
                 else
                 {
-                    LogScan("N/A", "N/A", "N/A", "N/A", "ERROR", "Failed to recognize bubbles: " + TORLANIX.Utils.OmrHelper.LastExceptionMessage);
+                    LogScan("N/A", "N/A", "N/A", "N/A", "ERROR", "Failed to recognize bubbles: " + OmrHelper.LastExceptionMessage);
                     PlayLocalBeep(false);
-                    return (false, "OMR Recognition failed: " + TORLANIX.Utils.OmrHelper.LastExceptionMessage, "", "");
+                    return (false, "OMR Recognition failed: " + OmrHelper.LastExceptionMessage, "", "");
                 }
             }
             catch (Exception ex)
@@ -334,7 +334,7 @@ namespace TORLANIX.Views.Traditional.MobileScan
         {
             try
             {
-                var batch = await Task.Run(() => TORLANIX.Utils.OmrHelper.Recognize(
+                var batch = await Task.Run(() => OmrHelper.Recognize(
                     new[] { tempFilePath },
                     _templateName,
                     _threshold,
@@ -346,14 +346,14 @@ namespace TORLANIX.Views.Traditional.MobileScan
                 var entry = batch?.Entries?.FirstOrDefault();
                 if (entry != null && entry.Answers != null)
                 {
-                    var (isValid, message, studentId, setCode) = await _onProcessScan(entry);
+                    var (isValid, message, roll, score) = await _onProcessScan(entry);
 
                     // Log scan row
                     LogScan(
                         entry.RegNo ?? "",
                         entry.RollNo ?? "",
                         entry.SetCode ?? "",
-                        setCode,
+                        score,
                         isValid ? "VALID" : "ERROR",
                         message);
 
