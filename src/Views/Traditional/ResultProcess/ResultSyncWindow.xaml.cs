@@ -32,8 +32,8 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             // Server URL from appsettings
             var apiOptions = App.AppHost?.Services?.GetService(typeof(Microsoft.Extensions.Options.IOptions<ApiSettingsOptions>))
                 as Microsoft.Extensions.Options.IOptions<ApiSettingsOptions>;
-            string sync = apiOptions?.Value?.LocalServerUrl?.Trim() ?? "";
-            _baseUrl = string.IsNullOrEmpty(sync) ? (Application.Current.Properties["BaseUrl"]?.ToString() ?? "") : sync.TrimEnd('/');
+            string localServerUrl = apiOptions?.Value?.LocalServerUrl?.Trim() ?? "";
+            _baseUrl = string.IsNullOrEmpty(localServerUrl) ? (Application.Current.Properties["BaseUrl"]?.ToString() ?? "") : localServerUrl.TrimEnd('/');
 
             _appSecret = Application.Current.Properties["MobileAppKey"]?.ToString() ?? "";
             _schoolIdFromApi = Session.SchoolId;
@@ -325,17 +325,17 @@ namespace TORLANIX.Views.Traditional.ResultProcess
                     entries = entries
                 };
 
-                string sync = _baseUrl.TrimEnd('/') + "/api/v2/postOmrEntry";
+                string url = _baseUrl.TrimEnd('/') + "/api/v2/postOmrEntry";
                 var json = JsonConvert.SerializeObject(request);
 
                 // Log request details and payload to file for debugging
                 Log.Information("[ResultSync] Submitting Term Exam sync. LocalExamId={LocalExamId}, Entries={Count}, Url={Url}, Exam={Exam} ({ExamId}), Class={Class} ({ClassId}), Subject={Subject} ({SubjectId}), MarkType={MarkType}",
-                    _localExamId, entries.Count, sync, selectedExam.name, selectedExam.id, selectedClass.name, selectedClass.id, selectedSubject.name, selectedSubject.id, selectedMarkType);
+                    _localExamId, entries.Count, url, selectedExam.name, selectedExam.id, selectedClass.name, selectedClass.id, selectedSubject.name, selectedSubject.id, selectedMarkType);
                 Log.Information("[ResultSync] Payload: {Json}", string.IsNullOrEmpty(_appSecret) ? json : json.Replace(_appSecret, "***"));
 
                 using var client = new HttpClient();
                 var httpContent = new StringContent(json, Encoding.UTF8, "application/json");
-                var httpResponse = await client.PostAsync(sync, httpContent);
+                var httpResponse = await client.PostAsync(url, httpContent);
                 var httpResponseString = await httpResponse.Content.ReadAsStringAsync();
 
                 // Log server response
