@@ -584,7 +584,7 @@ namespace TORLANIX.ViewModels.Subscription
                     // Bulk 2: Success Results Transaction
                     if (validResults.Count > 0)
                     {
-                        await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, validResults, IdentityType == 1);
+                        await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, validResults, IdentityType == (int)IdIdentificationMode.RollNo);
                     }
 
                     // Bulk 3: Error Results Transaction
@@ -674,11 +674,11 @@ namespace TORLANIX.ViewModels.Subscription
                 return result;
             }
 
-            bool isInvalid = (idType == 0 && isRegMissing) || (idType == 1 && isRollMissing) || (idType == 2 && (isRegMissing || isRollMissing));
+            bool isInvalid = (idType == (int)IdIdentificationMode.RegNo && isRegMissing) || (idType == (int)IdIdentificationMode.RollNo && isRollMissing) || (idType == (int)IdIdentificationMode.Both && (isRegMissing || isRollMissing));
             if (isInvalid)
             {
                 result.Status = ResultStatus.ID_ERR;
-                result.Remarks = idType == 1 ? "Roll Number is missing or unreadable." : (idType == 0 ? "Registration Number is missing or unreadable." : "Registration/Roll Number is missing.");
+                result.Remarks = idType == (int)IdIdentificationMode.RollNo ? "Roll Number is missing or unreadable." : (idType == (int)IdIdentificationMode.RegNo ? "Registration Number is missing or unreadable." : "Registration/Roll Number is missing.");
                 return result;
             }
 
@@ -753,7 +753,7 @@ namespace TORLANIX.ViewModels.Subscription
                     studentIdStr, rollNoStr, resolvedName, entry.SetCode ?? "",
                     result.FullMarks, result.ObtainedMarks, result.CorrectCount, result.WrongCount, result.NegMarks,
                     entry.Answers?.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)) ?? 0,
-                    result.Status.ToString(), "", IdentityType == 1, entry.HasWarning ? 1 : 0, entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
+                    result.Status.ToString(), "", IdentityType == (int)IdIdentificationMode.RollNo, entry.HasWarning ? 1 : 0, entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
 
                 await _errorRepository.DeleteErrorByPathAsync("SubscriptionStudentResultError", "ImagePath", SelectedExam.Id, _schoolId, entry.ImagePath ?? "");
                 Application.Current?.Dispatcher.Invoke(() =>
@@ -816,7 +816,7 @@ namespace TORLANIX.ViewModels.Subscription
                     _schoolId,
                     row.StudentId, row.RollNo, row.StudentName, row.SetCode,
                     row.FullMarks, row.ObtainedMarks, row.CorrectCount, row.WrongCount, row.NegMarks, row.TotalBubbleFillup,
-                    row.Status.ToString(), "", IdentityType == 1, 0, "", row.ImagePath ?? "", "");
+                    row.Status.ToString(), "", IdentityType == (int)IdIdentificationMode.RollNo, 0, "", row.ImagePath ?? "", "");
 
                 await _databaseService.ExecuteNonQueryAsync("DELETE FROM SubscriptionStudentResultError WHERE DbId = @DbId",
                     new List<SqliteParameter> { new SqliteParameter("@DbId", row.DbId) });
@@ -1006,7 +1006,7 @@ namespace TORLANIX.ViewModels.Subscription
                                     rawAnswers.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)),
                                     result.Status.ToString(),
                                     result.Remarks,
-                                    IdentityType == 1,
+                                    IdentityType == (int)IdIdentificationMode.RollNo,
                                     result.HasWarning,
                                     result.WarningDetails,
                                     imagePath,
@@ -1043,7 +1043,7 @@ namespace TORLANIX.ViewModels.Subscription
                                 bubbleCnt,
                                 "VALID",
                                 remarks,
-                                IdentityType == 1,
+                                IdentityType == (int)IdIdentificationMode.RollNo,
                                 0,
                                 warningDetails,
                                 imagePath,
@@ -1073,8 +1073,8 @@ namespace TORLANIX.ViewModels.Subscription
                     }
                     else if (SelectedExam != null)
                     {
-                        string columnName = IdentityType == 1 ? "RollNo" : "StudentId";
-                        string keyValue = IdentityType == 1 ? rollNo : studentId;
+                        string columnName = IdentityType == (int)IdIdentificationMode.RollNo ? "RollNo" : "StudentId";
+                        string keyValue = IdentityType == (int)IdIdentificationMode.RollNo ? rollNo : studentId;
                         string query = $"DELETE FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId AND {columnName} = @Key";
                         await _databaseService.ExecuteNonQueryAsync(query, new List<SqliteParameter>
                         {

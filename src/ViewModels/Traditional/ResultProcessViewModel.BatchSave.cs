@@ -84,7 +84,7 @@ namespace TORLANIX.ViewModels.Traditional
                     {
                         matchedStudent = byId;
                     }
-                    else if (IdentityType == 1 || string.IsNullOrEmpty(normSid))
+                    else if (IdentityType == (int)IdIdentificationMode.RollNo || string.IsNullOrEmpty(normSid))
                     {
                         var normRoll = NormalizeId(rno);
                         if (!string.IsNullOrEmpty(normRoll) && studentMapByNormRoll.TryGetValue(normRoll, out var byRoll))
@@ -136,7 +136,7 @@ namespace TORLANIX.ViewModels.Traditional
 
             // Batch Inserts
             if (resultsBatch.Count > 0)
-                await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, resultsBatch, IdentityType == 1);
+                await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, resultsBatch, IdentityType == (int)IdIdentificationMode.RollNo);
 
             if (errorsBatch.Count > 0)
             {

@@ -69,7 +69,7 @@ namespace TORLANIX.ViewModels.Traditional
                     SelectedExam.Id, _schoolId, regToSave, rollToSave, "", entry.SetCode ?? "",
                     processed.FullMarks, processed.ObtainedMarks, processed.CorrectCount, processed.WrongCount,
                     processed.NegMarks, entry.Answers?.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)) ?? 0,
-                    processed.Status.ToString(), "", (IdentityType == 1), (entry.HasWarning ? 1 : 0), entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
+                    processed.Status.ToString(), "", (IdentityType == (int)IdIdentificationMode.RollNo), (entry.HasWarning ? 1 : 0), entry.WarningDetails, entry.ImagePath ?? "", JsonConvert.SerializeObject(entry.Answers));
 
                 await _errorRepository.DeleteErrorByPathAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id, _schoolId, entry.ImagePath ?? "");
                 Application.Current?.Dispatcher.Invoke(() => { LoadSavedResultsAsync(); LoadErrorsAsync(); });

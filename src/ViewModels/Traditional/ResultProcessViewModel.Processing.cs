@@ -371,15 +371,15 @@ namespace TORLANIX.ViewModels.Traditional
             {
                 return new ProcessedResult { Status = ResultStatus.ERROR, Remarks = "Invalid or unreadable Set Code." };
             }
-            if (idType == 0 && regMissing)
+            if (idType == (int)IdIdentificationMode.RegNo && regMissing)
             {
                 return new ProcessedResult { Status = ResultStatus.ID_ERR, Remarks = "Registration Number is missing or unreadable." };
             }
-            if (idType == 1 && rollMissing)
+            if (idType == (int)IdIdentificationMode.RollNo && rollMissing)
             {
                 return new ProcessedResult { Status = ResultStatus.ID_ERR, Remarks = "Roll Number is missing or unreadable." };
             }
-            if (idType == 2 && (regMissing || rollMissing))
+            if (idType == (int)IdIdentificationMode.Both && (regMissing || rollMissing))
             {
                 return new ProcessedResult { Status = ResultStatus.ID_ERR, Remarks = "Registration/Roll Number is missing." };
             }
@@ -406,10 +406,10 @@ namespace TORLANIX.ViewModels.Traditional
             string newId = FixStudentId.Trim();
             string newRoll = FixRollNo.Trim();
             string newSet = FixSetCode.Trim();
-            bool rollMode = IdentityType == 1;
-            if (rollMode ? string.IsNullOrEmpty(newRoll) : string.IsNullOrEmpty(newId) || (IdentityType == 2 && string.IsNullOrEmpty(newRoll)))
+            bool rollMode = IdentityType == (int)IdIdentificationMode.RollNo;
+            if (rollMode ? string.IsNullOrEmpty(newRoll) : string.IsNullOrEmpty(newId) || (IdentityType == (int)IdIdentificationMode.Both && string.IsNullOrEmpty(newRoll)))
             {
-                Alert.Warning(rollMode ? "Roll is required." : IdentityType == 2 ? "ID and Roll are required." : "ID is required.", "Warning");
+                Alert.Warning(rollMode ? "Roll is required." : IdentityType == (int)IdIdentificationMode.Both ? "ID and Roll are required." : "ID is required.", "Warning");
                 return;
             }
 
@@ -480,7 +480,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 await _resultRepository.UpsertResultAsync(SelectedExam.Id, _schoolId, finalId, finalRoll, studentName, newSet,
                     graded.FullMarks, graded.ObtainedMarks, graded.CorrectCount, graded.WrongCount, graded.NegMarks,
-                    filledCount, graded.Status.ToString(), "", IdentityType == 1, graded.HasWarning, graded.WarningDetails,
+                    filledCount, graded.Status.ToString(), "", IdentityType == (int)IdIdentificationMode.RollNo, graded.HasWarning, graded.WarningDetails,
                     SelectedInvalidEntry.ImagePath ?? "", JsonConvert.SerializeObject(updatedAnswers));
                 await _errorRepository.DeleteErrorByIdAsync(GetErrorTableName(), GetErrorPkColumn(), SelectedInvalidEntry.DbId);
 

@@ -376,7 +376,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                 }
 
                 if (resultsList.Count > 0)
-                    await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, resultsList, IdentityType == 1);
+                    await _resultRepository.UpsertResultsBatchAsync(SelectedExam.Id, _schoolId, resultsList, IdentityType == (int)IdIdentificationMode.RollNo);
                 if (errorsList.Count > 0)
                     await _errorRepository.UpsertErrorsBatchAsync("TopicStudentResultError", SelectedExam.Id, _schoolId, errorsList);
                 if (successfulFiles.Count > 0)
@@ -438,7 +438,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             return processed;
         }
 
-        if (idType == 0 && isBadReg || idType == 1 && isBadRoll || (idType == 2 && (isBadReg || isBadRoll)))
+        if (idType == (int)IdIdentificationMode.RegNo && isBadReg || idType == (int)IdIdentificationMode.RollNo && isBadRoll || (idType == (int)IdIdentificationMode.Both && (isBadReg || isBadRoll)))
         {
             processed.Status = ResultStatus.ID_ERR;
             processed.Remarks = idType switch
@@ -502,7 +502,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             }
 
             await _resultRepository.UpsertResultAsync(
-                SelectedExam.Id, _schoolId, row.StudentId, row.RollNo, "", row.SetCode, row.FullMarks, row.ObtainedMarks, row.CorrectCount, row.WrongCount, row.NegMarks, row.TotalBubbleFillup, row.Status.ToString(), "", IdentityType == 1, 0, "", row.ImagePath ?? "", "");
+                SelectedExam.Id, _schoolId, row.StudentId, row.RollNo, "", row.SetCode, row.FullMarks, row.ObtainedMarks, row.CorrectCount, row.WrongCount, row.NegMarks, row.TotalBubbleFillup, row.Status.ToString(), "", IdentityType == (int)IdIdentificationMode.RollNo, 0, "", row.ImagePath ?? "", "");
 
             await _errorRepository.DeleteErrorByIdAsync("TopicStudentResultError", "DbId", row.DbId);
 
@@ -640,7 +640,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, grading.FullMarks, grading.ObtainedMarks, 
                             grading.CorrectCount, grading.WrongCount, grading.NegMarks, 
                             rawAns.Values.Count(v => !string.IsNullOrEmpty(v) && !v.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !v.Equals("EMPTY", StringComparison.OrdinalIgnoreCase)),
-                            grading.Status.ToString(), grading.Remarks, IdentityType == 1, grading.HasWarning, grading.WarningDetails, imagePath ?? "", "");
+                            grading.Status.ToString(), grading.Remarks, IdentityType == (int)IdIdentificationMode.RollNo, grading.HasWarning, grading.WarningDetails, imagePath ?? "", "");
                     }
                 }
                 else
@@ -659,7 +659,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                         double savedNegMarks = SelectedSavedResult.Row.Table.Columns.Contains("NegativeMarks") ? Convert.ToDouble(SelectedSavedResult["NegativeMarks"]) : 0;
 
                         await _resultRepository.UpsertResultAsync(
-                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, savedFullMark, savedObtainedMark, savedCorrect, savedWrong, savedNegMarks, savedFillCount, "VALID", remarks, IdentityType == 1, 0, warningDetails, imagePath ?? "", "");
+                            SelectedExam!.Id, _schoolId, newReg, newRoll, "", setCode, savedFullMark, savedObtainedMark, savedCorrect, savedWrong, savedNegMarks, savedFillCount, "VALID", remarks, IdentityType == (int)IdIdentificationMode.RollNo, 0, warningDetails, imagePath ?? "", "");
                     }
                 }
                 if (Application.Current?.Dispatcher != null)
@@ -681,8 +681,8 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     }
                     else if (SelectedExam != null)
                     {
-                        string colName = IdentityType == 1 ? "RollNo" : "StudentId";
-                        string key = IdentityType == 1 ? rollNo : studentId;
+                        string colName = IdentityType == (int)IdIdentificationMode.RollNo ? "RollNo" : "StudentId";
+                        string key = IdentityType == (int)IdIdentificationMode.RollNo ? rollNo : studentId;
                         await _databaseService.ExecuteNonQueryAsync($"DELETE FROM StudentResult WHERE ExamId = @ExamId AND SchoolId = @SchoolId AND {colName} = @Key",
                             new List<Microsoft.Data.Sqlite.SqliteParameter>
                             {
