@@ -497,7 +497,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
 
             if (row.Status != ResultStatus.VALID)
             {
-                Utils.Alert.Warning(row.Remarks, "Warning");
+                Alert.Warning(row.Remarks, "Warning");
                 return;
             }
 
@@ -561,7 +561,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             await _errorRepository.ClearErrorsAsync("TopicStudentResultError", SelectedExam.Id, _schoolId);
             await LoadSavedResultsAsync();
             await LoadErrorsAsync();
-            Utils.Alert.Success("All results and error correction records deleted.", "Success");
+            Alert.Success("All results and error correction records deleted.", "Success");
         }
         catch (Exception ex) { ExceptionHandler.Handle(ex); }
     }
@@ -571,7 +571,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
     {
         if (SelectedSavedResult == null)
         {
-            Utils.Alert.Warning("Please select a student result row from the list to view the OMR sheet.", "Warning");
+            Alert.Warning("Please select a student result row from the list to view the OMR sheet.", "Warning");
             return;
         }
 
@@ -586,7 +586,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
 
         if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
         {
-            Utils.Alert.Warning("OMR sheet image file was not found for the selected result.", "Warning");
+            Alert.Warning("OMR sheet image file was not found for the selected result.", "Warning");
             return;
         }
 
@@ -613,7 +613,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     }
                     else
                     {
-                        Utils.Alert.Warning($"No answer key found for Set {setCode}.", "Warning");
+                        Alert.Warning($"No answer key found for Set {setCode}.", "Warning");
                         return false;
                     }
                 }
@@ -711,7 +711,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
     {
         if (SavedResults == null || SavedResults.Count == 0 || SelectedExam == null)
         {
-            Utils.Alert.Warning("No results to sync.", "Warning");
+            Alert.Warning("No results to sync.", "Warning");
             return;
         }
 
@@ -740,7 +740,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             };
             await _apiService.PostAsync("https://results.example/api/v2/postTopicOmrEntry", payload, false);
 
-            Utils.Alert.Success("Results synced to server successfully.", "Success");
+            Alert.Success("Results synced to server successfully.", "Success");
         }
         catch (Exception ex)
         {
@@ -762,7 +762,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
             using var workbook = new ClosedXML.Excel.XLWorkbook();
             workbook.Worksheets.Add(SavedResults.Table, "Results");
             workbook.SaveAs(filePath);
-            Utils.Alert.Success("Excel exported successfully.", "Success");
+            Alert.Success("Excel exported successfully.", "Success");
         }
         catch (Exception ex) { ExceptionHandler.Handle(ex); }
     }
@@ -786,7 +786,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     foreach (var item in row.ItemArray) table.AddCell(item?.ToString() ?? "");
                 }
                 document.Add(table);
-                Utils.Alert.Success("PDF exported successfully.", "Success");
+                Alert.Success("PDF exported successfully.", "Success");
             }
         }
         catch (Exception ex) { ExceptionHandler.Handle(ex); }
