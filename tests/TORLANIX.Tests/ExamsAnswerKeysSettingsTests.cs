@@ -1,4 +1,6 @@
 using System.Data;
+using System.Reflection;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using TORLANIX.Data.Repositories;
 using TORLANIX.Services;
@@ -75,6 +77,71 @@ public class AddExamViewModelTests
         Assert.False(vm.IsExamTypeVisible);
         Assert.Equal(new[] { "All", "Subscription" }, vm.FilterExamTypes);
     }
+
+    // The warning or success Alert at the end of a save needs WPF.
+    private static async Task SavedAsync(Func<Task> save)
+    {
+        try { await save(); } catch (FileNotFoundException) { }
+    }
+
+    [Fact]
+    public async Task Save_refuses_the_placeholder_counts_and_keeps_an_edited_exam_type()
+    {
+        using var home = new TempHome();
+        using var sp = home.Services();
+        var db = sp.GetRequiredService<IDatabaseService>();
+        var vm = await ListedAsync(sp, 11);
+        vm.AddExamCommand.Execute(null);
+        (vm.SelectedExamName, vm.SelectedClass, vm.SelectedSubject) = ("Mid", "Ten", "Math");
+
+        await SavedAsync(() => vm.SaveExamCommand.ExecuteAsync(null));
+        Assert.Equal(2L, db.ExecuteScalar("SELECT COUNT(*) FROM ExamInfo WHERE SchoolId = 11"));
+
+        var final = vm.ExamsView.Cast<DataRowView>().Single(r => (string)r["SubjectName"] == "Math");
+        typeof(AddExamViewModel).GetField("_editingExamId", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, Convert.ToInt32(final["Id"]));
+        (vm.SelectedAcademicYear, vm.SelectedExamName, vm.TotalQuestionsText, vm.DefaultCorrectMarksText, vm.SelectedExamType) = ("2026", "Final", "50", "1", "Topic");
+        await SavedAsync(() => vm.SaveExamCommand.ExecuteAsync(null));
+        Assert.Equal("Topic", db.ExecuteScalar($"SELECT ExamType FROM ExamInfo WHERE Id = {final["Id"]}"));
+    }
+
+    [Fact]
+    public async Task Subscription_save_of_a_duplicate_creates_no_master_rows()
+    {
+        using var home = new TempHome();
+        using var sp = home.Services();
+        await ListedAsync(sp, 5001);
+        var vm = sp.GetRequiredService<ViewModels.Subscription.AddExamViewModel>();
+        vm.Initialize(5001);
+        (vm.SelectedAcademicYear, vm.SelectedExamName, vm.SelectedClass, vm.SelectedSubject, vm.TotalQuestionsText, vm.DefaultCorrectMarksText) = ("2026", "Model", "Ten", "Chemistry", "20", "1");
+
+        await SavedAsync(() => vm.SaveExamCommand.ExecuteAsync(null));
+
+        var db = sp.GetRequiredService<IDatabaseService>();
+        Assert.Equal(0L, db.ExecuteScalar("SELECT COUNT(*) FROM AcademicYears WHERE SchoolId = 5001"));
+        Assert.Equal(1L, db.ExecuteScalar("SELECT COUNT(*) FROM ExamInfo WHERE SchoolId = 5001 AND ExamName = 'Model'"));
+    }
+}
+
+/// <summary>Holds the answer query of one exam until released, and fails that of another.</summary>
+public class HeldAnswerQueries : DispatchProxy
+{
+    public IDatabaseService Inner = null!;
+    public int HeldExamId, FailingExamId;
+    public readonly TaskCompletionSource Release = new();
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        var id = (args?.ElementAtOrDefault(1) as IEnumerable<SqliteParameter>)?.FirstOrDefault(p => p.ParameterName == "@Id")?.Value;
+        if (method!.Name == nameof(IDatabaseService.ExecuteQueryAsync) && id is int examId && (examId == HeldExamId || examId == FailingExamId))
+            return examId == FailingExamId ? Task.FromException<DataTable>(new SqliteException("database is locked", 5)) : HeldAsync((string)args![0]!, (IEnumerable<SqliteParameter>)args[1]!);
+        return method.Invoke(Inner, args);
+    }
+
+    private async Task<DataTable> HeldAsync(string sql, IEnumerable<SqliteParameter> parameters)
+    {
+        await Release.Task;
+        return await Inner.ExecuteQueryAsync(sql, parameters);
+    }
 }
 
 public class AnswerSheetViewModelTests
@@ -89,6 +156,7 @@ public class AnswerSheetViewModelTests
         int twoSets = await exams.CreateExamAsync("2026", "Final", "Ten", "Math", 0, 11, 3, 2, 1, 0, 0, "Term");
         int oneSet = await exams.CreateExamAsync("2026", "Weekly", "Ten", "Math", 0, 11, 3, 1, 1, 0, 0, "Topic");
         int noKeys = await exams.CreateExamAsync("2025", "Mid", "Nine", "Math", 0, 11, 3, 3, 1, 0, 0, "Term");
+        sp.GetRequiredService<IDatabaseService>().ExecuteNonQuery($"UPDATE ExamInfo SET ExamType = NULL WHERE Id = {noKeys}");
         await keys.SaveAnswerKeysAsync(twoSets, 11, "A", new() { [2] = "B", [1] = "A" });
         await keys.SaveAnswerKeysAsync(twoSets, 11, "B", new() { [1] = "C", [2] = "D", [3] = "A" });
         await keys.SaveAnswerKeysAsync(oneSet, 11, "A", new() { [1] = "D" });
@@ -98,6 +166,7 @@ public class AnswerSheetViewModelTests
 
         Assert.Equal(new[] { -1, twoSets, oneSet, noKeys }, vm.Exams.Select(e => e.Id));
         Assert.Equal("2026 | Weekly | Ten | Math (Topic)", vm.Exams[2].DisplayText);
+        Assert.Equal("2025 | Mid | Nine | Math (Term)", vm.Exams[3].DisplayText);
         Assert.Equal(-1, vm.SelectedExam!.Id);
 
         vm.SelectedExam = vm.Exams[1];
@@ -119,6 +188,43 @@ public class AnswerSheetViewModelTests
         vm.SelectedExam = vm.Exams[0];
         Assert.Empty(vm.AvailableSets);
         Assert.False(vm.IsBulkPanelVisible);
+    }
+
+    [Theory]
+    [InlineData(typeof(AnswerSheetViewModel), 11, "Term")]
+    [InlineData(typeof(ViewModels.Subscription.AnswerSheetViewModel), 5001, "Subscription")]
+    public async Task A_late_or_failed_key_load_never_shows_another_exams_keys(Type viewModel, int schoolId, string examType)
+    {
+        using var home = new TempHome();
+        using var sp = home.Services();
+        var exams = sp.GetRequiredService<IExamRepository>();
+        var keys = sp.GetRequiredService<IAnswerRepository>();
+        int late = await exams.CreateExamAsync("2026", "Final", "Ten", "Math", 0, schoolId, 3, 1, 1, 0, 0, examType);
+        int shown = await exams.CreateExamAsync("2026", "Weekly", "Ten", "Math", 0, schoolId, 3, 1, 1, 0, 0, examType);
+        int failing = await exams.CreateExamAsync("2025", "Mid", "Nine", "Math", 0, schoolId, 3, 1, 1, 0, 0, examType);
+        await keys.SaveAnswerKeysAsync(late, schoolId, "A", new() { [1] = "B", [2] = "C" });
+        await keys.SaveAnswerKeysAsync(shown, schoolId, "A", new() { [1] = "D" });
+        var database = DispatchProxy.Create<IDatabaseService, HeldAnswerQueries>();
+        var held = (HeldAnswerQueries)(object)database;
+        (held.Inner, held.HeldExamId, held.FailingExamId) = (sp.GetRequiredService<IDatabaseService>(), late, failing);
+        dynamic vm = ActivatorUtilities.CreateInstance(sp, viewModel, database);
+        vm.Initialize(schoolId);
+        await vm.LoadExamsAsync();
+        IEnumerable<dynamic> Answers() => ((IEnumerable<object>)vm.AnswersGridData).Cast<dynamic>();
+        dynamic Exam(int id) => ((IEnumerable<dynamic>)vm.Exams).Single(e => e.Id == id);
+
+        await Task.Run(() =>
+        {
+            vm.SelectedExam = Exam(late);
+            vm.SelectedExam = Exam(shown);
+            held.Release.SetResult();
+        });
+        vm.SelectSetCommand.Execute("A");
+        Assert.Equal("D", Assert.Single(Answers()).CorrectAnswer);
+
+        vm.SelectedExam = Exam(failing);
+        vm.SelectSetCommand.Execute("A");
+        Assert.Empty(Answers());
     }
 }
 

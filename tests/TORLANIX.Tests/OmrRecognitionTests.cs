@@ -16,13 +16,14 @@ internal static class OmrTestFolders
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "torlanix_omr_" + Guid.NewGuid().ToString("N"));
 
     // Before anything touches TemplateManager (it extracts the templates under LocalApplicationData, which
-    // must exist) or the Desktop debug dump: both land in this temp folder, not in the user's.
+    // must exist) or the Desktop debug dump: both land in this temp folder, not in the user's, nor in a test's TempHome.
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        RuntimeHelpers.RunClassConstructor(typeof(TemplateManager).TypeHandle);
     }
 
     public static string File(string name) => Path.Combine(Root, Guid.NewGuid().ToString("N") + "_" + name);

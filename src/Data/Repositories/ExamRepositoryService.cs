@@ -86,13 +86,13 @@ namespace TORLANIX.Data.Repositories
             return Convert.ToInt32(await _databaseService.ExecuteScalarAsync("SELECT last_insert_rowid()", new List<SqliteParameter>()));
         }
 
-        public async Task UpdateExamAsync(int id, string year, string name, string className, string subject, double negativeMark, int schoolId, int totalQuestions, int totalSetCode, double defaultCorrectMarks, double specialCorrect, double specialIncorrect, int yearId = 0, int classId = 0, int subjectId = 0)
+        public async Task UpdateExamAsync(int id, string year, string name, string className, string subject, double negativeMark, int schoolId, int totalQuestions, int totalSetCode, double defaultCorrectMarks, double specialCorrect, double specialIncorrect, int yearId = 0, int classId = 0, int subjectId = 0, string? examType = null)
         {
             const string sql = @"UPDATE ExamInfo SET 
                              AcademicYear=@Year, ExamName=@Name, ClassName=@Class, SubjectName=@Subject, 
                              NegativeMark=@Neg, TotalQuestions=@TotalQ, TotalSetCode=@TotalSet, 
                              DefaultCorrectMarks=@DefaultC, SpecialCorrectMarks=@SpecialC, SpecialIncorrectMarks=@SpecialI, 
-                             YearId=@YearId, ClassId=@ClassId, SubjectId=@SubjectId 
+                             YearId=@YearId, ClassId=@ClassId, SubjectId=@SubjectId, ExamType=COALESCE(@Type, ExamType) 
                              WHERE Id=@Id AND SchoolId=@SchoolId";
             var parameters = new List<SqliteParameter> {
                 new SqliteParameter("@Id", id),
@@ -109,7 +109,8 @@ namespace TORLANIX.Data.Repositories
                 new SqliteParameter("@SpecialI", specialIncorrect),
                 new SqliteParameter("@YearId", yearId),
                 new SqliteParameter("@ClassId", classId),
-                new SqliteParameter("@SubjectId", subjectId)
+                new SqliteParameter("@SubjectId", subjectId),
+                new SqliteParameter("@Type", (object?)examType ?? DBNull.Value)
             };
             await _databaseService.ExecuteNonQueryAsync(sql, parameters);
         }

@@ -17,7 +17,7 @@ public interface IExamRepository
     Task UpdateExamAsync(int id, string year, string name, string className, string subject,
         double negativeMark, int schoolId, int totalQuestions, int totalSetCode,
         double defaultCorrectMarks, double specialCorrect, double specialIncorrect,
-        int yearId = 0, int classId = 0, int subjectId = 0);
+        int yearId = 0, int classId = 0, int subjectId = 0, string? examType = null);
     Task<DataTable> GetExamsByTypeAsync(int schoolId, string examType);
     Task<List<string>> GetDistinctValuesAsync(string column, int schoolId, string examType);
     Task<bool> ExistsAsync(int schoolId, string year, string name, string className,

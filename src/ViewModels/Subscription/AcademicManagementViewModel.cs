@@ -269,6 +269,14 @@ namespace TORLANIX.ViewModels.Subscription
                     new("@Id", item.Id)
                 };
 
+                object? countObj = _databaseService.ExecuteScalar($"SELECT COUNT(*) FROM {table} WHERE {column} = @Name AND SchoolId = @SchoolId AND Id != @Id",
+                    new List<SqliteParameter> { new("@Name", newName.Trim()), new("@SchoolId", _schoolId), new("@Id", item.Id) });
+                if (Convert.ToInt32(countObj) > 0)
+                {
+                    Alert.Warning($"{newName.Trim()} already exists.", "Warning");
+                    return;
+                }
+
                 _databaseService.ExecuteNonQuery($"UPDATE {table} SET {column} = @Name WHERE Id = @Id", updateParams);
                 reload();
                 Alert.Success("Renamed successfully.", "Success");

@@ -379,12 +379,7 @@ namespace TORLANIX.ViewModels.Subscription
                     return;
                 }
 
-                // Ensure YearId, ClassId, SubjectId generated
-                int yearId = await _databaseService.GetOrCreateMasterIdAsync("AcademicYears", "YearName", yearTxt, _schoolId);
-                int classId = await _databaseService.GetOrCreateMasterIdAsync("Classes", "ClassName", classTxt, _schoolId);
-                int subjectId = await _databaseService.GetOrCreateMasterIdAsync("Subjects", "SubjectName", subjectTxt, _schoolId);
-
-                if (!int.TryParse(TotalQuestionsText.Replace("e.g.,", "").Trim(), out int totalQuestions) || totalQuestions <= 0)
+                if (IsPlaceholder(TotalQuestionsText) || !int.TryParse(TotalQuestionsText.Replace("e.g.,", "").Trim(), out int totalQuestions) || totalQuestions <= 0)
                 {
                     Alert.Warning("Please enter a valid number of total questions.", "Warning");
                     return;
@@ -392,7 +387,7 @@ namespace TORLANIX.ViewModels.Subscription
 
                 int totalSetCode = SelectedTotalSetCodeIndex + 1;
 
-                if (!double.TryParse(DefaultCorrectMarksText.Replace("e.g.,", "").Trim(), out double defaultCorrectMarks))
+                if (IsPlaceholder(DefaultCorrectMarksText) || !double.TryParse(DefaultCorrectMarksText.Replace("e.g.,", "").Trim(), out double defaultCorrectMarks))
                 {
                     Alert.Warning("Please enter a valid default correct mark.", "Warning");
                     return;
@@ -420,6 +415,11 @@ namespace TORLANIX.ViewModels.Subscription
                     Alert.Warning("An exam with the same details already exists.", "Warning");
                     return;
                 }
+
+                // Ensure YearId, ClassId, SubjectId generated
+                int yearId = await _databaseService.GetOrCreateMasterIdAsync("AcademicYears", "YearName", yearTxt, _schoolId);
+                int classId = await _databaseService.GetOrCreateMasterIdAsync("Classes", "ClassName", classTxt, _schoolId);
+                int subjectId = await _databaseService.GetOrCreateMasterIdAsync("Subjects", "SubjectName", subjectTxt, _schoolId);
 
                 if (_editingExamId.HasValue)
                 {

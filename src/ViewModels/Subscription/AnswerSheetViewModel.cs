@@ -103,6 +103,7 @@ namespace TORLANIX.ViewModels.Subscription
             try
             {
                 await LoadAnswersAsync(choice.Id);
+                if (choice != SelectedExam) return;
                 GenerateSetTabs(choice.TotalSetCode);
                 IsBulkPanelVisible = true;
             }
@@ -114,12 +115,12 @@ namespace TORLANIX.ViewModels.Subscription
             try
             {
                 const string sql = "SELECT SetCode, QuestionNumber, CorrectAnswer FROM AnswerSheet WHERE ExamId = @Id AND SchoolId = @SchoolId ORDER BY QuestionNumber";
+                _loadedAnswers.Clear();
                 var dt = await _databaseService.ExecuteQueryAsync(sql, new List<SqliteParameter> {
                     new("@Id", examId),
                     new("@SchoolId", _schoolId)
                 });
-
-                _loadedAnswers.Clear();
+                if (examId != SelectedExam?.Id) return;
                 foreach (DataRow row in dt.Rows)
                 {
                     string set = row["SetCode"]?.ToString() ?? "A";

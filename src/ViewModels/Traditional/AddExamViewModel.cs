@@ -451,7 +451,7 @@ namespace TORLANIX.ViewModels.Traditional
                     return;
                 }
 
-                if (!int.TryParse(totalQuestionsStr, out int totalQuestions) || totalQuestions <= 0)
+                if (IsPlaceholder(TotalQuestionsText) || !int.TryParse(totalQuestionsStr, out int totalQuestions) || totalQuestions <= 0)
                 {
                     Alert.Warning("Please enter a valid number of total questions.", "Warning");
                     return;
@@ -459,7 +459,7 @@ namespace TORLANIX.ViewModels.Traditional
 
                 int totalSetCode = SelectedTotalSetCodeIndex + 1;
 
-                if (!double.TryParse(defaultMarksStr, out double defaultCorrectMarks))
+                if (IsPlaceholder(DefaultCorrectMarksText) || !double.TryParse(defaultMarksStr, out double defaultCorrectMarks))
                 {
                     Alert.Warning("Please enter a valid default correct mark.", "Warning");
                     return;
@@ -477,12 +477,6 @@ namespace TORLANIX.ViewModels.Traditional
                 string examType = (_schoolId >= 5000) ? "Subscription" : (string.IsNullOrWhiteSpace(SelectedExamType) ? "Term" : SelectedExamType.Trim());
 
                 int yearId = 0, classId = 0, subjectId = 0;
-                if (_schoolId >= 5000)
-                {
-                    yearId = await _databaseService.GetOrCreateMasterIdAsync("AcademicYears", "YearName", academicYear, _schoolId);
-                    classId = await _databaseService.GetOrCreateMasterIdAsync("Classes", "ClassName", className, _schoolId);
-                    subjectId = await _databaseService.GetOrCreateMasterIdAsync("Subjects", "SubjectName", subject, _schoolId);
-                }
 
                 // Check exists via repo
                 if (await _examRepository.ExistsAsync(_schoolId, academicYear, examName, className, subject, _editingExamId, examType))
@@ -491,10 +485,17 @@ namespace TORLANIX.ViewModels.Traditional
                     return;
                 }
 
+                if (_schoolId >= 5000)
+                {
+                    yearId = await _databaseService.GetOrCreateMasterIdAsync("AcademicYears", "YearName", academicYear, _schoolId);
+                    classId = await _databaseService.GetOrCreateMasterIdAsync("Classes", "ClassName", className, _schoolId);
+                    subjectId = await _databaseService.GetOrCreateMasterIdAsync("Subjects", "SubjectName", subject, _schoolId);
+                }
+
                 if (_editingExamId != null)
                 {
                     await _examRepository.UpdateExamAsync((int)_editingExamId, academicYear, examName, className, subject, negativeMark,
-                        _schoolId, totalQuestions, totalSetCode, defaultCorrectMarks, specialCorrect, specialIncorrect, yearId, classId, subjectId);
+                        _schoolId, totalQuestions, totalSetCode, defaultCorrectMarks, specialCorrect, specialIncorrect, yearId, classId, subjectId, examType);
                 }
                 else
                 {

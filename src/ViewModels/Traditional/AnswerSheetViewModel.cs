@@ -74,7 +74,7 @@ namespace TORLANIX.ViewModels.Traditional
                 Exams.Add(new ExamChoice { Id = -1, DisplayText = "Select an exam..." });
                 foreach (System.Data.DataRow r in dt.Rows)
                 {
-                    var type = r["ExamType"]?.ToString() ?? "Term";
+                    var type = r["ExamType"] as string ?? "Term";
                     Exams.Add(new ExamChoice
                     {
                         Id = Convert.ToInt32(r["Id"]),
@@ -112,6 +112,7 @@ namespace TORLANIX.ViewModels.Traditional
             try
             {
                 await LoadAnswersAsync(choice.Id);
+                if (choice != SelectedExam) return;
                 GenerateSetTabs(choice.TotalSetCode);
                 IsBulkPanelVisible = true;
             }
@@ -124,9 +125,9 @@ namespace TORLANIX.ViewModels.Traditional
             {
                 string sql = "SELECT SetCode, QuestionNumber, CorrectAnswer FROM AnswerSheet WHERE ExamId = @Id AND SchoolId = @SchoolId ORDER BY QuestionNumber";
                 var param = new List<SqliteParameter> { new SqliteParameter("@Id", examId), new SqliteParameter("@SchoolId", _schoolId) };
-                var dt = await _databaseService.ExecuteQueryAsync(sql, param);
-                
                 _loadedAnswers.Clear();
+                var dt = await _databaseService.ExecuteQueryAsync(sql, param);
+                if (examId != SelectedExam?.Id) return;
                 foreach (System.Data.DataRow r in dt.Rows)
                 {
                     var setCode = r["SetCode"]?.ToString() ?? "A";

@@ -1092,7 +1092,7 @@ namespace TORLANIX.ViewModels.Traditional
         {
             if (items == null) return 0;
             int count = 0;
-            int currentOrder = 1;
+            int currentOrder = Convert.ToInt32(_databaseService.ExecuteScalar("SELECT COALESCE(MAX(SortOrder), 0) FROM Classes WHERE SchoolId = @SchoolId", new[] { new SqliteParameter("@SchoolId", _schoolId) })) + 1;
             foreach (var item in items)
             {
                 var val = item?.Trim() ?? "";

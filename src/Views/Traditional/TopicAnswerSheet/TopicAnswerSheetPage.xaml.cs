@@ -242,7 +242,7 @@ namespace TORLANIX.Views.Traditional.TopicAnswerSheet
                     {
                         Dispatcher.Invoke(() => lblRecognizedSet.Text = $"Last Import: FAILED");
                         var summary = string.Join("\n", summaryLines);
-                        MessageBox.Show("Recognition failed to find valid data.\n\nDetails:\n" + summary, "No Data Found", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        Dispatcher.Invoke(() => MessageBox.Show("Recognition failed to find valid data.\n\nDetails:\n" + summary, "No Data Found", MessageBoxButton.OK, MessageBoxImage.Warning));
                     }
                 });
             }

@@ -208,7 +208,7 @@ namespace TORLANIX.Views.Traditional.TopicExamManagement
 
             if (selected["NegativeMark"] != DBNull.Value)
             {
-                if (double.TryParse(selected["NegativeMark"]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double nm))
+                if (double.TryParse(Convert.ToString(selected["NegativeMark"], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out double nm))
                 {
                     SelectNegativeMark(nm);
                 }
@@ -294,14 +294,14 @@ namespace TORLANIX.Views.Traditional.TopicExamManagement
                     return;
                 }
 
-                if (!int.TryParse(totalQuestions, out int totalQ) || totalQ <= 0)
+                if (IsPlaceholder(cmbTotalQuestions.Text.Trim()) || !int.TryParse(totalQuestions, out int totalQ) || totalQ <= 0)
                 {
                     Alert.Warning("Please enter a valid number of total questions.", "Warning");
                     return;
                 }
 
                 int set = int.Parse(totalSetCode);
-                if (!double.TryParse(defaultMarks, out double correct))
+                if (IsPlaceholder(cmbDefaultCorrectMarks.Text.Trim()) || !double.TryParse(defaultMarks, out double correct))
                 {
                     Alert.Warning("Please enter a valid default correct mark.", "Warning");
                     return;
