@@ -1057,7 +1057,7 @@ namespace TORLANIX.ViewModels.Subscription
 
                     if (Application.Current?.Dispatcher != null)
                     {
-                        await Application.Current.Dispatcher.InvokeAsync(async () => await LoadSavedResultsAsync());
+                        await Application.Current.Dispatcher.InvokeAsync(async () => await LoadSavedResultsAsync()).Task.Unwrap();
                     }
                     else
                     {
@@ -1090,7 +1090,7 @@ namespace TORLANIX.ViewModels.Subscription
                         {
                             SelectedSavedResult = null;
                             await LoadSavedResultsAsync();
-                        });
+                        }).Task.Unwrap();
                     }
                     else
                     {

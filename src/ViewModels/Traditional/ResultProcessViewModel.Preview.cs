@@ -190,7 +190,7 @@ namespace TORLANIX.ViewModels.Traditional
                 await Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     await LoadSavedResultsAsync();
-                });
+                }).Task.Unwrap();
             }
             else
             {
@@ -226,7 +226,7 @@ namespace TORLANIX.ViewModels.Traditional
                 {
                     SelectedSavedResult = null;
                     await LoadSavedResultsAsync();
-                });
+                }).Task.Unwrap();
             }
             else
             {

@@ -301,10 +301,10 @@ namespace TORLANIX.ViewModels.Traditional
             IsProgressVisible = true;
             IsProgressCardVisible = true;
             InvalidEntries.Clear();
-            await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id, _schoolId, selectedFiles.ToList());
             ProgressText = "Starting recognition...";
             try
             {
+                await _errorRepository.DeleteErrorsByPathBatchAsync(GetErrorTableName(), GetErrorFilePathColumn(), SelectedExam.Id, _schoolId, selectedFiles.ToList());
                 await Task.Run(() => SaveResultsBatchAsync(selectedFiles, enforceStudentMatching, studentMapByNormId, studentMapByNormRoll, cls));
                 ProgressText = "Processing Complete.";
                 IsProgressVisible = false;

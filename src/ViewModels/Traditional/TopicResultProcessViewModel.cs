@@ -627,7 +627,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
 
                 if (rawAns != null && rawAns.Count > 0 && _answerKeys != null && _answerKeys.ContainsKey(setCode))
                 {
-                    var multipleBehavior = await _settingsRepository.GetMultipleFillsBehaviorAsync(_schoolId, "Traditional");
+                    var multipleBehavior = await _settingsRepository.GetMultipleFillsBehaviorAsync(_schoolId, "Topic");
                     var grading = GradingService.GradeEntry(rawAns, SelectedExam!, _answerKeys, setCode, string.Equals(multipleBehavior, "ShowInCorrection", StringComparison.OrdinalIgnoreCase));
                     
                     if (resultId > 0)
@@ -663,7 +663,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                     }
                 }
                 if (Application.Current?.Dispatcher != null)
-                    await Application.Current.Dispatcher.InvokeAsync(async () => { SelectedSavedResult = null; await LoadSavedResultsAsync(); });
+                    await Application.Current.Dispatcher.InvokeAsync(async () => { SelectedSavedResult = null; await LoadSavedResultsAsync(); }).Task.Unwrap();
                 else
                 {
                     SelectedSavedResult = null;
@@ -692,7 +692,7 @@ public partial class TopicResultProcessViewModel : ObservableObject
                             });
                     }
                     if (Application.Current?.Dispatcher != null)
-                        await Application.Current.Dispatcher.InvokeAsync(async () => { SelectedSavedResult = null; await LoadSavedResultsAsync(); });
+                        await Application.Current.Dispatcher.InvokeAsync(async () => { SelectedSavedResult = null; await LoadSavedResultsAsync(); }).Task.Unwrap();
                     else
                     {
                         SelectedSavedResult = null;

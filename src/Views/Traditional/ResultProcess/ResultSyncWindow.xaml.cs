@@ -432,6 +432,7 @@ namespace TORLANIX.Views.Traditional.ResultProcess
             {
                 Log.Error(ex, "GetLocalResults error for LocalExamId {LocalExamId}", localExamId);
                 Console.WriteLine("GetLocalResults error: " + ex.Message);
+                throw;
             }
 
             return entries;

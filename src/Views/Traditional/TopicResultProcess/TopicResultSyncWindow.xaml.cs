@@ -325,6 +325,7 @@ namespace TORLANIX.Views.Traditional.TopicResultProcess
             {
                 Log.Error(ex, "GetLocalResults error for LocalExamId {LocalExamId}", localExamId);
                 Console.WriteLine("GetLocalResults error: " + ex.Message);
+                throw;
             }
             return entries;
         }
