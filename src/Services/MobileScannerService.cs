@@ -525,6 +525,7 @@ namespace TORLANIX.Services
             try {
                 const ctx = new (window.AudioContext || window.webkitAudioContext)();
                 const osc = ctx.createOscillator();
+                osc.onended = () => ctx.close();
                 const gain = ctx.createGain();
                 osc.connect(gain);
                 gain.connect(ctx.destination);

@@ -187,9 +187,17 @@ namespace TORLANIX.Utils
                                 {
                                     fallbackPath = ImageUtils.AddWhitePadding(path, 100);
                                     fallbackIsTemp = true;
-                                    lock (OmrHelper.RecognitionLock)
+                                    try
                                     {
-                                        fallbackResult = lease.Processor.Recognize(fallbackPath, recognizeThreshold);
+                                        lock (OmrHelper.RecognitionLock)
+                                        {
+                                            fallbackResult = lease.Processor.Recognize(fallbackPath, recognizeThreshold);
+                                        }
+                                    }
+                                    catch
+                                    {
+                                        TryDelete(fallbackPath);
+                                        throw;
                                     }
                                 }
                                 if (fallbackResult != null)
@@ -245,7 +253,8 @@ namespace TORLANIX.Utils
                                 {
                                     entry = rotEntry;
                                     jsonStr = rotResult.GetJson();
-                                    // Overwrite saved image with rotated (correct-orientation) version
+                                    // Overwrite the working copy with the rotated (correct-orientation) version, never the user's original
+                                    if (normalPath == path) { normalPath = Path.Combine(Path.GetTempPath(), $"omr_rot_{Guid.NewGuid()}.png"); isTemp = true; }
                                     File.Copy(tempRot, normalPath, overwrite: true);
                                 }
                             }

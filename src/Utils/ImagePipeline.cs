@@ -743,7 +743,8 @@ namespace TORLANIX.Utils
                 if (skBitmap == null)
                     throw new InvalidOperationException("SkiaSharp failed to decode mobile image.");
 
-                var pngBytes = skBitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+                using var pngData = skBitmap.Encode(SKEncodedImageFormat.Png, 100);
+                var pngBytes = pngData.ToArray();
                 srcColor = Cv2.ImDecode(pngBytes, ImreadModes.Color);
             }
 

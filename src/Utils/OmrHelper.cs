@@ -77,9 +77,10 @@ namespace TORLANIX.Utils
             {
                 if (stream != null)
                 {
-                    string tempPath = Path.Combine(Path.GetTempPath(), $"omr_{Guid.NewGuid()}_{templateFileName}");
-                    using (var fileStream = File.Create(tempPath))
-                        stream.CopyTo(fileStream);
+                    string tempPath = Path.Combine(Path.GetTempPath(), $"omr_{templateFileName}");
+                    if (!File.Exists(tempPath))
+                        using (var fileStream = File.Create(tempPath))
+                            stream.CopyTo(fileStream);
                     return tempPath;
                 }
             }

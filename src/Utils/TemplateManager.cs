@@ -117,7 +117,7 @@ namespace TORLANIX.Utils
                 return "termOMRTemp1.omr"; // HSC uses termOMRTemp1
             }
 
-            return availableTemplates.FirstOrDefault() ?? "termOMRTemp1.omr";
+            return "termOMRTemp1.omr";
         }
 
         public static List<string> GetAvailableTemplates()

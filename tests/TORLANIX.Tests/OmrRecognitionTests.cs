@@ -144,6 +144,31 @@ public class OmrRecognitionTests
     }
 
     [Fact]
+    public void UnmatchedExamGetsTheDefaultTemplateAndAnEmbeddedOneIsExtractedOnce()
+    {
+        string saved = TemplateManager.TemplateDirectory;
+        string folder = OmrTestFolders.File("templates");
+        Directory.CreateDirectory(folder);
+        foreach (var name in new[] { "board.omr", "termOMRTemp1.omr" }) File.WriteAllText(Path.Combine(folder, name), "");
+        int Extracted() => Directory.GetFiles(Path.GetTempPath(), "omr_*topicOMRTemp1.omr").Length;
+        try
+        {
+            TemplateManager.TemplateDirectory = folder;
+            Assert.Equal(Path.Combine(folder, "termOMRTemp1.omr"), TemplateManager.GetTemplateForExam(1, "Final", "Ten", "Math"));
+
+            TemplateManager.TemplateDirectory = Path.Combine(folder, "none");
+            OmrHelper.Recognize(Array.Empty<string>(), "topicOMRTemp1");
+            int once = Extracted();
+            OmrHelper.Recognize(Array.Empty<string>(), "topicOMRTemp1");
+            Assert.Equal(once, Extracted());
+        }
+        finally
+        {
+            TemplateManager.TemplateDirectory = saved;
+        }
+    }
+
+    [Fact]
     public async Task MobileUploadReachesCallbackAndRepliesJson()
     {
         string sheet = Student("A", "654321", "11112222").Mark("Question 1", "D").Save("mobile.png");

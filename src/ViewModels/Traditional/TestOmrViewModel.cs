@@ -184,7 +184,7 @@ namespace TORLANIX.ViewModels.Traditional
             }
         }
 
-        public async Task<(bool success, string message, string setCode, string threshold)> ProcessCameraScanAsync(string tempFilePath)
+        public async Task<(bool success, string message, string roll, string threshold)> ProcessCameraScanAsync(string tempFilePath)
         {
             if (SelectedExam == null || SelectedExam.Id == -1)
             {
