@@ -234,13 +234,13 @@ namespace TORLANIX
             _ = CheckForUpdatesAsync(checkWindow);
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             if (AppHost is not null)
             {
                 using (AppHost)
                 {
-                    await AppHost.StopAsync(TimeSpan.FromSeconds(5));
+                    AppHost.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
                 }
             }
             Log.CloseAndFlush();

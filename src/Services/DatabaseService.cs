@@ -109,6 +109,7 @@ public class DatabaseService : IDatabaseService
         catch (Exception ex)
         {
             Console.WriteLine("Database initialization failed: " + ex.Message);
+            throw;
         }
     }
 

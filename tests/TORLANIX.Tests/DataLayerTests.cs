@@ -53,6 +53,15 @@ public class DatabaseServiceTests
     }
 
     [Fact]
+    public void A_database_that_cannot_be_set_up_fails_the_service_not_its_later_queries()
+    {
+        using var home = new TempHome();
+        File.WriteAllText(Path.GetDirectoryName(home.DbPath)!, "a file where the data folder belongs");
+
+        Assert.ThrowsAny<IOException>(() => home.Database());
+    }
+
+    [Fact]
     public void Legacy_tables_are_rebuilt_with_every_row_and_column()
     {
         using var home = new TempHome();

@@ -213,3 +213,29 @@ public class ApiServiceTests
         }
     }
 }
+
+public class CheckInstituteViewModelTests
+{
+    [Fact]
+    public async Task An_unreachable_school_info_service_is_shown_as_an_error_not_as_not_enrolled()
+    {
+        using var home = new TempHome();
+        using var sp = home.Services();
+        var saved = Config.ApiEndpoints.OmrServiceBase;
+        Config.ApiEndpoints.OmrServiceBase = "http://127.0.0.1:9";
+        try
+        {
+            var vm = sp.GetRequiredService<ViewModels.Common.CheckInstituteViewModel>();
+            vm.SchoolId = "5001";
+
+            await vm.ConnectCommand.ExecuteAsync(null);
+
+            Assert.StartsWith("Error: ", vm.StatusMessage);
+            Assert.True(vm.IsNotChecking);
+        }
+        finally
+        {
+            Config.ApiEndpoints.OmrServiceBase = saved;
+        }
+    }
+}

@@ -150,7 +150,7 @@ namespace TORLANIX.ViewModels.Common
                 }
                 return false;
             }
-            catch { return false; }
+            catch (Exception ex) { Log.Error(ex, "[CheckInstitute] Institute check failed"); throw; }
         }
 
         private async Task<bool> FetchSchoolInfoAsync(int schoolIdVal)
@@ -170,7 +170,7 @@ namespace TORLANIX.ViewModels.Common
                 }
                 return false;
             }
-            catch { return false; }
+            catch (Exception ex) { Log.Error(ex, "[CheckInstitute] School info request failed"); throw; }
         }
 
         private void ResetChecking()

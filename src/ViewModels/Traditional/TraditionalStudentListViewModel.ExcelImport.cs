@@ -181,7 +181,7 @@ namespace TORLANIX.ViewModels.Traditional
 
             var ofd = new OpenFileDialog
             {
-                Filter = "Excel Files (*.xlsx;*.xls)|*.xlsx;*.xls",
+                Filter = "Excel Workbook (*.xlsx)|*.xlsx",
                 Title = "Select Student Excel File"
             };
 

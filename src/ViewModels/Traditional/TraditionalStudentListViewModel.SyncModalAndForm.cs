@@ -149,7 +149,7 @@ namespace TORLANIX.ViewModels.Traditional
                                 modalYears.Add(y);
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { Log.Warning(ex, "[StudentList] Fallback query for modal years failed"); }
                     ModalAcademicYears = new ObservableCollection<string>(modalYears);
                 }
 
@@ -167,7 +167,7 @@ namespace TORLANIX.ViewModels.Traditional
                                 modalClasses.Add(c);
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { Log.Warning(ex, "[StudentList] Fallback query for modal classes failed"); }
                     ModalClasses = new ObservableCollection<string>(modalClasses);
                 }
 
