@@ -90,11 +90,11 @@ public class DatabaseService : IDatabaseService
             catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_NOTADB || ex.Message.Contains("file is not a database") || ex.Message.Contains("encrypted"))
             {
                 // Database is corrupted or cannot be opened with the configured key.
-                // Delete and recreate with correct schema.
+                // Move it aside, rows kept, and recreate with correct schema.
                 SqliteConnection.ClearAllPools();
                 if (File.Exists(DatabasePath))
                 {
-                    File.Delete(DatabasePath);
+                    File.Move(DatabasePath, DatabasePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak");
                 }
 
                 using (var connection = new SqliteConnection(_connectionString))

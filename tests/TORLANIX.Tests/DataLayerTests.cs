@@ -53,6 +53,23 @@ public class DatabaseServiceTests
     }
 
     [Fact]
+    public void A_database_the_key_cannot_open_is_moved_aside_with_its_rows_and_a_new_one_made()
+    {
+        using var home = new TempHome();
+        home.Database("old-key").ExecuteNonQuery("INSERT INTO AcademicYears (YearName, SchoolId) VALUES ('2026', 7)");
+        SqliteConnection.ClearAllPools();
+
+        Assert.Equal(0L, home.Database("new-key").ExecuteScalar("SELECT COUNT(*) FROM AcademicYears"));
+
+        string moved = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(home.DbPath)!, "Pridavio.db.*.bak"));
+        using var old = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = "file:" + moved + "?cipher=sqlcipher&legacy=4", Password = "old-key" }.ToString());
+        old.Open();
+        using var cmd = old.CreateCommand();
+        cmd.CommandText = "SELECT YearName FROM AcademicYears WHERE SchoolId = 7";
+        Assert.Equal("2026", cmd.ExecuteScalar());
+    }
+
+    [Fact]
     public void A_database_that_cannot_be_set_up_fails_the_service_not_its_later_queries()
     {
         using var home = new TempHome();
