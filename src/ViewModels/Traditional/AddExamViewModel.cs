@@ -476,8 +476,6 @@ namespace TORLANIX.ViewModels.Traditional
 
                 string examType = (_schoolId >= 5000) ? "Subscription" : (string.IsNullOrWhiteSpace(SelectedExamType) ? "Term" : SelectedExamType.Trim());
 
-                int yearId = 0, classId = 0, subjectId = 0;
-
                 // Check exists via repo
                 if (await _examRepository.ExistsAsync(_schoolId, academicYear, examName, className, subject, _editingExamId, examType))
                 {
@@ -485,6 +483,7 @@ namespace TORLANIX.ViewModels.Traditional
                     return;
                 }
 
+                int yearId = 0, classId = 0, subjectId = 0;
                 if (_schoolId >= 5000)
                 {
                     yearId = await _databaseService.GetOrCreateMasterIdAsync("AcademicYears", "YearName", academicYear, _schoolId);
